@@ -451,8 +451,8 @@ public sealed partial class AnalyticsService : IHubService, IDisposable
 
     /// <summary>Sends one event the backend knows about. The name must
     /// already be in the catalog.</summary>
-    public bool Event(string name, JsonObject? props = null, bool problem = false)
-        => _engine.Track(name, props, problem: problem);
+    public bool Event(string name, JsonObject? props = null, bool problem = false, bool isError = false, bool error = false, bool required = true)
+        => _engine.Track(name, props, problem: problem || isError || error);
 
     /// <summary>Polls the runtime records and sends them; with reports
     /// off they are discarded.</summary>

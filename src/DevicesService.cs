@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Runtime.Versioning;
 using Link.Backend.Rpc;
 using Link.Core.Checks;
-using Link.Core.Diagnostics;
 using Link.Core.Glasses;
 using Link.Core.Health;
 using Link.Core.Hosts;

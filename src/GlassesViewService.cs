@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.Intrinsics;
 using System.Runtime.Versioning;
 using System.Threading.Channels;
-using Link.Backend.Protocol;
 using Link.Core.Hosts;
 using Link.Core.Localization;
 using Link.Core.Logs;

@@ -10,6 +10,7 @@ using Link.Core.Logs;
 using Link.Core.Runtime;
 using Link.Core.Health;
 using Link.Backend.Rpc;
+using Localization = Link.Core.Localization;
 
 namespace Link.Backend.Services;
 
@@ -137,7 +138,7 @@ public sealed class HubState : IDisposable
     {
         // The runtime is detected again so a run never starts against a stale cached runtime.
         CheckContext.InvalidateRuntime();
-        var runtime = CheckContext.Runtime.Dorvivia ?? throw new InvalidOperationException(Localization.L.T("session.noRuntime"));
+        var runtime = CheckContext.Runtime.Viture ?? throw new InvalidOperationException(Localization.L.T("session.noRuntime"));
         CurrentRun = new DiagnosticSession(Host, Settings, runtime, plan);
         LastRecord = CurrentRun.Record;
         // A new run clears the old bundle so Pack output always belongs to the current record.

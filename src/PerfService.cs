@@ -583,10 +583,10 @@ public sealed class PerfService : IHubService, IDisposable
         if (_following) { to = end; from = end - window; }
         else
         {
-            // A panned view is at least 10 s wide and never wider than the session, then shifted
-            // to lie inside 0..end. For example, min = -5, max = 20 and end = 300 give width 25
-            // and a view of 0 to 25.
-            double width = Math.Clamp(_viewMax - _viewMin, 10, end);
+            // A panned view is at least 10 s wide (or the whole session, while it is shorter) and never
+            // wider than the session, then shifted to lie inside 0..end. For example, min = -5, max = 20
+            // and end = 300 give width 25 and a view of 0 to 25.
+            double width = Math.Clamp(_viewMax - _viewMin, Math.Min(10, end), end);
             from = Math.Clamp(_viewMin, 0, end - width);
             to = from + width;
         }

@@ -104,7 +104,7 @@ public sealed partial class RecordsService
     /// Every benchmark workload in the newest envelope as a knee chart: offered load on x, app
     /// FPS (and runtime FPS where instrumented) on y, knee and collapse marked. The envelope's
     /// header (device panel refresh, budgets) rides along.
-    private static void BuildBenchmarks(SessionReport r, out string? header, out IReadOnlyList<ChartDto> charts) {
+    private static void BuildBenchmarks(SessionReport r, out string header, out IReadOnlyList<ChartDto> charts) {
         var list = new List<ChartDto>();
         header = "";
         // Only the newest envelope is charted, and earlier benchmark runs are ignored.
@@ -157,7 +157,7 @@ public sealed partial class RecordsService
     public static MomentDto MomentFrom(MomentReport m) {
         // A missing value renders as the localized null placeholder, and a unit is appended only
         // to present numbers.
-        string? nullDash(double? v, string? u = null) => v is { } x ? Html.Num(x) + (string.IsNullOrEmpty(u) ? "" : " " + u) : Link.Core.Localization.L.T("moment.nullValue");
+        string nullDash(double? v, string? u = null) => v is { } x ? Html.Num(x) + (string.IsNullOrEmpty(u) ? "" : " " + u) : Link.Core.Localization.L.T("moment.nullValue");
 
         var fields = m.Fields
             .Select(section => {
@@ -167,10 +167,10 @@ public sealed partial class RecordsService
                 if (title.StartsWith("moment.field.", StringComparison.Ordinal)) title = section.Name;
                 return new FieldSectionDto(title,
                     section.Fields.Where(f => f.IsSingle)
-                        .Select(f => new FieldChipDto(fieldLabel(f), fieldUnit(f), nullDash(f.Value)))
+                        .Select(f => new FieldChipDto(LocalizedFieldLabel(f), FieldLabel(f), nullDash(f.Value)))
                         .ToList(),
                     section.Fields.Where(f => !f.IsSingle)
-                        .Select(f => new FieldStatDto(fieldLabel(f), fieldUnit(f), nullDash(f.Avg), nullDash(f.Min), nullDash(f.Max)))
+                        .Select(f => new FieldStatDto(LocalizedFieldLabel(f), FieldLabel(f), nullDash(f.Avg), nullDash(f.Min), nullDash(f.Max)))
                         .ToList());
             })
             .Where(s => s.Counts.Count > 0 || s.Stats.Count > 0)
@@ -186,7 +186,7 @@ public sealed partial class RecordsService
             "+" + Clock(m.Seconds),
             string.Join("  ·  ", new[] { m.Clock, m.BlockIndex is { } i ? Link.Core.Localization.L.F("reports.moment.block", i) : Link.Core.Localization.L.T("reports.moment.noBlock") }.Where(s => !string.IsNullOrEmpty(s))),
             m.Insights.Select(x => new InsightDto(
-                x.Severity == FindingSeverity.Blocking ? "i" : "!",
+                x.Severity == FindingSeverity.Info ? "i" : "!",
                 x.Severity.ToString(),
                 x.Text)).ToList(),
             m.Metrics.Select(x => new MomentMetricDto(

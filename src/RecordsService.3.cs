@@ -52,7 +52,7 @@ public sealed partial class RecordsService
         // Outcome analysis per column: verdict, issues, unplugs, crashes and steady-state warp figures.
         var byReport = reports.Select((r, i) => (r, analyses[i])).ToDictionary(x => x.r, x => x.Item2);
         section(L.T("reports.compare.section.analysis"));
-        text(L.T("reports.compare.verdict"), r => { var a = byReport[r]; return Sentence(a).Verdict; });
+        text(L.T("reports.compare.verdict"), r => { var a = byReport[r]; return Dto(a).VerdictLabel; });
         // Counts are passed as doubles so that they share the numeric ladder and the best and
         // worst marking with the measured figures.
         number(L.T("reports.compare.issueCount"), r => byReport[r].Findings.Count, "0", "", RecordsService.Better.Lower);

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Text;
 using Link.Core.Analysis;
-using Link.Core.Config;
 using Link.Core.Localization;
 using Link.Core.Reports;
 using StreamJsonRpc;
@@ -164,29 +163,11 @@ public sealed partial class RecordsService
     internal static string? FieldValue(string? v) => string.IsNullOrEmpty(v) || v == "-" ? "—" : v;
 
     /// <summary>A device's headline: its family, model or CPU, else an unknown-device label.</summary>
-    internal static string DeviceName(FleetDevice d) => d.Family ?? d.Model ?? ShortCpu(d.Cpu) ?? L.T("reports.fleet.unknownDevice");
+    internal static string Heading(FleetDevice d) => d.Family ?? d.Model ?? ShortCpu(d.Cpu) ?? L.T("reports.fleet.unknownDevice");
 
     /// <summary><see cref="Num"/>, with the unit appended when there's a number to put it on.</summary>
-    internal static string? NumWithUnit(double? v, string format, string unit = "") =>
+    internal static string Avg(double? v, string format, string unit = "") =>
         v is null ? "—" : v.Value.ToString(format, CultureInfo.InvariantCulture) + unit;
-
-    public sealed record EntryDto(
-        string Directory,
-        string Id,
-        DateTime? StartedUtc,
-        string Title,
-        string Subtitle,
-        string PlanName,
-        string Outcome,
-        string OutcomeText,
-        string GlassesModel,
-        double? AppFpsAvg,
-        int Problems,
-        int RenderLogSeconds,
-        bool Imported,
-        string ZipPath);
-
-    public sealed record ListDto(IReadOnlyList<EntryDto> Entries, bool CanDelete, string Root);
 
     public sealed partial record FindingDto(
         string Code,

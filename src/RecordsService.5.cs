@@ -35,20 +35,6 @@ public sealed partial class RecordsService
     }
 
     /// <summary>
-    /// IssueCount is stored separately from Issues, so nothing here keeps the two in agreement.
-    /// </summary>
-    public sealed record AnalysisDto(
-        string                Verdict,
-        string                VerdictText,
-        string                Headline,
-        string                HeadlineShort,
-        IReadOnlyList<FindingDto> Issues,
-        IReadOnlyList<FindingDto> Infos,
-        IReadOnlyDictionary<string, double> Counters,
-        int                   IssueCount,
-        int?                  ProblemEvents);
-
-    /// <summary>
     /// Y is nullable so a point can mark a gap in the series rather than a measured value.
     /// </summary>
     public sealed record PointDto(double X, double? Y);
@@ -57,7 +43,7 @@ public sealed partial class RecordsService
         string            Name,
         int               Slot,
         IReadOnlyList<PointDto> Points,
-        string            Unit);
+        string            Unit = "");
 
     public sealed record MarkerDto(
         double X, string Label, bool IsProblem);
@@ -78,6 +64,8 @@ public sealed partial class RecordsService
         double?               XMax,
         string                EmptyText,
         double                Height,
-        bool                  AlwaysShowLegend,
-        bool                  Timeline);
+        bool                  AlwaysShowLegend = false,
+        bool                  Timeline = false,
+        bool                  Panned = false,
+        bool                  ViewportScaled = false);
 }

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Link.Core.Records;
 using StreamJsonRpc;
 
 namespace Link.Backend.Services;
@@ -10,7 +9,7 @@ public sealed partial class RecordsService
     // 보내는 모양(record). 화면 쪽이 이걸 그대로 쓴다.
     // ---------------------------------------------------------------
 
-    public sealed record KpiDto(string Label, string Value, string Unit, string Note, bool IsProblem, string Tip);
+    public sealed record KpiDto(string Label, string Value, string Unit, string Note, bool IsProblem = false, string Tip = "");
 
     /// <summary>
     /// Records compare by value, but list members such as Rows compare by reference, so two
@@ -29,7 +28,7 @@ public sealed partial class RecordsService
         /// generated and the parameter order here sets the argument order for every caller.
         /// </summary>
         public DetailDto(
-            string Directory, string ZipPath, bool Imported,
+            string Directory, string? ZipPath, bool Imported,
             string Title, string Outcome, string OutcomeText, string PlanText,
             string? FailureText, string NoteText, string FeedbackText, bool FeedbackHasYes,
             string MetaLine, AnalysisDto Analysis,
@@ -74,7 +73,7 @@ public sealed partial class RecordsService
         /// </summary>
         public string Directory { get; init; }
 
-        public string ZipPath { get; init; }
+        public string? ZipPath { get; init; }
 
         public bool Imported { get; init; }
 

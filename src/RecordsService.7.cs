@@ -1,5 +1,3 @@
-using Link.Backend.Contracts;
-using Link.Backend.Infrastructure;
 using Link.Backend.Rpc;
 
 namespace Link.Backend.Services;
@@ -10,8 +8,6 @@ namespace Link.Backend.Services;
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 public sealed partial class RecordsService
 {
-    /// <summary>One chip in a count group: label, raw text and the displayed value.</summary>
-    public sealed record FieldChipDto(string Label, string Raw, string Value);
 
     /// <summary>One row of the Statistics tab: label, raw text and the Avg/Min/Max cells.</summary>
     public sealed record FieldStatDto(string Label, string Raw, string? Avg, string? Min, string? Max);
@@ -47,5 +43,5 @@ public sealed partial class RecordsService
 
     /// <summary>One cell of the comparative-diagnosis table: the value text plus an optional
     /// badge and whether that badge marks the best value.</summary>
-    public sealed record CompareCellDto(string Text, string Badge, bool BadgeIsBest);
+    public sealed partial record CompareCellDto(string Text, string? Badge, bool BadgeIsBest);
 }

@@ -45,27 +45,12 @@ namespace Link.Backend.Services
             string Baseline, string LatePct, string DropsPerMinute, string IssuesText, string NewestDirectory,
             IReadOnlyList<string> IssueCodes, string GpuVendor);
 
-        /// <summary>The whole Local surface: non-capture notice, fleet facts, charts,
-        /// common issues (fleet-wide scope), and the per-device rows.</summary>
-        /// <param name="NewestLinkDirectory">Populated only when the fleet itself
-        /// skipped a capture log that advertises a newer client offline (W-07
-        /// verdict (b)) — distinct from FleetDeviceDto.NewestDirectory, which
-        /// queues the other (stream-diverges) case for Analyse.</param>
-        /// <param name="Region">Devices in REGION mode were scoped to one supplied
-        /// region — Charts/Issues/Devices above describe the whole device, not that
-        /// one region's slice (W-06); empty otherwise.</param>
-        /// <param name="InfoText">An honest note shown when the Records tab cannot
-        /// fill itself in, or is reporting on a region scope (W-06). Empty otherwise.</param>
-        /// <param name="About">When the folder is itself a .linkpack (opened via a
-        /// deep link): the pack's identity/integrity facts. Null in an ordinary
-        /// fleet — the Records tab renders nothing about it then (W-07).</param>
-        public sealed partial record FleetDto(string Notice, bool Athome, bool CaptureExplorer, int Found,
-            string CountText, string Scan, string SelfTestLine,
-            IReadOnlyList<ChartDto> Charts, IReadOnlyList<FleetIssueDto> Issues, IReadOnlyList<FleetDeviceDto> Devices,
-            string NewestLinkDirectory, string Region, string InfoText, PackMetaDto? About);
-
         public sealed partial record CompareCellDto
         {
+            /// <summary>A numeric ladder cell: the invariant value text with its unit, no badge yet;
+            /// CompareRowDto hands out the best and worst marks once the whole row is known.</summary>
+            public CompareCellDto(string value, string unit) : this(unit == "" ? value : value + " " + unit, null, false) { }
+
             /// <summary>
             /// Lets a cell be taken apart positionally, as in var (text, badge, isBest) = cell,
             /// with the same three values the cell already exposes as properties.
@@ -88,7 +73,33 @@ namespace Link.Backend.Services
         /// is true the row is a section heading; it defaults to false, so ordinary metric rows can
         /// leave it out.
         /// </summary>
-        public sealed record CompareRowDto(string Metric, IReadOnlyList<CompareCellDto> Cells, bool IsSection = false);
+        public sealed record CompareRowDto(string Metric, IReadOnlyList<CompareCellDto?>? Cells, bool IsSection = false)
+        {
+            /// <summary>The ladder's form: text values become plain cells; on a numeric row with a
+            /// direction the best value gets bestBadge and the worst worstBadge (ties share a mark,
+            /// a row whose values are all equal gets none, a null cell never wins or loses).</summary>
+            public CompareRowDto(string metric, IReadOnlyList<object?>? cells, bool numeric, string? bestBadge, Better better,
+                string? format = null, string? worstBadge = null, bool section = false)
+                : this(metric, Ranked(cells, numeric, bestBadge, better, worstBadge), section) { }
+
+            private static IReadOnlyList<CompareCellDto?>? Ranked(IReadOnlyList<object?>? cells, bool numeric, string? bestBadge, Better better, string? worstBadge)
+            {
+                if (cells is null) return null;
+                var list = cells.Select(c => c switch { CompareCellDto d => d, string t => new CompareCellDto(t, null, false), _ => null }).ToList();
+                if (!numeric || better == Better.None) return list;
+                // The cell text starts with the invariant-formatted value (the unit follows a space).
+                double? value(CompareCellDto? c) => c is not null && double.TryParse(c.Text.Split(' ')[0],
+                    System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : null;
+                var values = list.Select(value).ToList();
+                var present = values.OfType<double>().ToList();
+                if (present.Distinct().Count() < 2) return list;
+                double best = better == Better.Higher ? present.Max() : present.Min();
+                double worst = better == Better.Higher ? present.Min() : present.Max();
+                return list.Select((c, i) => c is null || values[i] is not { } v ? c
+                    : v == best ? c with { Badge = bestBadge, BadgeIsBest = true }
+                    : v == worst ? c with { Badge = worstBadge, BadgeIsBest = false } : c).ToList();
+            }
+        }
         /// <summary>
         /// Slot is nullable, so a column is not required to map to a numbered slot. Null here is a
         /// valid value rather than zero.

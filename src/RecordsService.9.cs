@@ -12,10 +12,10 @@ public sealed partial class RecordsService
     /// Errors is a pair list rather than a dictionary, so one item may carry several errors.
     /// </summary>
     public sealed record ImportResult(
-        string Last,
+        string? Last,
         IReadOnlyList<KeyValuePair<string, string>> Errors);
 
-    private enum Better
+    public enum Better
     {
         /// <summary>
         /// Zero makes None the default, so an unset direction ranks neither session as better.

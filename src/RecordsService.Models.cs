@@ -8,7 +8,7 @@ public sealed partial class RecordsService
         /// Every property is init-only, so a DetailDto cannot change after it is built. Producing a
         /// changed copy needs a with-expression.
         /// </summary>
-        public string FailureText { get => bby; init => bby = value; }
+        public string? FailureText { get => bby; init => bby = value; }
         public string NoteText { get => bbz; init => bbz = value; }
         public string FeedbackText { get => bca; init => bca = value; }
         public bool FeedbackHasYes { get => bcb; init => bcb = value; }
@@ -29,6 +29,18 @@ public sealed partial class RecordsService
         public string EventsTabHeader { get => bcm; init => bcm = value; }
         public IReadOnlyList<FactGroupDto> FactGroups { get => bcn; init => bcn = value; }
         public IReadOnlyList<FileDto> Files { get => bco; init => bco = value; }
+
+        // The backing fields of the properties above; the constructor in RecordsService.6.cs sets each one.
+        private string? bby;
+        private string bbz = "", bca = "", bcc = "", bci = "", bcj = "", bcm = "";
+        private bool bcb, bcg;
+        private double bch;
+        private AnalysisDto bcd = null!;
+        private IReadOnlyList<KpiDto> bce = [];
+        private IReadOnlyList<ChartDto> bcf = [], bck = [];
+        private IReadOnlyList<EventRowDto> bcl = [];
+        private IReadOnlyList<FactGroupDto> bcn = [];
+        private IReadOnlyList<FileDto> bco = [];
     }
 
     /// <summary>
@@ -44,5 +56,6 @@ public sealed partial class RecordsService
 
     public sealed record MomentEventDto(string Offset, string Message, bool IsProblem);
 
+    /// <summary>One chip in a count group: label, raw text and the displayed value.</summary>
     public sealed partial record FieldChipDto(string Label, string Raw, string? Value);
 }

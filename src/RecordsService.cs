@@ -123,16 +123,6 @@ public sealed partial class RecordsService
         _ => L.T("reports.outcome.unknown")
     };
 
-    public sealed record FindingDto(
-        string Code,
-        string Severity,        // Critical | Warning | Info
-        string Tone,            // the frontend's tone key (!, i)
-        string SeverityLabel,
-        string Title,
-        string Detail,
-        string Hint,
-        int Times);
-
     private static FindingDto Dto(Finding f) =>
         new(f.Code, f.Severity.ToString(), f.Severity == FindingSeverity.Info ? "i" : "!",
             SeverityText(f.Severity), f.Title, f.Detail ?? "", f.Hint ?? "", f.Times);
@@ -184,7 +174,7 @@ public sealed partial class RecordsService
             ProblemEvents: a.Counters.TryGetValue("problemEvents", out var ev) ? (int)ev : null);
     }
 
-    private SessionAnalysis AnalysisFor(string directory, bool imported, SessionReport? report)
+    private SessionAnalysis AnalysisFor(string directory, bool imported, SessionReport? report = null)
     {
         CheckLanguage();
         // The lookup is locked but the analysis runs outside the lock, so a slow reanalysis
@@ -211,6 +201,9 @@ public sealed partial class RecordsService
         return analysis;
     }
 
+    /// <summary>
+    /// IssueCount is stored separately from Issues, so nothing here keeps the two in agreement.
+    /// </summary>
     public sealed record AnalysisDto(
         string Verdict,
         string VerdictLabel,
@@ -350,25 +343,25 @@ public sealed partial class RecordsService
             Imported: report.Imported,
             Title: report.StartedLocal?.ToString("yyyy-MM-dd HH:mm:ss") ?? report.Id,
             Outcome: report.Outcome,
-            OutcomeLabel: OutcomeText(report.Outcome),
-            Subtitle: subtitle,
-            FailureMessage: report.Outcome == "failed" ? report.FailureMessage ?? "" : "",
-            Note: report.Note is null ? "" : L.F("reports.detail.note", report.Note),
-            Feedback: report.Feedback is { } f ? L.F("reports.detail.feedback", Answer(f.Latency), Answer(f.FrameDrops), Answer(f.Jitter)) : "",
-            FeedbackHasProblem: report.Feedback is { } fb && (fb.Latency == true || fb.FrameDrops == true || fb.Jitter == true),
-            PlanLine: planLine,
+            OutcomeText: OutcomeText(report.Outcome),
+            MetaLine: subtitle,
+            FailureText: report.Outcome == "failed" ? report.FailureMessage ?? "" : "",
+            NoteText: report.Note is null ? "" : L.F("reports.detail.note", report.Note),
+            FeedbackText: report.Feedback is { } f ? L.F("reports.detail.feedback", Answer(f.Latency), Answer(f.FrameDrops), Answer(f.Jitter)) : "",
+            FeedbackHasYes: report.Feedback is { } fb && (fb.Latency == true || fb.FrameDrops == true || fb.Jitter == true),
+            PlanText: planLine,
             Analysis: Dto(analysis),
             Kpis: BuildKpis(report),
-            Timeline: BuildTimeline(report),
+            TimelineCharts: BuildTimeline(report),
             HasRenderLog: report.HasRenderLog,
             // A report that ends at zero draws no axis and no sessions underneath.
-            TimelineSeconds: Math.Max(1, report.EndSeconds),
-            NoRenderLog: noLog,
-            BenchmarkTitle: benchmarkTitle,
-            Benchmarks: benchmarks,
+            EndSeconds: Math.Max(1, report.EndSeconds),
+            NoRenderLogText: noLog,
+            BenchmarkHeader: benchmarkTitle,
+            BenchmarkCharts: benchmarks,
             Events: events,
-            EventsTitle: eventsTitle,
-            Facts: facts,
+            EventsTabHeader: eventsTitle,
+            FactGroups: facts,
             Files: files);
     }
 

@@ -311,7 +311,7 @@ internal sealed class SingleInstance : IDisposable
     /// <summary>
     /// Being AutoReset, one Set from the installer wakes exactly one waiter and then resets.
     /// </summary>
-    private readonly EventWaitHandle _quit = new(false, EventResetMode.AutoReset, QuitEventName);
+    private readonly EventWaitHandle _quit = new(false, EventResetMode.AutoReset, OperatingSystem.IsWindows() ? QuitEventName : null);
     private readonly CancellationTokenSource _cts = new();
 
     private SingleInstance(Mutex mutex)

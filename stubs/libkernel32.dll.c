@@ -1,0 +1,61 @@
+/* Stand-in for Windows' kernel32.dll: the standard-handle calls Program.Main makes to detach the
+ * JSON-RPC pipe from the process's standard handles. Handles are the process's own file descriptors.
+ * GetStdHandle tags its answer (fd + STD_TAG) so that stdin, descriptor 0, is never read as "no handle";
+ * DuplicateHandle gives back a real, untagged descriptor that .NET's SafeFileHandle can own. */
+#include <fcntl.h>
+#include <stdint.h>
+#include <string.h>
+#include <unistd.h>
+
+#define STD_TAG 0x10000
+#define STD_INPUT_HANDLE (-10)
+#define STD_OUTPUT_HANDLE (-11)
+#define STD_ERROR_HANDLE (-12)
+#define GENERIC_WRITE 0x40000000u
+
+static int std_fd(int which)
+{
+    switch (which) {
+    case STD_INPUT_HANDLE: return 0;
+    case STD_OUTPUT_HANDLE: return 1;
+    case STD_ERROR_HANDLE: return 2;
+    default: return -1;
+    }
+}
+
+static int handle_fd(intptr_t h) { return h >= STD_TAG ? (int)(h - STD_TAG) : (int)h; }
+
+intptr_t GetStdHandle(int which)
+{
+    int fd = std_fd(which);
+    return fd < 0 ? -1 : (intptr_t)fd + STD_TAG;
+}
+
+int SetStdHandle(int which, intptr_t handle)
+{
+    int fd = std_fd(which);
+    if (fd < 0) return 0;
+    return dup2(handle_fd(handle), fd) >= 0;
+}
+
+intptr_t GetCurrentProcess(void) { return -1; }
+
+int DuplicateHandle(intptr_t sourceProcess, intptr_t source, intptr_t targetProcess, intptr_t *target,
+                    unsigned desiredAccess, int inherit, unsigned options)
+{
+    (void)sourceProcess; (void)targetProcess; (void)desiredAccess; (void)options;
+    int fd = fcntl(handle_fd(source), inherit ? F_DUPFD : F_DUPFD_CLOEXEC, 3);
+    if (fd < 0) return 0;
+    *target = fd;
+    return 1;
+}
+
+/* Only the device name "NUL" is opened here: it is /dev/null. */
+intptr_t CreateFileW(const uint16_t *name, unsigned access, unsigned share, void *security,
+                     unsigned disposition, unsigned flags, void *templ)
+{
+    (void)share; (void)security; (void)disposition; (void)flags; (void)templ;
+    if (!(name[0] == 'N' && name[1] == 'U' && name[2] == 'L' && name[3] == 0)) return -1;
+    int fd = open("/dev/null", (access & GENERIC_WRITE) ? O_WRONLY | O_CLOEXEC : O_RDONLY | O_CLOEXEC);
+    return fd < 0 ? -1 : fd;
+}
