@@ -179,7 +179,7 @@ public sealed class DiagService : IHubService, IDisposable
     /// <summary>What the run shows every moment of it. FPS is already split out of the
     /// workload text, so the page only has to switch the gauges on.</summary>
     public sealed record ProgressDto(string Phase, string Message, double Progress, double ElapsedSeconds,
-        double? RemainingSeconds, int RenderLogBlocks, string StatusText, string? Workload, double? Fps,
+        double? RemainingSeconds, int RenderLogBlocks, string? StatusText, string? Workload, double? Fps,
         IReadOnlyList<EventDto> Events, int ProblemCount, bool Indeterminate);
 
     /// <summary>Whether a run is going and the last progress. Either works on its own: Start returns

@@ -11,6 +11,7 @@ POST /v1/feedback, body = the package zip (Content-Type application/zip), header
   401 {"error": ...}   wrong or missing key
   413 {"error": ...}   body larger than --max-bytes (default 10 MB)
   400 {"error": ...}   body is not a zip with a report.json
+  500 {"error": ...}   it could not keep the upload (DIR missing or not writable)
   200 {"accepted": false}            the source is not one it takes (--sources, comma separated)
   201 {"reference": "FB-000001"}     kept as DIR/<reference>.zip with DIR/<reference>.json (headers, size)
 GET /v1/feedback/<reference> answers the kept metadata (404 if unknown).
@@ -66,13 +67,16 @@ class Handler(BaseHTTPRequestHandler):
         source = self.headers.get("X-Feedback-Source") or ""
         if source not in args.sources.split(","):
             return self.answer(200, {"accepted": False})
-        ref = next_reference()
-        with open(os.path.join(args.dir, ref + ".zip"), "wb") as f:
-            f.write(body)
-        meta = {"reference": ref, "source": source, "id": self.headers.get("X-Feedback-Id"),
-                "bytes": len(body), "kind": (report.get("report") or {}).get("kind")}
-        with open(os.path.join(args.dir, ref + ".json"), "w") as f:
-            json.dump(meta, f)
+        try:
+            ref = next_reference()
+            with open(os.path.join(args.dir, ref + ".zip"), "wb") as f:
+                f.write(body)
+            meta = {"reference": ref, "source": source, "id": self.headers.get("X-Feedback-Id"),
+                    "bytes": len(body), "kind": (report.get("report") or {}).get("kind")}
+            with open(os.path.join(args.dir, ref + ".json"), "w") as f:
+                json.dump(meta, f)
+        except OSError as e:
+            return self.answer(500, {"error": "storage failed: %s" % e})
         self.answer(201, {"reference": ref})
 
     def do_GET(self):

@@ -1,8 +1,8 @@
 /* Stand-in for gfu.dll, the glasses maker's firmware-update library (P/Invoke "gfu" in
  * src/Link/Backend/Firmware/GfuNative.cs; .NET looks for libgfu.so on Linux).
  *
- * It flashes the stand-in device of the device description file named by LINK_DEVICE_FILE:
- * the first uncommented `usb vid=35CA pid=<PID> ...` line. The line's keys `firmware=` (app
+ * It flashes the stand-in device of the device description file named by LINK_DEVICE_FILE
+ * (grammar in devicefile.h): the first uncommented, present `usb vid=35CA pid=<PID> ...` line. The line's keys `firmware=` (app
  * version, default 1.0.0), `dp=` (display version, default 001_000100) and `boot=` (boot
  * version, default B1.00) are what gfu_query_device_info reads; a boot-mode PID (1100, 1103)
  * reads no app or display version. A finished flash writes the new versions into the line,
@@ -31,6 +31,7 @@
 #include <strings.h>
 #include <time.h>
 #include <unistd.h>
+#include "devicefile.h"
 
 extern char **environ;
 
@@ -118,33 +119,16 @@ static char *read_all(const char *path) {
     return buf;
 }
 
-/* The value of ` key=` in one line (quotes dropped) into out; 0 when absent. */
-static int get_key(const char *line, size_t len, const char *key, char *out, size_t outlen) {
-    size_t kl = strlen(key);
-    for (size_t i = 0; i + kl + 1 <= len; i++) {
-        if ((i == 0 || line[i - 1] == ' ') && strncasecmp(line + i, key, kl) == 0 && line[i + kl] == '=') {
-            const char *v = line + i + kl + 1, *end = line + len;
-            char stop = ' ';
-            if (v < end && *v == '"') { stop = '"'; v++; }
-            size_t n = 0;
-            while (v + n < end && v[n] != stop && n + 1 < outlen) n++;
-            memcpy(out, v, n);
-            out[n] = 0;
-            return 1;
-        }
-    }
-    return 0;
-}
-
-/* Finds the device's line: start offset and length; -1 when it is not plugged in. */
-static long find_device(const char *text, int pid, size_t *len) {
+/* Finds the device's line (offset and length in text, a NUL-terminated copy in line); -1 when it
+ * is not plugged in. */
+static long find_device(const char *text, int pid, size_t *len, char *line, size_t cap) {
     const char *p = text;
     while (*p) {
         const char *e = strchr(p, '\n');
         size_t l = e ? (size_t)(e - p) : strlen(p);
-        char v[16], d[16];
-        if (l > 4 && strncmp(p, "usb ", 4) == 0 && get_key(p, l, "vid", v, sizeof v) && get_key(p, l, "pid", d, sizeof d)
-            && strtol(v, NULL, 16) == 0x35CA && strtol(d, NULL, 16) == pid) {
+        snprintf(line, cap, "%.*s", (int)l, p);
+        if (strncmp(line, "usb ", 4) == 0 && df_int(line, "vid", 16, 0) == 0x35CA && df_int(line, "pid", 16, 0) == pid
+            && df_int(line, "present", 10, 1)) {
             *len = l;
             return p - text;
         }
@@ -157,20 +141,20 @@ static long find_device(const char *text, int pid, size_t *len) {
 /* Reads the device's versions; GFU_ERROR_NO_DEVICE when it is not there. */
 static int read_device(int pid, gfu_device_info_t *out) {
     const char *path = getenv("LINK_DEVICE_FILE");
-    char *text = path ? read_all(path) : NULL;
+    char *text = path ? read_all(path) : NULL, line[1024];
     size_t len = 0;
-    long at = text ? find_device(text, pid, &len) : -1;
-    if (at < 0) { free(text); return GFU_ERROR_NO_DEVICE; }
+    long at = text ? find_device(text, pid, &len, line, sizeof line) : -1;
+    free(text);
+    if (at < 0) return GFU_ERROR_NO_DEVICE;
     memset(out, 0, sizeof *out);
     out->product_id = pid;
     out->mode = is_boot(pid) ? 1 : 2;
-    if (!get_key(text + at, len, "boot", out->boot_version, sizeof out->boot_version)) strcpy(out->boot_version, "B1.00");
+    if (!df_value(line, "boot", out->boot_version, sizeof out->boot_version)) strcpy(out->boot_version, "B1.00");
     if (!is_boot(pid)) {
-        if (!get_key(text + at, len, "firmware", out->app_version, sizeof out->app_version)) strcpy(out->app_version, "1.0.0");
-        if (!get_key(text + at, len, "dp", out->peripheral_version, sizeof out->peripheral_version))
+        if (!df_value(line, "firmware", out->app_version, sizeof out->app_version)) strcpy(out->app_version, "1.0.0");
+        if (!df_value(line, "dp", out->peripheral_version, sizeof out->peripheral_version))
             strcpy(out->peripheral_version, "001_000100");
     }
-    free(text);
     return GFU_SUCCESS;
 }
 
@@ -188,10 +172,11 @@ static void put(char *out, size_t cap, const char *tok, size_t n) {
 static int update_device(int pid, int new_pid, const char *app, const char *dp, int unplug) {
     const char *path = getenv("LINK_DEVICE_FILE");
     char *text = path ? read_all(path) : NULL;
-    size_t len = 0;
-    long at = text ? find_device(text, pid, &len) : -1;
-    if (at < 0) { free(text); return GFU_ERROR_NO_DEVICE; }
     char line[2048] = "", tok[512], hex[5];
+    size_t len = 0;
+    long at = text ? find_device(text, pid, &len, line, sizeof line) : -1;
+    if (at < 0) { free(text); return GFU_ERROR_NO_DEVICE; }
+    line[0] = 0;
     snprintf(hex, sizeof hex, "%04X", new_pid);
     const char *keys[3] = { "pid=", "firmware=", "dp=" }, *vals[3] = { hex, app, dp };
     int done[3] = { 0, 0, 0 };

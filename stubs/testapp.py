@@ -2,7 +2,7 @@
 """Stand-in for an XR test program (a user's OpenXR app, the official test scene or the benchmark).
 
 It connects to the runtime stand-in (stubs/runtime.py) as a client the way CONTRACTS.md describes: one JSON
-line {"cmd":"connect","app":<name>,"pid":<pid>} on the runtime-tool socket, kept open while it runs, and
+line {"cmd":"connect","app":<name>,"pid":<pid>} on the runtime-tool socket (<TMPDIR or /tmp>/CoreFxPipe_...), kept open while it runs, and
 {"cmd":"disconnect"} when it ends cleanly. The app name is its own file name without extension, so a copy
 named LiquidBenchmark(.py) is taken for the benchmark.
 
@@ -15,13 +15,13 @@ Environment (read when the option is absent, so a test can steer a program the h
   TESTAPP_RUNG_SECONDS benchmark time per rung (default 1.0)
 Exit codes: 0 done, 2 no runtime to connect to, 3 crashed on request, 4 runtime went away.
 """
-import argparse, json, os, signal, socket, sys, time
+import argparse, json, os, signal, socket, sys, tempfile, time
 
 PIPE = "dorvivia-runtime-tools"
 
 
 def connect(app):
-    path = os.path.join("/tmp", "CoreFxPipe_" + PIPE)
+    path = os.path.join(tempfile.gettempdir(), "CoreFxPipe_" + PIPE)  # where .NET puts the pipe (TMPDIR)
     until = time.time() + 10
     while True:
         try:

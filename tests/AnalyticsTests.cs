@@ -21,7 +21,8 @@ public sealed class AnalyticsTests : IDisposable
         psi.ArgumentList.Add(_received);
         _capture = Process.Start(psi)!;
         var port = _capture.StandardOutput.ReadLine();
-        File.WriteAllText(KeyFile, $$"""{"overseas":{"host":"http://127.0.0.1:{{port}}","key":"k1"},"domestic":{"host":"http://127.0.0.1:{{port}}","key":"k1"}}""");
+        var side = $"{{\"host\":\"http://127.0.0.1:{port}\",\"key\":\"k1\"}}";
+        File.WriteAllText(KeyFile, $"{{\"overseas\":{side},\"domestic\":{side}}}");
     }
 
     public void Dispose()

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Link.Backend.Services;
+using Link.Core.Runtime;
 using Xunit;
 
 namespace Link.Tests;
@@ -8,10 +9,23 @@ namespace Link.Tests;
 /// stand-in (stubs/runtime.py) and the test-program stand-in (stubs/testapp.py).</summary>
 public sealed class DiagTests : IDisposable
 {
+    // The runtime-tool pipe is a socket in the temp folder; each test gets its own, so no other runtime on
+    // this machine answers in place of the one the test's hub starts.
+    static readonly string? Tmp = Environment.GetEnvironmentVariable("TMPDIR");
+
     public void Dispose()
     {
+        StopRuntime();
         foreach (var v in new[] { "XR_RUNTIME_JSON", "TESTAPP_CRASH_AFTER", "TESTAPP_RUNG_SECONDS" })
             Environment.SetEnvironmentVariable(v, null);
+        Environment.SetEnvironmentVariable("TMPDIR", Tmp);
+    }
+
+    /// <summary>Stops the runtime this test's hub started, in this test's own temp folder.</summary>
+    static void StopRuntime()
+    {
+        if (Environment.GetEnvironmentVariable("TMPDIR") != Tmp)
+            RuntimeTools.Ask(new System.Text.Json.Nodes.JsonObject { ["cmd"] = "stop" }, 500);
     }
 
     static string Sessions(TestHub hub) => Path.Combine(hub.DataRoot, "DORVIVIA", "Liquid", "Sessions");
@@ -22,6 +36,7 @@ public sealed class DiagTests : IDisposable
         var hub = await TestHub.StartAsync();
         if (runtime)
         {
+            Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(hub.DataRoot, "tmp")).FullName);
             var manifest = Path.Combine(hub.DataRoot, "runtime.json");
             File.WriteAllText(manifest, JsonSerializer.Serialize(new
             {
@@ -186,7 +201,8 @@ public sealed class DiagTests : IDisposable
         using var hub = await Hub();
         var id = await AddApp(hub, "Crashy");
         Environment.SetEnvironmentVariable("TESTAPP_CRASH_AFTER", "1.5");
-        await hub.CallAsync("diag.start", Plan("standard", id, restartApp: restart));
+        var start = await hub.CallAsync<DiagService.RunState>("diag.start", Plan("standard", id, restartApp: restart));
+        Assert.False(start.StartFailed, start.StartError);
         if (restart)
         {
             var p = await ProgressUntil(hub, p => p.Events.Any(e => e.Code == "app.restart"));
@@ -205,9 +221,10 @@ public sealed class DiagTests : IDisposable
         using var hub = await Hub();
         Environment.SetEnvironmentVariable("TESTAPP_RUNG_SECONDS", "0.2");
         await hub.CallAsync("programs.set", "benchmark", App(hub, "LiquidBenchmark"));
-        await hub.CallAsync("diag.start", Plan("benchmark"));
+        var start = await hub.CallAsync<DiagService.RunState>("diag.start", Plan("benchmark"));
+        Assert.False(start.StartFailed, start.StartError);
         var rec = await Finished(hub);
-        Assert.Equal("Completed", rec.Outcome);
+        Assert.True(rec.Outcome == "Completed", rec.FailureMessage);
         await hub.CallAsync("consent.accept");
         var b = await hub.CallAsync<DiagService.BundleDto>("diag.pack", null, null, null, null);
         var env = Link.Core.Benchmark.BenchmarkEnvelope.TryLoad(Path.Combine(b.Directory, "benchmark-1.json"));
@@ -222,7 +239,11 @@ public sealed class DiagTests : IDisposable
         foreach (var id in new[] { "20240101-100000", "20240102-100000", "20240103-100000" })
         {
             var dir = Directory.CreateDirectory(Path.Combine(Sessions(hub), id)).FullName;
-            File.WriteAllText(Path.Combine(dir, "session.json"), $$"""{"schema":1,"id":"{{id}}","startedUtc":"{{id[..4]}}-01-0{{id[7]}}T10:00:00Z","outcome":"completed","plan":{"name":"x","kind":"standard"}}""");
+            File.WriteAllText(Path.Combine(dir, "session.json"), JsonSerializer.Serialize(new
+            {
+                schema = 1, id, startedUtc = DateTime.ParseExact(id, "yyyyMMdd-HHmmss", null).ToUniversalTime(),
+                outcome = "completed", plan = new { name = "x", kind = "standard" },
+            }, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
         }
         await hub.CallAsync("settings.update", JsonSerializer.SerializeToElement(new { KeepSessions = 1 }));
         Assert.Equal(new[] { "20240103-100000" }, Directory.GetDirectories(Sessions(hub)).Select(Path.GetFileName));

@@ -131,13 +131,13 @@ public class LogsTests
         var text = ZipText(first.ZipPath);
         Assert.Contains("attachments/note.txt\nattached text", text);
         Assert.Contains("Glasses go black", text);
-        Assert.DoesNotContain("logs/", text);
+        Assert.DoesNotContain("diagnostics/", text);
         Assert.Equal("me@example.com", (await hub.CallAsync<FeedbackService.InfoDto>("feedback.info")).Email);
 
         await hub.CallAsync("consent.accept");
         var second = await Submit(hub, []);
         Assert.True(second.LogsIncluded);
-        Assert.Contains("logs/system.json", ZipText(second.ZipPath));
+        Assert.Contains("diagnostics/system.json", ZipText(second.ZipPath));
     }
 
     [Theory]
@@ -160,14 +160,14 @@ public class LogsTests
         public string Dir { get; } = Directory.CreateTempSubdirectory("fbserver").FullName;
         static string KeyFile => Path.Combine(AppContext.BaseDirectory, CloudKeys.FileName);
 
-        public FeedbackServer(string key = "k1", int maxBytes = 10_000_000, string? url = null)
+        public FeedbackServer(string hubKey = "k1", int maxBytes = 10_000_000, string? url = null)
         {
             var psi = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
             foreach (var a in new[] { Path.Combine(TestHub.StubsDir, "feedback_server.py"), "--dir", Dir, "--key", "k1", "--max-bytes", maxBytes.ToString() })
                 psi.ArgumentList.Add(a);
             _process = Process.Start(psi)!;
             url ??= _process.StandardOutput.ReadLine()!.Split(' ')[1];
-            File.WriteAllText(KeyFile, JsonSerializer.Serialize(new { feedback = new { global = new { url, key } } }));
+            File.WriteAllText(KeyFile, JsonSerializer.Serialize(new { feedback = new { global = new { url, key = hubKey } } }));
             FeedbackChannel.Transport = null; // the next hub builds its transport from the key file
         }
 
@@ -192,15 +192,18 @@ public class LogsTests
     }
 
     [Theory]
-    [InlineData("wrong", 10_000_000, false, "rejected")]
-    [InlineData("k1", 100, false, "tooLarge")]
-    [InlineData("k1", 10_000_000, true, "network")]
-    public async Task Submit_RefusedUpload_GivesTheLocalizedReason_AndRemovesThePackage(string key, int maxBytes, bool unreachable, string failure)
+    [InlineData("wrong key", "rejected", "401")]
+    [InlineData("small limit", "tooLarge", null)]
+    [InlineData("unreachable", "network", null)]
+    [InlineData("storage gone", "server", "500")]
+    public async Task Submit_RefusedUpload_GivesTheLocalizedReason_AndRemovesThePackage(string fault, string failure, string? code)
     {
-        using var server = new FeedbackServer(key, maxBytes, unreachable ? "http://127.0.0.1:9/v1/feedback" : null);
+        using var server = new FeedbackServer(fault == "wrong key" ? "wrong" : "k1", fault == "small limit" ? 100 : 10_000_000,
+            fault == "unreachable" ? "http://127.0.0.1:9/v1/feedback" : null);
+        if (fault == "storage gone") Directory.Delete(server.Dir, true);
         using var hub = await TestHub.StartAsync();
         var e = await Assert.ThrowsAsync<RpcError>(() => Submit(hub, [], includeLogs: false));
-        Assert.Equal(failure == "rejected" ? L.F("lq.feedback.error.rejected", "401") : L.T("lq.feedback.error." + failure), e.Message);
+        Assert.Equal(code is null ? L.T("lq.feedback.error." + failure) : L.F("lq.feedback.error." + failure, code), e.Message);
         Assert.Empty(Directory.EnumerateFiles(LinkPaths.FeedbackDir, "*.zip"));
     }
 

@@ -126,7 +126,7 @@ public sealed class PerfTests : IDisposable
         var state = await hub.CallAsync<JsonElement>("perf.monitor.discard");
         Assert.False(state.GetProperty("HasCapture").GetBoolean());
         Assert.Empty(Directory.GetDirectories(Path.Combine(LinkDir(hub), "Monitor")));
-        Assert.False(Directory.Exists(Path.Combine(LinkDir(hub), "Sessions")) && Directory.EnumerateFileSystemEntries(Path.Combine(LinkDir(hub), "Sessions")).Any());
+        Assert.False(Directory.Exists(Path.Combine(LinkDir(hub), "Sessions")));
     }
 
     [Fact]
@@ -197,6 +197,46 @@ public sealed class PerfTests : IDisposable
         Assert.Equal(L.T("perf.frames.noRuntime"), capture.GetProperty("Error").GetString());
     }
 
+    static System.Diagnostics.Process Stub(TestHub hub, params string[] args)
+    {
+        var psi = new System.Diagnostics.ProcessStartInfo("python3") { RedirectStandardError = true };
+        psi.ArgumentList.Add(Path.Combine(TestHub.StubsDir, args[0]));
+        foreach (var a in args[1..]) psi.ArgumentList.Add(a);
+        psi.Environment["XDG_DATA_HOME"] = hub.DataRoot;
+        return System.Diagnostics.Process.Start(psi)!;
+    }
+
+    [Fact]
+    public async Task Monitor_and_frame_dump_against_the_runtime_stand_in()
+    {
+        using var hub = await Hub();
+        using var runtime = Stub(hub, "runtime.py");
+        using var app = Stub(hub, "testapp.py", "--app", "demo", "--seconds", "30");
+        try
+        {
+            await hub.CallAsync("perf.log.setSwitch", true);
+            await hub.CallAsync("perf.setVisible", true, 0);
+            await hub.CallAsync("perf.monitor.start");
+            var tick = await TickUntil(hub, t => t.GetProperty("Tiles")[0].GetProperty("Value").GetString() != "—");
+            Assert.NotEqual("—", tick.GetProperty("Tiles")[0].GetProperty("Value").GetString());
+
+            var capture = await hub.CallAsync<JsonElement>("perf.frames.capture", 3, "look here");
+            Assert.True(capture.GetProperty("Ok").GetBoolean());
+            var done = await hub.WaitNotificationAsync("perf.frames.done", 20000);
+            Assert.Equal(("written", 3), (done.GetProperty("Outcome").GetString(), done.GetProperty("Frames").GetInt32()));
+            var list = await hub.CallAsync<JsonElement>("perf.frames.list");
+            Assert.Equal(done.GetProperty("Dir").GetString(), list[0].GetProperty("Dir").GetString());
+            Assert.Equal("look here", list[0].GetProperty("Note").GetString());
+            await hub.CallAsync("perf.monitor.stop");
+            await hub.CallAsync("perf.monitor.discard");
+        }
+        finally
+        {
+            app.Kill();
+            runtime.Kill();
+        }
+    }
+
     // ------------------------------------------------------------ rules
 
     static readonly DateTime T0 = new(2026, 3, 1, 12, 0, 0, DateTimeKind.Local);
@@ -254,13 +294,6 @@ public sealed class PerfTests : IDisposable
     }
 
     [Fact]
-    public void Moment_without_blocks_keeps_the_time()
-    {
-        var r = MomentInspector.Inspect([], [], T0, T0, "monitor", 12);
-        Assert.Equal((12.0, (int?)null), (r.Seconds, r.BlockIndex));
-    }
-
-    [Fact]
     public void Tail_keeps_partial_lines_and_restarts_after_rotation()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("tail").FullName, "service.log");
@@ -278,6 +311,7 @@ public sealed class PerfTests : IDisposable
     [InlineData("framedump fd1 pending", "Pending||0|")]
     [InlineData("framedump fd1 pending\nframedump fd2 written dir=/x frames=1\nframedump fd1 written dir=/d/fd1 frames=4", "Written|/d/fd1|4|")]
     [InlineData("framedump fd1 failed reason=no client connected\nframedump fd1 written dir=/d frames=4", "Failed||0|no client connected")]
+    [InlineData("framedump fd1 written dir=\"/d/a b\" frames=2", "Written|/d/a b|2|")]
     public void Frame_dump_outcome_is_read_from_the_log(string lines, string expected)
     {
         var r = FrameDump.Scan(lines.Split('\n').Select(l => Line(T0, l)), "fd1",

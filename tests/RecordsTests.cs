@@ -96,6 +96,7 @@ public class RecordsTests
         Assert.Contains(en.Files, f => f.Name == "render.log" && f.CanOpen);
         Assert.Single(en.Events, e => e.IsProblem && e.Offset == "+00:05");
 
+        await hub.CallAsync("i18n.offer", (object)new[] { "zh-CN", "en" });
         await hub.CallAsync("i18n.setLanguage", "zh-CN");
         var zh = await hub.CallAsync<RecordsService.DetailDto>("records.load", dir, false);
         Assert.Equal("已完成", zh.OutcomeText);
@@ -110,7 +111,7 @@ public class RecordsTests
         using var _ = hub;
         var zip = Path.Combine(Path.GetTempPath(), $"imp-{Guid.NewGuid():N}.zip");
         ZipFile.CreateFromDirectory(Path.Combine(sessions, Good.Id), zip);
-        var imported = (await hub.CallAsync<RecordsService.ImportResult>("records.import", new[] { zip })).Last!;
+        var imported = (await hub.CallAsync<RecordsService.ImportResult>("records.import", (object)new[] { zip })).Last!;
         foreach (var (dir, isImported) in new[] { (Path.Combine(sessions, Good.Id), false), (imported, true) })
         {
             var m = await hub.CallAsync<RecordsService.MomentDto>("records.moment", dir, isImported, 5.2);
@@ -171,7 +172,7 @@ public class RecordsTests
         var src = Write(Directory.CreateTempSubdirectory("src").FullName, Good);
         var bad = Path.Combine(Path.GetTempPath(), $"broken-{Guid.NewGuid():N}.zip");
         File.WriteAllText(bad, "not a zip");
-        var r = await hub.CallAsync<RecordsService.ImportResult>("records.import", new[] { src, bad, src });
+        var r = await hub.CallAsync<RecordsService.ImportResult>("records.import", (object)new[] { src, bad, src });
         Assert.Equal(Path.Combine(sessions, Good.Id + "-2"), r.Last);
         var error = Assert.Single(r.Errors);
         Assert.Equal(Path.GetFileName(bad), error.Key);
@@ -187,7 +188,7 @@ public class RecordsTests
         var (hub, sessions) = await Start(Good, Bad);
         using (hub)
         {
-            var gone = await hub.CallAsync<string[]>("records.delete", new[] { Path.Combine(sessions, Good.Id) });
+            var gone = await hub.CallAsync<string[]>("records.delete", (object)new[] { Path.Combine(sessions, Good.Id) });
             Assert.Equal(new[] { Path.Combine(sessions, Good.Id) }, gone);
             Assert.False(Directory.Exists(Path.Combine(sessions, Good.Id)));
             await hub.CallAsync("records.openFolder");
@@ -196,14 +197,14 @@ public class RecordsTests
         Write(other, Good);
         using var hub2 = await TestHub.StartAsync(["--sessions", other]);
         Assert.False((await hub2.CallAsync<RecordsService.ListDto>("records.list")).CanDelete);
-        await hub2.CallAsync("records.delete", new[] { Path.Combine(other, Good.Id) });
+        await hub2.CallAsync("records.delete", (object)new[] { Path.Combine(other, Good.Id) });
         Assert.True(Directory.Exists(Path.Combine(other, Good.Id)));
     }
 
     public static TheoryData<Fx, AnalysisVerdict, string[]> Verdicts => new()
     {
         { new("20260101-100000"), AnalysisVerdict.Healthy, [] },
-        { new("20260101-100000", OnTime: 70), AnalysisVerdict.Issues, ["warp.onTime"] },
+        { new("20260101-100000", OnTime: 55), AnalysisVerdict.Issues, ["warp.onTime"] },
         { new("20260101-100000", Dropped: 1), AnalysisVerdict.Issues, ["warp.drops"] },
         { new("20260101-100000", Fps: 40), AnalysisVerdict.Issues, ["app.fpsLow"] },
         { new("20260101-100000", Crash: true), AnalysisVerdict.Issues, ["app.crash"] },

@@ -191,12 +191,9 @@ public sealed class TestHub : IDisposable
         if (_process is { } p && !p.WaitForExit(20000)) p.Kill(true);
     }
 
-    static string FindRepo()
-    {
-        var dir = AppContext.BaseDirectory;
-        while (dir is not null && !Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir);
-        return dir ?? throw new DirectoryNotFoundException("repository root");
-    }
+    static string FindRepo() => Path.GetFullPath(typeof(TestHub).Assembly
+        .GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
+        .Cast<System.Reflection.AssemblyMetadataAttribute>().First(a => a.Key == "RepoDir").Value!);
 }
 
 public sealed class RpcError(string message, JsonElement error) : Exception(message)

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Globalization;
 using System.IO.Compression;
 using System.Text.Json;
 using Link.Backend;
@@ -105,7 +104,7 @@ public class UpdatesTests
         var state = await hub.CallAsync<UpdateService.StateDto>("update.check");
         Assert.Equal(("upToDate", true, "custom"), (state.State, state.Configured, state.Channel));
         Assert.Null(state.Available);
-        Assert.Equal("checking", (await hub.WaitNotificationAsync("update.changed")).GetProperty("state").GetString());
+        Assert.Equal("checking", (await Until<UpdateService.StateDto>(hub, "update.changed", _ => true)).State);
     }
 
     [Fact]
@@ -177,12 +176,14 @@ public class UpdatesTests
     {
         using var feed = new Feed();
         feed.Manifest("runtime", "2.0.0", new { all = feed.Installer("r.exe") }, new { app = "0.1" });
+        var runtime = Path.Combine(feed.Dir, "runtime-manifest.json"); // the runtime here, as OpenXR names it
+        File.WriteAllText(runtime, JsonSerializer.Serialize(new
+        {
+            file_format_version = "1.0.0", runtime = new { name = "VITURE Runtime", library_path = runtime, version = "1.0.0" },
+        }));
         using var env = new Env(("LIQUID_INSTALLER_EXIT", "3"), ("LIQUID_INSTALLER_ERROR", "Setup aborted"),
-            ("LIQUID_INSTALLER_RECORD", Path.Combine(feed.Dir, "runs.jsonl")));
+            ("LIQUID_INSTALLER_RECORD", Path.Combine(feed.Dir, "runs.jsonl")), ("XR_RUNTIME_JSON", runtime));
         using var hub = await TestHub.StartAsync();
-        Directory.CreateDirectory(Path.GetDirectoryName(LinkPaths.ServiceLog)!);
-        File.AppendAllText(LinkPaths.ServiceLog,
-            DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + " service start version=1.0.0\n");
 
         await hub.CallAsync("runtime.update.check");
         var ready = await Until<RuntimeUpdateService.StateDto>(hub, "runtime.update.changed", s => s.State == "ready");

@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 
 namespace Link.Core.Analytics;
@@ -12,7 +11,8 @@ public sealed class PostHogClient : IDisposable
     public async Task<bool> SendBatchAsync(string host, string apiKey, IReadOnlyList<JsonObject> events, CancellationToken ct)
     {
         var body = new JsonObject { ["api_key"] = apiKey, ["batch"] = new JsonArray(events.Select(e => (JsonNode)e.DeepClone()).ToArray()) };
-        using var answer = await _http.PostAsync(host.TrimEnd('/') + "/batch/", JsonContent.Create(body), ct);
+        using var content = new StringContent(body.ToJsonString(), System.Text.Encoding.UTF8, "application/json");
+        using var answer = await _http.PostAsync(host.TrimEnd('/') + "/batch/", content, ct);
         return answer.IsSuccessStatusCode;
     }
 

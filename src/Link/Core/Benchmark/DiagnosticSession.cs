@@ -147,10 +147,11 @@ public sealed class DiagnosticSession
             Note("app.start", L.F("session.event.started", _program.Name), false);
             // Waits for the program to reach the runtime; a program that dies or never connects is a failed start.
             var until = DateTime.UtcNow + ConnectTimeout;
-            while (!_connected)
+            while (true)
             {
                 await Task.Delay(250, ct);
                 Pump(tail!);
+                if (_connected) break;
                 if (_proc.HasExited || DateTime.UtcNow > until)
                 {
                     var why = _proc.HasExited ? L.F("session.failure.exited", _program.Name, _proc.ExitCode) : L.F("session.failure.noConnect", _program.Name);
@@ -166,7 +167,7 @@ public sealed class DiagnosticSession
             // The runtime writes render-log blocks only while the marker switch is on.
             MarkerSwitch.RenderLog.Set(true);
             Set(SessionPhase.StartingRuntime, L.T("session.phase.runtime"));
-            await RuntimeConnection.Instance.EnsureAsync(_runtime.ManifestPath, RuntimeTimeout);
+            await EnsureRuntime();
 
             // What is connected right now is read back from the log since the runtime's last start.
             tail = new ServiceLogTail(LinkPaths.ServiceLog);
@@ -192,7 +193,7 @@ public sealed class DiagnosticSession
                     if (!_plan.RestartRuntimeOnCrash) throw new InvalidOperationException(L.T("session.failure.runtimeDown"));
                     Set(SessionPhase.Restarting, L.T("session.phase.restartRuntime"));
                     _runtimeDown = false;
-                    await RuntimeConnection.Instance.EnsureAsync(_runtime.ManifestPath, RuntimeTimeout);
+                    await EnsureRuntime();
                     Note("runtime.restart", L.T("session.event.runtimeRestarted"), false);
                     if (_program is not null && (_proc is null || _proc.HasExited)) { _proc = null; await Launch(); }
                     continue;
@@ -264,6 +265,13 @@ public sealed class DiagnosticSession
             Record.EndedUtc = DateTime.UtcNow;
             Set(SessionPhase.Done, L.T("session.outcome." + Record.Outcome.ToString().ToLowerInvariant()));
         }
+    }
+
+    // EnsureAsync only logs what went wrong; whether the runtime answers afterwards is what counts.
+    async Task EnsureRuntime()
+    {
+        await RuntimeConnection.Instance.EnsureAsync(_runtime.ManifestPath, RuntimeTimeout);
+        if (!RuntimeTools.Running()) throw new InvalidOperationException(L.T("session.failure.noRuntime"));
     }
 
     static long LogLength()

@@ -25,11 +25,7 @@ public static class StandardChecks
     internal static UsbDeviceInfo? Glasses(CheckContext ctx) => GlassesCatalog.FindGlasses(ctx.Host.GetUsbDevices().Where(d => d.Present));
 
     /// <summary>The runtime's own status answer; null when it isn't running.</summary>
-    internal static JsonObject? RuntimeStatus()
-    {
-        try { return RuntimeTools.Ask(new JsonObject { ["cmd"] = "status" }); }
-        catch { return null; }
-    }
+    internal static JsonObject? RuntimeStatus() => RuntimeTools.Ask(new JsonObject { ["cmd"] = "status" });
 }
 
 /// <summary>What every check shares: strings under `check.&lt;id&gt;.*`, and a fix that is applied only
@@ -51,6 +47,9 @@ abstract class Check : ICheck
 
     public async Task<CheckResult> FixAsync(CheckContext ctx, CancellationToken ct)
     {
+        // A fix acts on the state as it is now, and what it changes is read fresh afterwards, the runtime
+        // registration included.
+        ctx.InvalidateRuntime();
         var before = await RunAsync(ctx, ct).ConfigureAwait(false);
         string? trouble = null;
         if (before.Status is CheckStatus.Warn or CheckStatus.Fail)
@@ -58,7 +57,6 @@ abstract class Check : ICheck
             try { trouble = await ApplyAsync(ctx, ct).ConfigureAwait(false); }
             catch (Exception e) when (e is not OperationCanceledException) { trouble = e.Message; }
         }
-        // What a fix changes is read fresh, the runtime registration included.
         ctx.InvalidateRuntime();
         var after = await RunAsync(ctx, ct).ConfigureAwait(false);
         return trouble is null || after.Status == CheckStatus.Pass ? after : after with { Detail = L.Then(after.Detail, trouble) };
@@ -188,22 +186,14 @@ sealed class RuntimeRunningCheck() : Check("runtime.running", true)
 /// <summary>Hardware-accelerated GPU scheduling on an NVIDIA GPU makes XR frames late; off is better.</summary>
 sealed class HagsCheck() : Check("gpu.hags", false)
 {
-    protected override CheckResult Run(CheckContext ctx)
-    {
-        // Where the setting can't be read (not Windows), there is nothing to advise.
-        if (Try(HagsSwitch.IsSwitchedOff)) return Say(CheckStatus.Warn, "pending");
-        return Try(HagsSwitch.NvidiaGpuWithHagsOn) ? Say(CheckStatus.Warn, "on") : Say(CheckStatus.Pass, "ok");
-    }
-
-    static bool Try(Func<bool> probe)
-    {
-        try { return probe(); }
-        catch { return false; }
-    }
+    // Where the setting can't be read (not Windows), both probes say no: nothing to advise.
+    protected override CheckResult Run(CheckContext ctx) =>
+        HagsSwitch.IsSwitchedOff() ? Say(CheckStatus.Warn, "pending")
+        : HagsSwitch.NvidiaGpuWithHagsOn() ? Say(CheckStatus.Warn, "on") : Say(CheckStatus.Pass, "ok");
 
     protected override async Task<string?> ApplyAsync(CheckContext ctx, CancellationToken ct)
     {
-        if (Try(HagsSwitch.IsSwitchedOff)) return L.T("check.gpu.hags.restart");
+        if (HagsSwitch.IsSwitchedOff()) return L.T("check.gpu.hags.restart");
         var (ok, error) = await HagsSwitch.TurnOffAsync(ct).ConfigureAwait(false);
         return ok ? null : error;
     }

@@ -15,7 +15,7 @@ public sealed record FeedbackPackage(string Id, string ZipPath, long ZipBytes, b
     string? DiagnosticsError, IReadOnlyList<string> SkippedAttachments);
 
 /// <summary>Packs a report into one zip: <c>report.json</c> (the form and this PC's context), the attachments
-/// under <c>attachments/</c>, and, when a collector is given, the diagnostics it writes under <c>logs/</c>.</summary>
+/// under <c>attachments/</c>, and, when a collector is given, the diagnostics it writes under <c>diagnostics/</c>.</summary>
 public static class FeedbackPackager
 {
     const string Prefix = "feedback-";
@@ -23,6 +23,7 @@ public static class FeedbackPackager
     static readonly JsonSerializerOptions Json = new()
     {
         WriteIndented = true,
+        Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping, // the user's own words stay readable
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
         Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase) },
     };
@@ -86,9 +87,9 @@ public static class FeedbackPackager
                         skipped.Add(path);
                     }
                 }
-                if (included)
+                if (included && Directory.Exists(work))
                     foreach (var file in Directory.EnumerateFiles(work, "*", SearchOption.AllDirectories))
-                        zip.CreateEntryFromFile(file, "logs/" + Path.GetRelativePath(work, file).Replace('\\', '/'));
+                        zip.CreateEntryFromFile(file, "diagnostics/" + Path.GetRelativePath(work, file).Replace('\\', '/'));
 
                 var doc = new JsonObject
                 {

@@ -78,12 +78,13 @@ public sealed class HealthMonitor : IDisposable
     public string? HagsAdvice => _facts.HagsOff ? "restart" : GpuNoDirectMode ? "turn-off" : null;
 
     /// <summary>Counts the XR sessions the runtime logged; the current one's number.</summary>
-    public int RuntimeRun { get { lock (_gate) return _xrRun; } }
+    public int RuntimeRun => Volatile.Read(ref _xrRun);
 
     /// <summary>Why XR session <paramref name="run"/> ended, from the runtime's log; null while unknown.</summary>
     public string? XrEndCause(int run)
     {
-        lock (_gate) { ReadLog(); return _endCauses.GetValueOrDefault(run); }
+        try { lock (_gate) { ReadLog(); return _endCauses.GetValueOrDefault(run); } }
+        finally { Flush(); }
     }
 
     /// <summary>An app name as analytics and the pages compare it: no folder, no ".exe", lower case.</summary>
@@ -99,10 +100,22 @@ public sealed class HealthMonitor : IDisposable
         lock (_gate) SkipToLogEnd();
         _usbWatch = _host.WatchUsb(_ => { _usbChanged = true; ThreadPool.UnsafeQueueUserWorkItem(_ => Tick(), null); });
         _timer = new Timer(_ => Tick(), null, TimeSpan.Zero, TimeSpan.FromSeconds(1));
+        Localization.L.LanguageChanged += OnLanguage;
+    }
+
+    // The page shows the state's own texts, so a language switch re-tells the same state in the new language.
+    void OnLanguage()
+    {
+        lock (_gate) { _current = _current.Localized(); Raise(Changed, _current); }
+        Flush();
     }
 
     /// <summary>Measures now, synchronously.</summary>
-    public void Refresh() { lock (_gate) Measure(); }
+    public void Refresh()
+    {
+        try { lock (_gate) Measure(); }
+        finally { Flush(); }
+    }
 
     /// <summary>The apps connected to the runtime; none while it doesn't answer.</summary>
     public IReadOnlyList<RuntimeClient> RuntimeClients() => AskClients();
@@ -113,7 +126,8 @@ public sealed class HealthMonitor : IDisposable
     {
         if (FallbackTo2dAt is null) return false;
         if (RuntimeTools.Ask(new JsonObject { ["cmd"] = "to2d" })?["ok"]?.GetValue<bool>() != true) return false;
-        lock (_gate) { _switchingUntil = DateTime.UtcNow + SwitchWindow; Measure(); }
+        lock (_gate) _switchingUntil = DateTime.UtcNow + SwitchWindow;
+        Refresh();
         return true;
     }
 
@@ -121,6 +135,7 @@ public sealed class HealthMonitor : IDisposable
     {
         _timer?.Dispose();
         _usbWatch?.Dispose();
+        Localization.L.LanguageChanged -= OnLanguage;
     }
 
     // ---- measuring --------------------------------------------------------------------------------------
@@ -135,7 +150,7 @@ public sealed class HealthMonitor : IDisposable
             if (grew || _usbChanged || DateTime.UtcNow - _lastMeasure >= MeasureEvery) Measure();
         }
         catch (Exception e) { HubLog.Write("health", "measure failed: " + e.Message); }
-        finally { Monitor.Exit(_gate); }
+        finally { Monitor.Exit(_gate); Flush(); }
     }
 
     void Measure()
@@ -232,11 +247,27 @@ public sealed class HealthMonitor : IDisposable
         Raise(Changed, s);
     }
 
+    // Listeners run after the monitor's lock is released: they take their own locks and read the monitor
+    // back, which must not happen in the other order on another thread.
+    readonly List<Action> _outbox = new();
+
     void Raise<T>(Action<T>? handlers, T arg)
     {
         if (handlers is null) return;
-        foreach (Action<T> h in handlers.GetInvocationList())
-            try { h(arg); } catch (Exception e) { HubLog.Write("health", "listener failed: " + e.Message); }
+        lock (_outbox)
+            foreach (Action<T> h in handlers.GetInvocationList())
+                _outbox.Add(() => { try { h(arg); } catch (Exception e) { HubLog.Write("health", "listener failed: " + e.Message); } });
+    }
+
+    void Flush()
+    {
+        while (true)
+        {
+            Action[] due;
+            lock (_outbox) { due = _outbox.ToArray(); _outbox.Clear(); }
+            if (due.Length == 0) return;
+            foreach (var a in due) a();
+        }
     }
 
     static IReadOnlyList<RuntimeClient> AskClients()

@@ -13,6 +13,13 @@ public sealed record HealthState(string Code, HealthLevel Level, HealthRepair Re
         => new(code, level, repair, DateTime.UtcNow, args, L.T($"health.{code}.short"),
             L.F($"health.{code}.message", args), action ? L.T($"health.{code}.action") : null, problem);
 
+    /// <summary>This state with its texts in the current language.</summary>
+    public HealthState Localized() => this with
+    {
+        Short = L.T($"health.{Code}.short"), Message = L.F($"health.{Code}.message", Args.ToArray<object?>()),
+        Action = Action is null ? null : L.T($"health.{Code}.action"),
+    };
+
     /// <summary>The same state (code and arguments): the page sees no change.</summary>
     public bool Same(HealthState other) => Code == other.Code && Args.SequenceEqual(other.Args);
 }

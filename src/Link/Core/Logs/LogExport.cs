@@ -25,6 +25,7 @@ public static class LogExport
     static readonly JsonSerializerOptions Json = new()
     {
         WriteIndented = true,
+        Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping, // localized texts stay readable
         IncludeFields = true, // tuples such as the panel mode are fields
         ReferenceHandler = ReferenceHandler.IgnoreCycles,
         Converters = { new JsonStringEnumConverter() },
@@ -147,21 +148,22 @@ public static class LogExport
                 if (mtime < from) continue;
                 Directory.CreateDirectory(target);
                 var dest = Path.Combine(target, Path.GetFileName(file));
-                bool stamped = false, keep = from == DateTime.MinValue;
+                // Lines ahead of the first stamp (a header, or a file without stamps) go with the file, which
+                // was written in the range.
+                var keep = true;
                 long written = 0;
                 using (var input = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete), Encoding.UTF8))
                 using (var output = new StreamWriter(dest, false, new UTF8Encoding(false)))
                 {
                     while (input.ReadLine() is { } line)
                     {
-                        if (LogLines.TrySplit(line, out var utc, out _)) { stamped = true; keep = utc.ToLocalTime() >= from; }
+                        if (LogLines.TrySplit(line, out var utc, out _)) keep = utc.ToLocalTime() >= from;
                         if (!keep) continue;
                         output.WriteLine(line);
                         written++;
                     }
                 }
-                if (!stamped) File.Copy(file, dest, true);
-                else if (written == 0) File.Delete(dest);
+                if (written == 0) File.Delete(dest);
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }

@@ -5,8 +5,8 @@ namespace Link.Core.Logs;
 /// choice it came from.</summary>
 public sealed record LogExportRange(int? Minutes, bool IsAll = false)
 {
-    public static LogExportRange LastRun { get; } = new(null);
-    public static LogExportRange All { get; } = new(null, true);
+    public static LogExportRange LastRun { get; } = new(Minutes: null);
+    public static LogExportRange All { get; } = new(Minutes: null, IsAll: true);
 
     /// <summary>The export menu, in the order it is shown: exactly one last-run entry first, everything last.</summary>
     public static IReadOnlyList<LogExportRange> Choices { get; } =

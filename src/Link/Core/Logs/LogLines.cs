@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace Link.Core.Logs;
 
@@ -41,26 +42,23 @@ public static class LogLines
 
     static bool Has(string s, string word) => s.Contains(word, StringComparison.OrdinalIgnoreCase);
 
-    /// <summary><c>key=value</c> pairs of a message; a value runs to the next space, except the last
-    /// pair's value when <paramref name="lastTakesRest"/> (free text such as <c>reason=...</c>).</summary>
+    /// <summary><c>key=value</c> pairs of a message. A value runs to the next space, or between double quotes
+    /// (the runtime quotes values with spaces); with <paramref name="lastTakesRest"/> an unquoted last value
+    /// takes the rest of the line (free text such as <c>reason=...</c>).</summary>
     public static Dictionary<string, string> Pairs(string text, bool lastTakesRest = false)
     {
         var result = new Dictionary<string, string>(StringComparer.Ordinal);
-        var parts = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        for (int i = 0; i < parts.Length; i++)
+        foreach (Match m in PairPattern.Matches(text))
         {
-            int eq = parts[i].IndexOf('=');
-            if (eq <= 0) continue;
-            var key = parts[i][..eq];
-            if (lastTakesRest && !parts.Skip(i + 1).Any(p => p.IndexOf('=') > 0))
-            {
-                result[key] = string.Join(' ', parts.Skip(i))[(eq + 1)..];
-                break;
-            }
-            result[key] = parts[i][(eq + 1)..];
+            var value = m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value;
+            if (lastTakesRest && !m.Groups[2].Success && !PairPattern.IsMatch(text, m.Index + m.Length))
+                value = text[m.Groups[3].Index..].TrimEnd();
+            result[m.Groups[1].Value] = value;
         }
         return result;
     }
+
+    static readonly Regex PairPattern = new(@"(?<!\S)([^\s=""]+)=(?:""([^""]*)""|(\S*))", RegexOptions.Compiled);
 
     public static double? Number(string? s) =>
         double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : null;

@@ -1,5 +1,3 @@
-using Link.Core.Logs;
-
 namespace Link.Core.Updates;
 
 /// <summary>What a runtime check decided; <see cref="Package"/> is the one to download when available.</summary>
@@ -14,11 +12,10 @@ public static class RuntimeUpdates
     /// <summary>One downloaded runtime package, the pending record and the installers' logs.</summary>
     public static string Dir => Path.Combine(LinkPaths.UpdatesDir, "runtime");
 
-    /// <summary>
-    /// The version of the runtime installed here, null when there is none: the version the runtime service
-    /// gave when it last started (its service log's <c>service start version=…</c>).
-    /// </summary>
-    public static string? InstalledVersion() => RuntimeRuns.Last(LinkPaths.ServiceLog)?.Version;
+    /// <summary>The version of the brand runtime registered with OpenXR here; null when there is none or its
+    /// manifest and library give no version.</summary>
+    public static string? InstalledVersion()
+        => Runtime.RuntimeSnapshot.Detect().Viture?.Version is { Length: > 0 } v ? v : null;
 
     public static string FileNameFor(string version) => Prefix + version + Suffix;
 
