@@ -36,7 +36,7 @@ public sealed partial class AnalyticsService
         // Unknown PIDs fall back to the hex PID, four digits, e.g. 0x1a2 gives "pid_01a2".
         if (m is null) return $"pid_{pid:x4}";
         var s = m.BaseName.StartsWith("DORVIVIA ", StringComparison.OrdinalIgnoreCase)
-            ? m.BaseName[7..] : m.BaseName;
+            ? m.BaseName[9..] : m.BaseName;
         // Non-alphanumerics become underscores, then runs of underscores collapse and trim, e.g.
         // "Air 2 Pro" gives "air_2_pro".
         var clean = new string(s.ToLowerInvariant().Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray());

@@ -290,7 +290,7 @@ public sealed partial class AnalyticsService : IHubService, IDisposable
 
     /// <summary>Main-window state: visible/focused feed the session
     /// tracker, and entry is how the next session began.</summary>
-    public void Window(bool visible, bool focused, string entry)
+    public void Window(bool visible, bool focused, string? entry)
     {
         lock (_gate)
         {

@@ -146,7 +146,7 @@ public sealed class HubState : IDisposable
         return CurrentRun;
     }
 
-    public BundleResult Pack(string note, UserFeedback? feedback)
+    public BundleResult Pack(string? note, UserFeedback? feedback)
     {
         // Packing needs a run started by BeginRun; otherwise this throws a localized error.
         if (CurrentRun is null || LastRecord is null)

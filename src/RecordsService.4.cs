@@ -46,7 +46,7 @@ public sealed partial class RecordsService
     [JsonRpcMethod("records.delete")]
     public Task<IReadOnlyList<string>> Delete(string[] directories) => Task.Run<IReadOnlyList<string>>(() =>
     {
-        if (!CanDeleteHere) return directories;
+        if (!CanDeleteHere) return [];
         // Matching against the store ignores case, but the cache entries below are removed by the
         // exact strings the caller passed.
         var doomed = _store.List()

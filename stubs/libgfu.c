@@ -273,6 +273,8 @@ static void set(struct gfu *h, int phase, int phase_pct, int overall) {
 }
 
 static void end(struct gfu *h, int phase, int error, int failed_phase) {
+    /* Logged first: once the phase is terminal the caller may unhook and end at any moment. */
+    logf_(2, "ended in phase %d (error %d, failed phase %d)", phase, error, failed_phase);
     pthread_mutex_lock(&h->mu);
     h->st.phase = phase;
     h->st.error = error;
@@ -281,7 +283,6 @@ static void end(struct gfu *h, int phase, int error, int failed_phase) {
     h->running = 0;
     pthread_cond_broadcast(&h->cv);
     pthread_mutex_unlock(&h->mu);
-    logf_(2, "ended in phase %d (error %d, failed phase %d)", phase, error, failed_phase);
 }
 
 /* One phase in `steps` steps from overall a to b; nonzero when the run ended in it. */

@@ -3,6 +3,7 @@
  * SetupDiDestroyDeviceInfoList. The USB devices are the `usb` lines of $LINK_DEVICE_FILE (see devicefile.h). */
 #include "devicefile.h"
 #include <errno.h>
+#include <strings.h>
 
 typedef struct { uint32_t cbSize; uint8_t ClassGuid[16]; uint32_t DevInst; uintptr_t Reserved; } SP_DEVINFO_DATA;
 typedef struct { int n; df_usb items[DF_MAX]; } devset;

@@ -6,7 +6,7 @@ Start: python3 stubs/runtime.py [--log PATH] [--version 2.4.0], or let the hub s
 clients, to2d, framedump, stop, event, crash; `connect` keeps an XR client), writes the service log and render-log
 blocks, sees the glasses in $LINK_DEVICE_FILE. Details: README, "The XR runtime stand-in".
 """
-import json, os, random, socket, socketserver, sys, tempfile, threading, time
+import json, os, random, re, socket, socketserver, sys, tempfile, threading, time
 from datetime import datetime
 
 args = sys.argv[1:]
@@ -43,23 +43,7 @@ def event(code, kind="info", **fields):
 
 
 def fields(line):
-    out, i = {}, 0
-    while i < len(line):
-        while i < len(line) and line[i] in " \t": i += 1
-        eq = line.find("=", i)
-        if eq < 0: break
-        key = line[i:eq]
-        if line[eq + 1:eq + 2] == '"':
-            end = line.find('"', eq + 2); end = len(line) if end < 0 else end
-            val, i = line[eq + 2:end], end + 1
-        else:
-            end = len(line)
-            for sep in (" ", "\t"):
-                p = line.find(sep, eq)
-                if 0 <= p < end: end = p
-            val, i = line[eq + 1:end], end
-        out[key] = val
-    return out
+    return {k: (q[1:-1] if q.startswith('"') else q) for k, q in re.findall(r'([^\s=]+)=("[^"]*"|\S*)', line)}
 
 
 def devices():

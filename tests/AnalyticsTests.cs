@@ -166,4 +166,20 @@ public sealed class AnalyticsTests : IDisposable
         Assert.Equal(0, p.ExitCode);
         Assert.Contains(Received(), e => (string?)e["event"] == "app:product_uninstall");
     }
+
+    [Theory]
+    [InlineData(true, 0, null)]        // the window in front and input now: the session goes on
+    [InlineData(false, 0, "closed")]   // the window hidden and no XR: closed at the heartbeat
+    [InlineData(true, 45, "idle")]     // no input for 45 minutes: idle
+    public void SessionsEndAtTheHeartbeatForTheirReason(bool visible, int idleMinutes, string? reason)
+    {
+        var ends = new List<JsonObject>();
+        var t = new SessionTracker((name, props, _, _) => { if (name == "app:session_end") ends.Add(props); }, null,
+            () => TimeSpan.FromMinutes(idleMinutes), () => 0);
+        t.Window(true, true, "shortcut");
+        t.Window(visible, visible, "shortcut");
+        t.Tick();
+        Assert.Equal(reason, (string?)ends.SingleOrDefault()?["end_reason"]);
+        Assert.Equal(reason is null, t.Id is not null);
+    }
 }

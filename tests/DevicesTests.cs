@@ -12,12 +12,6 @@ namespace Link.Tests;
 /// runtime stand-in (stubs/runtime.py).</summary>
 public sealed class DevicesTests : IDisposable
 {
-    /// <summary>The runtime tool pipe is a socket under the temp folder; a private temp folder for this test run
-    /// (set before any pipe is used: .NET fixes the pipe folder on first use) keeps other runs' runtimes out.</summary>
-    [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void PrivatePipes() =>
-        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateTempSubdirectory("hubrun").FullName);
-
     const string G = "usb vid=35CA pid=1101 name=\"VITURE Pro\" driver=WinUSB problem=0 instance=USB\\VID_35CA&PID_1101\\0001";
     const string D = "display name=\"VITURE\" width=3840 height=1200 hz=60 adapter=\"NVIDIA GeForce RTX 4070\"";
     readonly string _dir = Directory.CreateTempSubdirectory("devicestest").FullName;

@@ -9,24 +9,16 @@ namespace Link.Tests;
 /// stand-in (stubs/runtime.py) and the test-program stand-in (stubs/testapp.py).</summary>
 public sealed class DiagTests : IDisposable
 {
-    // The runtime-tool pipe is a socket in the temp folder; each test gets its own, so no other runtime on
-    // this machine answers in place of the one the test's hub starts.
-    static readonly string? Tmp = Environment.GetEnvironmentVariable("TMPDIR");
-
     public void Dispose()
     {
         StopRuntime();
         foreach (var v in new[] { "XR_RUNTIME_JSON", "TESTAPP_CRASH_AFTER", "TESTAPP_RUNG_SECONDS" })
             Environment.SetEnvironmentVariable(v, null);
-        Environment.SetEnvironmentVariable("TMPDIR", Tmp);
     }
 
-    /// <summary>Stops the runtime this test's hub started, in this test's own temp folder.</summary>
-    static void StopRuntime()
-    {
-        if (Environment.GetEnvironmentVariable("TMPDIR") != Tmp)
-            RuntimeTools.Ask(new System.Text.Json.Nodes.JsonObject { ["cmd"] = "stop" }, 500);
-    }
+    /// <summary>Stops the runtime the test's hub started (in this test run's own temp folder, see PrivateTemp),
+    /// so the next test's hub starts one on its own data root.</summary>
+    static void StopRuntime() => RuntimeTools.Ask(new System.Text.Json.Nodes.JsonObject { ["cmd"] = "stop" }, 500);
 
     static string Sessions(TestHub hub) => Path.Combine(hub.DataRoot, "DORVIVIA", "Liquid", "Sessions");
 
@@ -36,7 +28,6 @@ public sealed class DiagTests : IDisposable
         var hub = await TestHub.StartAsync();
         if (runtime)
         {
-            Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(hub.DataRoot, "tmp")).FullName);
             var manifest = Path.Combine(hub.DataRoot, "runtime.json");
             File.WriteAllText(manifest, JsonSerializer.Serialize(new
             {
@@ -183,7 +174,7 @@ public sealed class DiagTests : IDisposable
         Assert.Equal("slow", root.GetProperty("note").GetString());
         Assert.True(root.GetProperty("feedback").GetProperty("latency").GetBoolean());
         Assert.Equal(JsonValueKind.Null, root.GetProperty("feedback").GetProperty("frameDrops").ValueKind);
-        Assert.Equal("SceneA", root.GetProperty("plan").GetProperty("programName").GetString() ?? "SceneA");
+        Assert.Equal("SceneA", root.GetProperty("plan").GetProperty("programName").GetString());
         Assert.Equal(1, root.GetProperty("sessionStarts").GetInt32());
         Assert.Contains(File.ReadLines(Path.Combine(b.Directory, "render.log")), l => l.Contains("renderlog begin"));
         Assert.Contains(File.ReadLines(Path.Combine(b.Directory, "events.jsonl")), l => l.Contains("app.start"));
@@ -213,6 +204,27 @@ public sealed class DiagTests : IDisposable
         Assert.Equal(restart ? "Completed" : "Failed", rec.Outcome);
         Assert.True(rec.ProblemCount >= 1);
         Assert.Equal(restart, rec.FailureMessage is null);
+    }
+
+    // A runtime that dies mid-run is restarted, with the program after it, only where the plan says so.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Run_RuntimeCrash(bool restart)
+    {
+        using var hub = await Hub();
+        var id = await AddApp(hub, "Steady");
+        await hub.CallAsync("diag.start", Plan("standard", id, restartRuntime: restart));
+        await ProgressUntil(hub, p => p.Phase == "Running");
+        RuntimeTools.Ask(new System.Text.Json.Nodes.JsonObject { ["cmd"] = "crash" }, 500);
+        if (restart)
+        {
+            await ProgressUntil(hub, p => p.Phase == "Running" && p.Events.Any(e => e.Code == "runtime.restart"));
+            await hub.CallAsync("diag.stop");
+        }
+        var rec = await Finished(hub);
+        Assert.Equal(restart ? "Completed" : "Failed", rec.Outcome);
+        Assert.True(rec.ProblemCount >= 1);
     }
 
     [Fact]
@@ -247,5 +259,18 @@ public sealed class DiagTests : IDisposable
         }
         await hub.CallAsync("settings.update", JsonSerializer.SerializeToElement(new { KeepSessions = 1 }));
         Assert.Equal(new[] { "20240103-100000" }, Directory.GetDirectories(Sessions(hub)).Select(Path.GetFileName));
+    }
+}
+
+/// <summary>The runtime-tool pipe is a socket in the temp folder, and .NET fixes its folder at first use; every
+/// agent on this machine shares /tmp. So the test run takes a temp folder of its own before anything opens a
+/// pipe, and the runtime stand-in and test programs it starts inherit it.</summary>
+static class PrivateTemp
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Init()
+    {
+        if (!OperatingSystem.IsWindows())
+            Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateTempSubdirectory("hubtests-").FullName);
     }
 }

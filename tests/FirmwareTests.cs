@@ -2,8 +2,8 @@ using System.Diagnostics;
 using System.Text.Json;
 using Link.Core.Glasses;
 using Xunit;
-using Progress = Link.Backend.Services.Progress;
-using State = Link.Backend.Services.State;
+using Progress = Link.Backend.Services.FirmwareService.Progress;
+using State = Link.Backend.Services.FirmwareService.StateDto;
 
 namespace Link.Tests;
 

@@ -197,7 +197,7 @@ public class RecordsTests
         Write(other, Good);
         using var hub2 = await TestHub.StartAsync(["--sessions", other]);
         Assert.False((await hub2.CallAsync<RecordsService.ListDto>("records.list")).CanDelete);
-        await hub2.CallAsync("records.delete", (object)new[] { Path.Combine(other, Good.Id) });
+        Assert.Empty(await hub2.CallAsync<string[]>("records.delete", (object)new[] { Path.Combine(other, Good.Id) }));
         Assert.True(Directory.Exists(Path.Combine(other, Good.Id)));
     }
 

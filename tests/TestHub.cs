@@ -29,11 +29,14 @@ public sealed class TestHub : IDisposable
     readonly SemaphoreSlim _writeGate = new(1, 1);
     readonly SemaphoreSlim _arrived = new(0);
     long _nextId;
+    readonly int _startsBefore;
 
     TestHub(string[] args, string? dataRoot, bool process, IDictionary<string, string?>? env)
     {
         DataRoot = dataRoot ?? Directory.CreateTempSubdirectory("hubtest").FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataRoot);
+        var log = Path.Combine(DataRoot, "DORVIVIA", "Liquid", "Logs", "hub.log");
+        _startsBefore = File.Exists(log) ? File.ReadAllLines(log).Count(l => l.Contains("services started")) : 0;
         if (process)
         {
             // The program's real start: the built program beside the tests, its stdin/stdout the JSON-RPC pipe.
@@ -70,7 +73,7 @@ public sealed class TestHub : IDisposable
     public static async Task<TestHub> StartProcessAsync(string[]? args = null, IDictionary<string, string?>? env = null, string? dataRoot = null)
     {
         var hub = new TestHub(args ?? Array.Empty<string>(), dataRoot, true, env);
-        await hub.CallAsync("app.info");
+        await hub.Started();
         return hub;
     }
 
@@ -81,8 +84,18 @@ public sealed class TestHub : IDisposable
     public static async Task<TestHub> StartAsync(string[]? args = null, string? dataRoot = null)
     {
         var hub = new TestHub(args ?? Array.Empty<string>(), dataRoot, false, null);
-        await hub.CallAsync("app.info");
+        await hub.Started();
         return hub;
+    }
+
+    /// <summary>The hub answers, and every service has started (the server logs that after HubState.Start).</summary>
+    async Task Started()
+    {
+        await CallAsync("app.info");
+        var log = Path.Combine(DataRoot, "DORVIVIA", "Liquid", "Logs", "hub.log");
+        for (var i = 0; i < 300; i++, await Task.Delay(50))
+            try { if (File.ReadAllLines(log).Count(l => l.Contains("services started")) > _startsBefore) return; }
+            catch (IOException) { }
     }
 
     public Task<JsonElement> CallAsync(string method, params object?[] args) => Send(method, args);

@@ -65,6 +65,21 @@ public class UpdatesTests
         public void Dispose() { _server.Kill(); _env.Dispose(); }
     }
 
+    /// <summary>Starts a hub and waits until the update services have started (the hub answers calls just
+    /// before they do): the plugin updater, started last of them, logs its feed.</summary>
+    static async Task<TestHub> Start(string[]? args = null, string? root = null)
+    {
+        int Started()
+        {
+            try { return File.ReadAllLines(LinkPaths.LinkLog).Count(l => l.Contains("[plugin-update] feed")); }
+            catch (IOException) { return 0; }
+        }
+        int before = root == null ? 0 : Started();
+        var hub = await TestHub.StartAsync(args, root);
+        for (int i = 0; i < 100 && Started() <= before; i++) await Task.Delay(100);
+        return hub;
+    }
+
     static async Task<T> Until<T>(TestHub hub, string notification, Func<T, bool> done)
     {
         while (true)
@@ -100,7 +115,7 @@ public class UpdatesTests
     {
         using var feed = new Feed();
         feed.Manifest("app", version ?? AppVersion.Current, new { user = feed.Installer("a.exe"), dev = new { url = "a.exe" } });
-        using var hub = await TestHub.StartAsync();
+        using var hub = await Start();
         var state = await hub.CallAsync<UpdateService.StateDto>("update.check");
         Assert.Equal(("upToDate", true, "custom"), (state.State, state.Configured, state.Channel));
         Assert.Null(state.Available);
@@ -117,7 +132,7 @@ public class UpdatesTests
         using var env = new Env(("LIQUID_INSTALLER_EXIT", "1"), ("LIQUID_INSTALLER_WAIT", "8"),
             ("LIQUID_INSTALLER_ERROR", "DeleteFile failed; code 5. Access is denied."), ("LIQUID_INSTALLER_RECORD", record));
         string root;
-        using (var hub = await TestHub.StartAsync())
+        using (var hub = await Start())
         {
             root = hub.DataRoot;
             Assert.Equal("available", (await hub.CallAsync<UpdateService.StateDto>("update.check")).State);
@@ -135,7 +150,7 @@ public class UpdatesTests
             Assert.Contains("/LOG=" + Path.Combine(LinkPaths.UpdatesDir, "install-9.0.0.log"), args);
         } // the Hub goes while the installer still runs, as the real installer closes it
 
-        using var again = await TestHub.StartAsync(["--after-update"], root);
+        using var again = await Start(["--after-update"], root);
         var after = await again.CallAsync<UpdateService.StateDto>("update.state");
         Assert.Equal(new UpdateService.ResultDto(false, "9.0.0", "notes 9.0.0", L.T("lq.update.reason.access")), after.Result);
         Assert.Equal("ready", after.State); // the verified file is offered again
@@ -150,7 +165,7 @@ public class UpdatesTests
         var bad = new { url = "LiquidHub-9.0.0-setup.exe", sha256 = new string('0', 64) };
         feed.Installer("LiquidHub-9.0.0-setup.exe");
         feed.Manifest("app", "9.0.0", new { user = bad, dev = bad });
-        using var hub = await TestHub.StartAsync();
+        using var hub = await Start();
         await hub.CallAsync("update.check");
         await Until<UpdateService.StateDto>(hub, "update.changed", s => s.State == "downloading");
         var refused = await Until<UpdateService.StateDto>(hub, "update.changed", s => s.State != "downloading");
@@ -164,7 +179,7 @@ public class UpdatesTests
     {
         using var feed = new Feed();
         feed.Manifest("runtime", "2.0.0.1234", new { all = feed.Installer("r.exe") }, new { app = "9.0.0" });
-        using var hub = await TestHub.StartAsync();
+        using var hub = await Start();
         var state = await hub.CallAsync<RuntimeUpdateService.StateDto>("runtime.update.check");
         Assert.Equal("needsOther", state.State);
         Assert.Equal(L.F("lq.runtimeUpdate.needsApp", "2.0.0 (1234)", "9.0.0"), state.Needs);
@@ -183,7 +198,7 @@ public class UpdatesTests
         }));
         using var env = new Env(("LIQUID_INSTALLER_EXIT", "3"), ("LIQUID_INSTALLER_ERROR", "Setup aborted"),
             ("LIQUID_INSTALLER_RECORD", Path.Combine(feed.Dir, "runs.jsonl")), ("XR_RUNTIME_JSON", runtime));
-        using var hub = await TestHub.StartAsync();
+        using var hub = await Start();
 
         await hub.CallAsync("runtime.update.check");
         var ready = await Until<RuntimeUpdateService.StateDto>(hub, "runtime.update.changed", s => s.State == "ready");
@@ -218,7 +233,7 @@ public class UpdatesTests
         using var feed = new Feed();
         Zip(Path.Combine(feed.Dir, "w.zip"), inside);
         feed.Manifest("webspace", "2.0.0", new { all = new { url = "w.zip" } }, new { app = needsApp });
-        using var hub = await TestHub.StartAsync();
+        using var hub = await Start();
         Zip(Path.Combine(WebspacePlugin.DownloadDir, "webspace-1.0.0.zip"), "1.0.0");
 
         await hub.CallAsync("plugins.checkUpdate");

@@ -54,6 +54,8 @@ public sealed class DiagnosticSession
                        ?? throw new InvalidOperationException(L.F("session.noProgram", plan.ProgramName ?? plan.ProgramId));
             if (!_program.Exists) throw new InvalidOperationException(L.F("session.programMissing", _program.Name, _program.ExePath));
         }
+        // The plan is this run's own copy; it names the program it resolved to, for the record.
+        if (_program is not null) plan.ProgramName ??= _program.Name;
         Record = new SessionRecord(NewId(), plan, runtime.Version, runtime.ManifestPath);
     }
 
@@ -187,6 +189,11 @@ public sealed class DiagnosticSession
                 Pump(tail);
                 if (benchDir is not null) status = BenchmarkStatus.TryLoad(Path.Combine(benchDir, "status.json")) ?? status;
 
+                bool exited = _proc is { HasExited: true };
+                // A runtime that dies writes no stop line; its programs only lose their connection. So a
+                // program lost while the runtime no longer answers is the runtime's crash, not the program's.
+                if (!_runtimeDown && ((exited && _proc!.ExitCode != 0) || _appCrashed) && !RuntimeTools.Running())
+                    _runtimeDown = true;
                 if (_runtimeDown)
                 {
                     Note("runtime.down", L.T("session.event.runtimeDown"), true);
@@ -195,11 +202,14 @@ public sealed class DiagnosticSession
                     _runtimeDown = false;
                     await EnsureRuntime();
                     Note("runtime.restart", L.T("session.event.runtimeRestarted"), false);
-                    if (_program is not null && (_proc is null || _proc.HasExited)) { _proc = null; await Launch(); }
+                    // Its XR instance died with the runtime, so the program is started afresh.
+                    if (_proc is { HasExited: false }) { _proc.Kill(true); _proc.WaitForExit(2000); }
+                    _proc = null;
+                    _connected = false;
+                    if (_program is not null) await Launch();
                     continue;
                 }
 
-                bool exited = _proc is { HasExited: true };
                 if (exited && _program!.IsBenchmark)
                 {
                     // The benchmark ends itself: its envelope is the result, a crash or a missing one a failure.
@@ -213,9 +223,9 @@ public sealed class DiagnosticSession
                 if ((exited && _proc!.ExitCode != 0) || _appCrashed)
                 {
                     var name = _program?.Name ?? _app ?? "?";
-                    Note("app.crash", exited ? L.F("session.failure.crashed", name, _proc!.ExitCode) : L.F("session.event.crashed", name), true);
-                    if (!(_plan.RestartAppOnCrash && _program is not null))
-                        throw new InvalidOperationException(exited ? L.F("session.failure.crashed", name, _proc!.ExitCode) : L.F("session.event.crashed", name));
+                    var why = exited ? L.F("session.failure.crashed", name, _proc!.ExitCode) : L.F("session.event.crashed", name);
+                    Note("app.crash", why, true);
+                    if (!(_plan.RestartAppOnCrash && _program is not null)) throw new InvalidOperationException(why);
                     Set(SessionPhase.Restarting, L.F("session.phase.restartApp", name));
                     _proc = null;
                     await Launch();

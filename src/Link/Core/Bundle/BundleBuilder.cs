@@ -6,6 +6,7 @@ using Link.Core.Benchmark;
 using Link.Core.Checks;
 using Link.Core.Glasses;
 using Link.Core.Hosts;
+using Link.Core.Localization;
 using Link.Core.Logs;
 using Link.Core.Runtime;
 
@@ -152,8 +153,8 @@ public sealed class BundleBuilder(IDeviceHost host, LinkSettings settings)
         {
             var info = host.GetDeviceInfo();
             o["cpu"] = info.Cpu;
-            o["gpu"] = string.Join(" | ", info.Gpus.Select(g => g.Name));
-            o["os"] = info.OsBuild;
+            o["gpu"] = info.Gpus.Count > 0 ? string.Join(" | ", info.Gpus.Select(g => g.Name)) : null;
+            o["osBuild"] = info.OsBuild;
             o["memoryGb"] = Math.Round(info.TotalMemoryBytes / (1024.0 * 1024 * 1024));
         }
         catch (Exception) { }
@@ -162,7 +163,7 @@ public sealed class BundleBuilder(IDeviceHost host, LinkSettings settings)
 
     JsonObject Facts(JsonObject device, JsonObject glasses)
     {
-        var o = new JsonObject { ["language"] = settings.Language ?? "" };
+        var o = new JsonObject { ["language"] = settings.Language ?? L.Language };
         foreach (var (k, v) in device.Concat(glasses.Select(kv => new KeyValuePair<string, JsonNode?>("glasses." + kv.Key, kv.Value))))
             if (v is not null) o[k] = v.ToString();
         return o;

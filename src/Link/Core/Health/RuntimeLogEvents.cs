@@ -5,7 +5,8 @@ namespace Link.Core.Health;
 
 /// <summary>The runtime's <c>event &lt;code&gt; &lt;problem|info&gt; &lt;key=value …&gt;</c> lines in its service
 /// log. Each becomes an <see cref="Event"/>; display mode switches are named
-/// <c>glasses:display_mode_change</c> {to: xr|2d, result: settled}, the rest <c>runtime:&lt;code&gt;</c>.</summary>
+/// <c>glasses:display_mode_change</c> {to: xr|2d, result: settled}, problems <c>app:error_message_show</c>
+/// {area: runtime, message_id: code}, the rest <c>runtime:&lt;code&gt;</c>.</summary>
 public static class RuntimeLogEvents
 {
     /// <summary>One runtime event. <paramref name="Props"/> holds the line's key=value fields (mutable: listeners
@@ -35,6 +36,13 @@ public static class RuntimeLogEvents
             name = "glasses:display_mode_change";
             props["to"] = code == "display.direct" ? "xr" : "2d";
             props["result"] ??= "settled";
+        }
+        else if (parts[1] == "problem")
+        {
+            // A problem the runtime reports is an error it shows the user, in analytics' terms.
+            name = "app:error_message_show";
+            props["area"] = "runtime";
+            props["message_id"] = code;
         }
         return new Event(name, code, parts[1] == "problem", at, props);
     }

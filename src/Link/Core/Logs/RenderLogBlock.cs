@@ -29,8 +29,9 @@ public sealed class RenderLogBlock
     {
         get
         {
-            var present = new[] { M2pMidAvg, M2pTopAvg, M2pBottomAvg }.Where(v => v is not null).ToList();
-            return present.Count == 0 ? null : present.Average();
+            // Read on every chart build for every block, so plain arithmetic rather than a list.
+            int n = (M2pMidAvg is null ? 0 : 1) + (M2pTopAvg is null ? 0 : 1) + (M2pBottomAvg is null ? 0 : 1);
+            return n == 0 ? null : ((M2pMidAvg ?? 0) + (M2pTopAvg ?? 0) + (M2pBottomAvg ?? 0)) / n;
         }
     }
 
