@@ -73,6 +73,8 @@ public sealed class FirmwareService : IHubService, IDisposable {
 		Instance = this;
 		_state.Health.FirmwareUpdating = () => Busy;
 		_state.Health.FirmwareChecking = () => _progress.Step == "checking";
+		// The health monitor is what sees a page (the website's updater) holding the glasses.
+		_state.Health.Changed += h => { if (h.Code == "page-glasses") OnPageTookGlasses(); else if (h.Code != "no-glasses") OnPageReturnedGlasses(); };
 		// A flash left unfinished counts as already written in this power cycle.
 		_dpWrittenThisPowerCycle = _flashedThisPowerCycle = FirmwareMarker.Load()?.State == "flashing";
 

@@ -204,7 +204,7 @@ public sealed class PerfService : IHubService, IDisposable
             var runtime = _state.CheckContext.Runtime.Viture;
             if (runtime is null)
             {
-                lock (_gate) _status = L.T("perf.monitor.noRuntime");
+                lock (_gate) { _status = L.T("perf.monitor.noRuntime"); _busy = false; }
                 return State();
             }
 
@@ -316,6 +316,7 @@ public sealed class PerfService : IHubService, IDisposable
             {
                 _monitor = null;
                 _hasCapture = false;
+                _busy = false;
                 _status = L.T("perf.monitor.saved");
                 return new SaveDto(result.Directory, State());
             }
@@ -324,6 +325,7 @@ public sealed class PerfService : IHubService, IDisposable
         {
             lock (_gate)
             {
+                _busy = false;
                 _status = L.F("perf.monitor.saveFailed", ex.Message);
                 return new SaveDto(null, State());
             }

@@ -465,6 +465,8 @@ public sealed class RuntimeUpdateService : IHubService, IDisposable
             {
                 lock (_gate)
                 {
+                    // Progress posts to the pool, so a report can land after the download ended.
+                    if (_state != "downloading") return;
                     _progress = p;
                     Notify(force: false);
                 }

@@ -280,7 +280,8 @@ public sealed class UpdateService : IHubService, IDisposable
         {
             var progress = new Progress<(long Received, long Total)>(p =>
             {
-                lock (_gate) { _progress = p; Notify(false); }
+                // Progress posts to the pool, so a report can land after the download ended.
+                lock (_gate) { if (_state != "downloading") return; _progress = p; Notify(false); }
             });
             await UpdateFeed.DownloadAsync(_http, UpdateFeed.PackageUrls(manifest, package, config, "app"),
                 package, target, progress, _stop.Token);

@@ -1,7 +1,10 @@
 /* Stand-in for Windows' kernel32.dll: the standard-handle calls Program.Main makes to detach the
  * JSON-RPC pipe from the process's standard handles. Handles are the process's own file descriptors.
  * GetStdHandle tags its answer (fd + STD_TAG) so that stdin, descriptor 0, is never read as "no handle";
- * DuplicateHandle gives back a real, untagged descriptor that .NET's SafeFileHandle can own. */
+ * DuplicateHandle gives back a real, untagged descriptor that .NET's SafeFileHandle can own.
+ * GetSystemPowerStatus (LocalWindowsHost.GetPowerInfo) answers from an optional `power ac=<0|1> battery=<0-100>`
+ * line of $LINK_DEVICE_FILE; without one: on mains, no battery. */
+#include "devicefile.h"
 #include <fcntl.h>
 #include <stdint.h>
 #include <string.h>
@@ -58,4 +61,25 @@ intptr_t CreateFileW(const uint16_t *name, unsigned access, unsigned share, void
     if (!(name[0] == 'N' && name[1] == 'U' && name[2] == 'L' && name[3] == 0)) return -1;
     int fd = open("/dev/null", (access & GENERIC_WRITE) ? O_WRONLY | O_CLOEXEC : O_RDONLY | O_CLOEXEC);
     return fd < 0 ? -1 : fd;
+}
+
+typedef struct { uint8_t ACLineStatus, BatteryFlag, BatteryLifePercent, SystemStatusFlag; uint32_t BatteryLifeTime, BatteryFullLifeTime; } SYSTEM_POWER_STATUS;
+
+int GetSystemPowerStatus(SYSTEM_POWER_STATUS *s)
+{
+    if (!s) return 0;
+    memset(s, 0, sizeof *s);
+    s->ACLineStatus = 1; s->BatteryFlag = 128; s->BatteryLifePercent = 255;   /* mains, no system battery */
+    s->BatteryLifeTime = s->BatteryFullLifeTime = 0xFFFFFFFF;
+    const char *path = getenv("LINK_DEVICE_FILE");
+    FILE *fp = path ? fopen(path, "r") : NULL;
+    char line[1024];
+    while (fp && fgets(line, sizeof line, fp)) {
+        if (strncmp(line, "power ", 6)) continue;
+        s->ACLineStatus = (uint8_t)df_int(line, "ac", 10, 1);
+        int b = df_int(line, "battery", 10, -1);
+        if (b >= 0) { s->BatteryLifePercent = (uint8_t)b; s->BatteryFlag = b < 5 ? 4 : b < 33 ? 2 : 1; }
+    }
+    if (fp) fclose(fp);
+    return 1;
 }

@@ -167,6 +167,17 @@ public sealed class AnalyticsTests : IDisposable
         Assert.Contains(Received(), e => (string?)e["event"] == "app:product_uninstall");
     }
 
+    [Fact]
+    public void RuntimeRecordsWaitForALineStillBeingWritten()
+    {
+        var dir = Directory.CreateTempSubdirectory("records").FullName;
+        var records = new RuntimeRecords(dir, Path.Combine(dir, "state.json"));
+        File.WriteAllText(Path.Combine(dir, "r.jsonl"), "{\"event\":\"a\",\"uuid\":\"1\"}\n{\"event\":\"b\",");
+        Assert.Equal(["a"], records.Poll(10).Select(r => r.Event));
+        File.AppendAllText(Path.Combine(dir, "r.jsonl"), "\"uuid\":\"2\"}\n");
+        Assert.Equal(["b"], records.Poll(10).Select(r => r.Event));
+    }
+
     [Theory]
     [InlineData(true, 0, null)]        // the window in front and input now: the session goes on
     [InlineData(false, 0, "closed")]   // the window hidden and no XR: closed at the heartbeat

@@ -178,6 +178,15 @@ public sealed class ChecksTests
     }
 
     [Fact]
+    public async Task RuntimeInstalled_NamesTheMissingLibrary_WhenTheManifestNamesNoService()
+    {
+        Runtime("VITURE Runtime", library: false);
+        using var hub = await Start();
+        var c = (await hub.CallAsync<DevicesService.CheckDto[]>("checks.runSome", new object[] { new[] { "runtime.installed" } })).Single();
+        Assert.Contains(Path.Combine(_dir, "runtime.so"), c.Detail);
+    }
+
+    [Fact]
     public async Task RuntimeInstalledFix_ReadsTheRegistrationAgain()
     {
         using var hub = await Start();

@@ -225,6 +225,7 @@ public sealed class DevicesTests : IDisposable
         var r = await hub.CallAsync<DevicesService.TurnOffHagsResult>(method);
         Assert.False(r.Ok);
         Assert.NotEmpty(r.Message);
+        Assert.DoesNotContain("Object reference", r.Message);   // a failure result, not an exception's text
     }
 
     [Fact]

@@ -224,7 +224,8 @@ public sealed class DiagTests : IDisposable
         }
         var rec = await Finished(hub);
         Assert.Equal(restart ? "Completed" : "Failed", rec.Outcome);
-        Assert.True(rec.ProblemCount >= 1);
+        // one crash, one problem: the restarted runtime's start is not taken for a second one
+        Assert.Equal(1, rec.ProblemCount);
     }
 
     [Fact]

@@ -66,6 +66,7 @@ public sealed class PerfTests : IDisposable
         var state = await hub.CallAsync<JsonElement>("perf.monitor.start");
         Assert.False(state.GetProperty("IsRunning").GetBoolean());
         Assert.Equal(L.T("perf.monitor.noRuntime"), state.GetProperty("StatusText").GetString());
+        Assert.False(state.GetProperty("IsBusy").GetBoolean());
     }
 
     [Fact]
@@ -100,11 +101,13 @@ public sealed class PerfTests : IDisposable
         var saved = await hub.CallAsync<JsonElement>("perf.monitor.save");
         var dir = saved.GetProperty("Directory").GetString()!;
         Assert.False(saved.GetProperty("State").GetProperty("HasCapture").GetBoolean());
+        Assert.False(saved.GetProperty("State").GetProperty("IsBusy").GetBoolean());
         Assert.StartsWith(Path.Combine(LinkDir(hub), "Sessions"), dir);
         Assert.True(File.Exists(dir + ".zip"));
         var session = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "session.json"))).RootElement;
         Assert.Equal("monitor", session.GetProperty("plan").GetProperty("kind").GetString());
         Assert.Equal("1.2.3", session.GetProperty("runtime").GetProperty("version").GetString());
+        Assert.Equal(System.Runtime.InteropServices.RuntimeInformation.OSDescription, session.GetProperty("device").GetProperty("os").GetString());
         var events = File.ReadAllLines(Path.Combine(dir, "events.jsonl")).Select(l => JsonDocument.Parse(l).RootElement).ToList();
         Assert.Equal(2, events.Count(e => e.GetProperty("kind").GetString() == "flag"));
         Assert.Contains(events, e => e.GetProperty("code").GetString() == "ptp.step" && e.GetProperty("isProblem").GetBoolean());

@@ -27,9 +27,9 @@ public sealed class RuntimeRecords
             var name = Path.GetFileName(file);
             var done = state.GetValueOrDefault(name);
             string[] lines;
-            try { lines = File.ReadAllLines(file); } catch (IOException) { continue; }
+            try { lines = File.ReadAllText(file).Split('\n'); } catch (IOException) { continue; }
             // The last line may still be being written; it is taken once a newline ends it.
-            var complete = lines.Length;
+            var complete = lines.Length - 1;
             for (var i = done; i < complete && result.Count < max; i++, done++)
             {
                 try

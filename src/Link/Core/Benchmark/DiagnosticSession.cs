@@ -206,6 +206,8 @@ public sealed class DiagnosticSession
                     if (_proc is { HasExited: false }) { _proc.Kill(true); _proc.WaitForExit(2000); }
                     _proc = null;
                     _connected = false;
+                    // The dead runtime's clients went with it; Launch must not attach to one of them.
+                    _clients.Clear();
                     if (_program is not null) await Launch();
                     continue;
                 }

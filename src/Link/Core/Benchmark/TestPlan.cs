@@ -67,7 +67,7 @@ public sealed class TestPlan
                 (false, true) => "plan.summary.restartRuntime",
                 _ => "plan.summary.noRestart",
             }));
-            return string.Join(" ", parts);
+            return parts.Aggregate(L.Then);
         }
     }
 }

@@ -43,7 +43,7 @@ public static class HagsSwitch
         try
         {
             // A registry this process can't even read can't be written by its elevated copy either.
-            if (Registry.LocalMachine.OpenSubKey(Key) is null) return (false, "GraphicsDrivers key not found");
+            if (Registry.LocalMachine?.OpenSubKey(Key) is null) return (false, "GraphicsDrivers key not found");
             var exe = Environment.ProcessPath ?? throw new InvalidOperationException("no program path");
             using var p = Process.Start(new ProcessStartInfo(exe, Flag) { UseShellExecute = true, Verb = "runas" })
                           ?? throw new InvalidOperationException("elevation refused");

@@ -11,8 +11,8 @@ public sealed record OpenXrRuntime(
     string ManifestPath, RuntimeVendor Vendor, string DisplayName, string Version,
     bool IsActive, bool IsRegistered, bool ManifestExists, bool ServiceExists)
 {
-    /// <summary>The manifest's `runtime.service_path`: the program that serves the runtime, when the
-    /// manifest names one (the brand runtime's service); null otherwise.</summary>
+    /// <summary>The program that serves the runtime: the manifest's `runtime.service_path`, else its
+    /// library; null when the manifest names neither. <see cref="ServiceExists"/> is about this file.</summary>
     public string? ServicePath { get; init; }
 
     // Name fragments, matched against the runtime's name and its library's file name.
@@ -44,7 +44,7 @@ public sealed record OpenXrRuntime(
         return new OpenXrRuntime(manifestPath, vendor,
             name ?? Path.GetFileNameWithoutExtension(manifestPath), version,
             isActive, isRegistered, exists && runtime is not null, program is not null && File.Exists(program))
-        { ServicePath = service };
+        { ServicePath = program };
     }
 
     static string? Text(JsonNode? n)
