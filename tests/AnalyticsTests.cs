@@ -168,6 +168,21 @@ public sealed class AnalyticsTests : IDisposable
     }
 
     [Fact]
+    public async Task BrowserXrEndTakesItsReasonFromTheRuntimeLog()
+    {
+        using var hub = await TestHub.StartAsync();
+        Directory.CreateDirectory(Path.GetDirectoryName(Link.Core.LinkPaths.ServiceLog)!);
+        void Log(string m) => File.AppendAllText(Link.Core.LinkPaths.ServiceLog, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} event {m}\n");
+        await hub.CallAsync("analytics.track", "made:up_event", null);   // warm: the start below follows the log line at once
+        Log("session.begin info app=web");
+        await hub.CallAsync("analytics.track", "xr:session_start", new { app_kind = "webxr" });
+        Log("session.end info app=web reason=headset_removed");
+        await hub.CallAsync("analytics.track", "xr:session_end", new { app_kind = "webxr" });
+        var end = (await WaitFor("xr:session_end")).First(e => (string?)e["event"] == "xr:session_end");
+        Assert.Equal("headset_removed", (string?)end["properties"]!["end_reason"]);
+    }
+
+    [Fact]
     public void RuntimeRecordsWaitForALineStillBeingWritten()
     {
         var dir = Directory.CreateTempSubdirectory("records").FullName;

@@ -77,8 +77,12 @@ public sealed class HealthMonitor : IDisposable
     /// <summary>"restart" when HAGS was turned off and Windows must restart, "turn-off" when it blocks direct mode.</summary>
     public string? HagsAdvice => _facts.HagsOff ? "restart" : GpuNoDirectMode ? "turn-off" : null;
 
-    /// <summary>Counts the XR sessions the runtime logged; the current one's number.</summary>
-    public int RuntimeRun => Volatile.Read(ref _xrRun);
+    /// <summary>Counts the XR sessions the runtime logged; the current one's number (the log is read first, as the
+    /// session that just began may not have been read yet).</summary>
+    public int RuntimeRun
+    {
+        get { try { lock (_gate) { ReadLog(); return _xrRun; } } finally { Flush(); } }
+    }
 
     /// <summary>Why XR session <paramref name="run"/> ended, from the runtime's log; null while unknown.</summary>
     public string? XrEndCause(int run)
