@@ -9,7 +9,7 @@ namespace Link.Tests;
 /// program itself (its own process, so the native device stand-ins see the device file) over the stand-ins.</summary>
 public sealed class ChecksTests
 {
-    const string Glasses = "usb vid=35CA pid=1101 name=\"VITURE Pro\" driver=WinUSB problem=0 instance=USB\\VID_35CA&PID_1101\\0001";
+    const string Glasses = "usb vid=35CA pid=1101 name=\"DORVIVIA Pro\" driver=WinUSB problem=0 instance=USB\\VID_35CA&PID_1101\\0001";
     const string Display = "display name=\"VITURE\" width=3840 height=1200 hz=60 adapter=\"NVIDIA GeForce RTX 4070\"";
     readonly string _dir = Directory.CreateTempSubdirectory("checkstest").FullName;
     string DeviceFile => Path.Combine(_dir, "devices.txt");
@@ -57,12 +57,12 @@ public sealed class ChecksTests
     [Fact]
     public async Task RuntimeSnapshot_FindsTheBrandRuntimeFromItsManifest_AndRereadsOnlyOnRefresh()
     {
-        Runtime("VITURE Runtime");
+        Runtime("DORVIVIA Runtime");
         using var hub = await Start();
         var s = await hub.CallAsync<AppService.RuntimeSnapshotDto>("runtime.snapshot", true);
         Assert.Equal((Manifest, Manifest, true), (s.ActiveManifestPath, s.VitureManifestPath, s.VitureIsActive));
         var r = Assert.Single(s.Runtimes);
-        Assert.Equal(("Viture", "VITURE Runtime", "1.2.3", true, false, true, true),
+        Assert.Equal(("Viture", "DORVIVIA Runtime", "1.2.3", true, false, true, true),
             (r.Vendor, r.DisplayName, r.Version, r.IsActive, r.IsRegistered, r.ManifestExists, r.ServiceExists));
 
         Runtime("SteamVR");
@@ -75,7 +75,7 @@ public sealed class ChecksTests
     [Fact]
     public async Task SetActiveAndRestore_AnswerWithTheirFailure_WhereTheRegistrationCantBeWritten()
     {
-        Runtime("VITURE Runtime");
+        Runtime("DORVIVIA Runtime");
         using var hub = await Start();
         var set = await hub.CallAsync<AppService.SwitchResult>("runtime.setActive", Manifest);
         Assert.False(set.Ok);
@@ -122,7 +122,7 @@ public sealed class ChecksTests
     [Fact]
     public async Task DevicesFix_StartsTheRuntimeThroughItsManifest_AndRechecks()
     {
-        Runtime("VITURE Runtime", service: true);
+        Runtime("DORVIVIA Runtime", service: true);
         using var hub = await Start(Glasses, Display);
         try
         {
@@ -167,8 +167,8 @@ public sealed class ChecksTests
 
     [Theory]
     [InlineData(null, true, "runtime.installed=fail runtime.active=skip runtime.running=skip")]
-    [InlineData("VITURE Runtime", true, "runtime.installed=pass runtime.active=pass runtime.running=fail")]
-    [InlineData("VITURE Runtime", false, "runtime.installed=fail runtime.active=pass runtime.running=fail")]
+    [InlineData("DORVIVIA Runtime", true, "runtime.installed=pass runtime.active=pass runtime.running=fail")]
+    [InlineData("DORVIVIA Runtime", false, "runtime.installed=fail runtime.active=pass runtime.running=fail")]
     [InlineData("Monado", true, "runtime.installed=fail runtime.active=skip runtime.running=skip")]
     public async Task RuntimeChecks_FollowTheManifests(string? runtime, bool library, string expected)
     {
@@ -180,7 +180,7 @@ public sealed class ChecksTests
     [Fact]
     public async Task RuntimeInstalled_NamesTheMissingLibrary_WhenTheManifestNamesNoService()
     {
-        Runtime("VITURE Runtime", library: false);
+        Runtime("DORVIVIA Runtime", library: false);
         using var hub = await Start();
         var c = (await hub.CallAsync<DevicesService.CheckDto[]>("checks.runSome", new object[] { new[] { "runtime.installed" } })).Single();
         Assert.Contains(Path.Combine(_dir, "runtime.so"), c.Detail);
@@ -191,7 +191,7 @@ public sealed class ChecksTests
     {
         using var hub = await Start();
         Assert.Equal("runtime.installed=fail", await Statuses(hub, "runtime.installed"));
-        Runtime("VITURE Runtime");
+        Runtime("DORVIVIA Runtime");
         Assert.Equal("pass", (await hub.CallAsync<DevicesService.CheckDto?>("checks.fix", "runtime.installed"))!.Status);
     }
 }

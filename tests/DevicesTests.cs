@@ -12,7 +12,7 @@ namespace Link.Tests;
 /// runtime stand-in (stubs/runtime.py).</summary>
 public sealed class DevicesTests : IDisposable
 {
-    const string G = "usb vid=35CA pid=1101 name=\"VITURE Pro\" driver=WinUSB problem=0 instance=USB\\VID_35CA&PID_1101\\0001";
+    const string G = "usb vid=35CA pid=1101 name=\"DORVIVIA Pro\" driver=WinUSB problem=0 instance=USB\\VID_35CA&PID_1101\\0001";
     const string D = "display name=\"VITURE\" width=3840 height=1200 hz=60 adapter=\"NVIDIA GeForce RTX 4070\"";
     readonly string _dir = Directory.CreateTempSubdirectory("devicestest").FullName;
     Process? _runtime;
@@ -52,7 +52,7 @@ public sealed class DevicesTests : IDisposable
     {
         var m = Path.Combine(_dir, "runtime.json");
         File.WriteAllText(m, JsonSerializer.Serialize(new { file_format_version = "1.0.0", runtime = new {
-            name = "VITURE Runtime", library_path = m, version = "2.4.0", service_path = Path.Combine(TestHub.StubsDir, "runtime.py") } }));
+            name = "DORVIVIA Runtime", library_path = m, version = "2.4.0", service_path = Path.Combine(TestHub.StubsDir, "runtime.py") } }));
         Env("XR_RUNTIME_JSON", m);
         return m;
     }
@@ -99,7 +99,7 @@ public sealed class DevicesTests : IDisposable
         await Pushed(hub, s => s.State.Code == "no-glasses");
         Devices(G, D);
         var on = await Pushed(hub, s => s.Glasses is not null);
-        Assert.Equal(("runtime-off", "warning", "VITURE Pro", "3dof-native", true), (on.State.Code, on.State.Level, on.Glasses!.ModelName, on.Glasses.Tracking, on.Glasses.Supported));
+        Assert.Equal(("runtime-off", "warning", "DORVIVIA Pro", "3dof-native", true), (on.State.Code, on.State.Level, on.Glasses!.ModelName, on.Glasses.Tracking, on.Glasses.Supported));
         Devices();
         await Pushed(hub, s => s.State.Code == "no-glasses" && s.Glasses is null);
         var history = (await hub.CallAsync<HealthService.HealthStateDto[]>("health.history")).Select(h => h.Code).ToList();
@@ -122,7 +122,7 @@ public sealed class DevicesTests : IDisposable
     [InlineData("no-glasses", "usb vid=35CA pid=1101 driver=WinUSB present=0")]
     [InlineData("no-glasses", "usb vid=35CA pid=1101 driver=WinUSB instance=USB\\VID_35CA&PID_1101&MI_00\\7")]
     [InlineData("no-glasses", "usb vid=35CA pid=9999 driver=WinUSB", D)]
-    [InlineData("driver-missing", "usb vid=35CA pid=1101 name=\"VITURE Pro\"", D)]
+    [InlineData("driver-missing", "usb vid=35CA pid=1101 name=\"DORVIVIA Pro\"", D)]
     [InlineData("driver-missing", "usb vid=35CA pid=1101 driver=WinUSB problem=28", D)]
     [InlineData("device-error", "usb vid=35CA pid=1101 driver=WinUSB problem=43", D)]
     [InlineData("attaching", G)]

@@ -20,7 +20,7 @@ public sealed class FirmwareTests : IDisposable {
 	}
 
 	void Plug(int pid = 0x1101, string app = "1.0.0", string dp = "001_000100") =>
-		File.WriteAllText(DeviceFile, $"usb vid=35CA pid={pid:X4} name=\"VITURE Pro\" driver=WinUSB problem=0 " +
+		File.WriteAllText(DeviceFile, $"usb vid=35CA pid={pid:X4} name=\"DORVIVIA Pro\" driver=WinUSB problem=0 " +
 			$"instance=USB\\VID_35CA&PID_{pid:X4}\\0001 firmware={app} dp={dp}\n");
 
 	Task<TestHub> Hub(string? dataRoot = null, params (string Key, string Value)[] env) {
@@ -63,7 +63,7 @@ public sealed class FirmwareTests : IDisposable {
 		await Until(hub, p => p.Step == "replug");
 		var end = await End(hub);
 		Assert.Equal(("done", "ok", "1.2.0"), (end.Step, end.Result, end.Target));
-		Assert.Contains("pid=1101 name=\"VITURE Pro\" driver=WinUSB problem=0 instance=USB\\VID_35CA&PID_1101\\0001 firmware=1.2.0 dp=001_000120",
+		Assert.Contains("pid=1101 name=\"DORVIVIA Pro\" driver=WinUSB problem=0 instance=USB\\VID_35CA&PID_1101\\0001 firmware=1.2.0 dp=001_000120",
 			File.ReadAllText(DeviceFile));
 		state = await StateOf(hub);
 		Assert.Equal(("1.2.0", "none", false), (state.Current, state.Level, state.Incomplete));

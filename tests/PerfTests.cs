@@ -22,7 +22,7 @@ public sealed class PerfTests : IDisposable
     {
         var hub = await TestHub.StartAsync();
         var manifest = Path.Combine(hub.DataRoot, "runtime.json");
-        File.WriteAllText(manifest, """{"file_format_version":"1.0.0","runtime":{"name":"VITURE Runtime","library_path":"viture_runtime.so","version":"1.2.3"}}""");
+        File.WriteAllText(manifest, """{"file_format_version":"1.0.0","runtime":{"name":"DORVIVIA Runtime","library_path":"dorvivia_runtime.so","version":"1.2.3"}}""");
         Environment.SetEnvironmentVariable("XR_RUNTIME_JSON", manifest);
         return hub;
     }

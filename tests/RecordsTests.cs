@@ -46,7 +46,7 @@ public class RecordsTests
             schema = 1, id = f.Id, startedUtc = start.ToUniversalTime(), endedUtc = start.AddSeconds(f.Seconds + 1).ToUniversalTime(),
             outcome = f.Outcome, failureMessage = f.Outcome == "failed" ? "runtime lost" : null, problemCount = f.Crash ? 1 : 0,
             plan = new { name = "Standard", kind = "standard", switchMode = "none", durationMinutes = 1 },
-            glasses = new { model = "VITURE Pro", firmware = "1.2.3", displayMode = "3D", displayHz = 60 },
+            glasses = new { model = "DORVIVIA Pro", firmware = "1.2.3", displayMode = "3D", displayHz = 60 },
             runtime = new { version = "2.0.1" },
             device = new { model = "Desk PC", cpu = "Intel(R) Core(TM) i7 CPU", gpu = f.Gpu, os = "Windows 11" },
             sessionStarts = 1, sessionFailures = Array.Empty<string>(),
@@ -75,7 +75,7 @@ public class RecordsTests
         Assert.Equal(new[] { Bad.Id, Good.Id }, list.Sessions.Select(s => s.Id));
         Assert.Equal(60, list.Sessions[1].AppFpsAvg);
         Assert.Equal(20, list.Sessions[1].RenderLogSeconds);
-        Assert.Equal("Standard · VITURE Pro", list.Sessions[0].Title);
+        Assert.Equal("Standard · DORVIVIA Pro", list.Sessions[0].Title);
         Assert.True(list.CanDelete);
         Assert.Equal(sessions, list.Root);
     }

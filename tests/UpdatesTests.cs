@@ -194,7 +194,7 @@ public class UpdatesTests
         var runtime = Path.Combine(feed.Dir, "runtime-manifest.json"); // the runtime here, as OpenXR names it
         File.WriteAllText(runtime, JsonSerializer.Serialize(new
         {
-            file_format_version = "1.0.0", runtime = new { name = "VITURE Runtime", library_path = runtime, version = "1.0.0" },
+            file_format_version = "1.0.0", runtime = new { name = "DORVIVIA Runtime", library_path = runtime, version = "1.0.0" },
         }));
         using var env = new Env(("LIQUID_INSTALLER_EXIT", "3"), ("LIQUID_INSTALLER_ERROR", "Setup aborted"),
             ("LIQUID_INSTALLER_RECORD", Path.Combine(feed.Dir, "runs.jsonl")), ("XR_RUNTIME_JSON", runtime));

@@ -12,10 +12,10 @@ public static class GlassesCatalog
     // Application-mode PIDs and the boot-mode PIDs the same controllers show while their firmware is written.
     static readonly Dictionary<int, GlassesModel> s_models = new()
     {
-        [0x1101] = new("VITURE Pro", "Pro", true, null, GlassesTracking.Rotational3, "1.0.0"),
-        [0x1104] = new("VITURE Pro 6DoF", "Pro 6DoF", true, null, GlassesTracking.SixDof, "1.0.0", Beta: true),
-        [0x1100] = new("VITURE Pro", "Pro", true, null, GlassesTracking.Rotational3, null, BootMode: true),
-        [0x1103] = new("VITURE Pro 6DoF", "Pro 6DoF", true, null, GlassesTracking.SixDof, null, Beta: true, BootMode: true),
+        [0x1101] = new("DORVIVIA Pro", "Pro", true, null, GlassesTracking.Rotational3, "1.0.0"),
+        [0x1104] = new("DORVIVIA Pro 6DoF", "Pro 6DoF", true, null, GlassesTracking.SixDof, "1.0.0", Beta: true),
+        [0x1100] = new("DORVIVIA Pro", "Pro", true, null, GlassesTracking.Rotational3, null, BootMode: true),
+        [0x1103] = new("DORVIVIA Pro 6DoF", "Pro 6DoF", true, null, GlassesTracking.SixDof, null, Beta: true, BootMode: true),
     };
 
     /// <summary>The model of a PID, with the boot-mode note in the current language; null for an unknown PID.</summary>
