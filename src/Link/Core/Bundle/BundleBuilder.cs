@@ -134,9 +134,7 @@ public sealed class BundleBuilder(IDeviceHost host, LinkSettings settings)
         catch (Exception) { }
         try
         {
-            // Matched the way the devices page matches it: by name, or a 1200-high panel.
-            if (host.GetDisplays().FirstOrDefault(x => x.FriendlyName.Contains("VITURE", StringComparison.OrdinalIgnoreCase)
-                                                      || (x.Height == 1200 && (x.Width == 1920 || x.Width == 3840))) is { } d)
+            if (GlassesCatalog.FindDisplay(host.GetDisplays()) is { } d)
             {
                 o["displayMode"] = d.Width >= 3840 ? "3D" : "2D";
                 o["displayHz"] = d.RefreshHz;

@@ -22,6 +22,12 @@ public static class GlassesCatalog
     public static GlassesModel? Lookup(int pid)
         => s_models.TryGetValue(pid, out var m) ? m.BootMode ? m with { Note = L.T("glasses.note.bootMode") } : m : null;
 
+    /// <summary>The glasses' display among the PC's displays, matched the way the devices page matches it: by
+    /// name, or a 1200-high panel in 2D or 3D width.</summary>
+    public static DisplayInfo? FindDisplay(IEnumerable<DisplayInfo> displays)
+        => displays.FirstOrDefault(x => x.FriendlyName.Contains("VITURE", StringComparison.OrdinalIgnoreCase)
+                                        || (x.Height == 1200 && (x.Width == 1920 || x.Width == 3840)));
+
     /// <summary>The connected glasses among the USB devices: this vendor, a known controller PID, present, and
     /// the device node itself rather than one of its interfaces (<c>&amp;MI_</c>). Application mode wins over
     /// boot mode when both show.</summary>

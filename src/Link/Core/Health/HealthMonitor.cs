@@ -168,8 +168,7 @@ public sealed class HealthMonitor : IDisposable
         var glasses = GlassesCatalog.FindGlasses(usb);
         if (glasses is null) _glassesSince = default;
         else if (_facts.Glasses?.InstanceId != glasses.InstanceId || _glassesSince == default) _glassesSince = now;
-        var display = glasses is null ? null : displays.FirstOrDefault(x => x.FriendlyName.Contains("VITURE", StringComparison.OrdinalIgnoreCase)
-                                                                       || (x.Height == 1200 && (x.Width == 1920 || x.Width == 3840)));
+        var display = glasses is null ? null : GlassesCatalog.FindDisplay(displays);
         var status = RuntimeTools.Ask(new JsonObject { ["cmd"] = "status" }, 1000);
         var clients = status is null ? (IReadOnlyList<RuntimeClient>)Array.Empty<RuntimeClient>() : AskClients();
         bool running = status?["running"]?.GetValue<bool>() == true;

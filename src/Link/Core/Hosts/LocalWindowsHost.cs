@@ -128,8 +128,7 @@ public sealed class LocalWindowsHost : IDeviceHost
             {
                 var mode = new DEVMODEW { dmSize = (short)Marshal.SizeOf<DEVMODEW>() };
                 if (!EnumDisplaySettingsW(a.Dev.DeviceName, ENUM_CURRENT_SETTINGS, ref mode)) return null;
-                var mon = NewDevice();
-                var name = EnumDisplayDevicesW(a.Dev.DeviceName, 0, ref mon, 0) ? mon.DeviceString : a.Dev.DeviceName;
+                var name = DisplayDevice(a.Dev.DeviceName, 0, out var mon) ? mon.DeviceString : a.Dev.DeviceName;
                 return new DisplayInfo(name, mode.dmPelsWidth, mode.dmPelsHeight, mode.dmDisplayFrequency,
                     string.IsNullOrEmpty(a.Dev.DeviceString) ? null : a.Dev.DeviceString);
             })
@@ -138,12 +137,17 @@ public sealed class LocalWindowsHost : IDeviceHost
     static List<(DISPLAY_DEVICEW Dev, uint Index)> Adapters()
     {
         var list = new List<(DISPLAY_DEVICEW, uint)>();
-        var d = NewDevice();
-        for (uint i = 0; EnumDisplayDevicesW(null, i, ref d, 0); i++, d = NewDevice()) list.Add((d, i));
+        for (uint i = 0; DisplayDevice(null, i, out var d); i++) list.Add((d, i));
         return list;
     }
 
-    static DISPLAY_DEVICEW NewDevice() => new() { cb = Marshal.SizeOf<DISPLAY_DEVICEW>() };
+    /// <summary>One entry of Windows' display list: adapter <paramref name="index"/> when
+    /// <paramref name="device"/> is null, else that adapter's monitor <paramref name="index"/>.</summary>
+    internal static bool DisplayDevice(string? device, uint index, out DISPLAY_DEVICEW info)
+    {
+        info = new DISPLAY_DEVICEW { cb = Marshal.SizeOf<DISPLAY_DEVICEW>() };
+        return EnumDisplayDevicesW(device, index, ref info, 0);
+    }
 
     // ---- the rest ----------------------------------------------------------------------------------------
 
@@ -205,7 +209,7 @@ public sealed class LocalWindowsHost : IDeviceHost
     struct SP_DEVINFO_DATA { public uint cbSize; public Guid ClassGuid; public uint DevInst; public IntPtr Reserved; }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    struct DISPLAY_DEVICEW
+    internal struct DISPLAY_DEVICEW
     {
         public int cb;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string DeviceName;

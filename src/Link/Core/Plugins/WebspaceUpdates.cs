@@ -37,15 +37,7 @@ public static class WebspaceUpdates
         => version == null ? 0
             : Remove(dir, f => VersionOf(f) is { } v && WebspacePlugin.VersionComparer.Instance.Compare(v, version) <= 0);
 
-    static int Remove(string dir, Func<string, bool> drop)
-    {
-        if (!Directory.Exists(dir)) return 0;
-        int removed = 0;
-        foreach (var f in Directory.EnumerateFiles(dir, Prefix + "*"))
-            if (drop(f))
-                try { File.Delete(f); removed++; } catch (IOException) { } catch (UnauthorizedAccessException) { }
-        return removed;
-    }
+    static int Remove(string dir, Func<string, bool> drop) => UpdateDownloads.RemoveFiles(dir, Prefix + "*", drop);
 
     /// <summary>
     /// Nothing to fetch when the feed's version is no newer than both what is installed and what the Hub

@@ -35,9 +35,8 @@ public sealed class GlassesViewReader : IDisposable
     public GlassesViewState Poll(out GlassesViewFrame? frame)
     {
         frame = null;
-        if (!_block.TryOpen()) return GlassesViewState.Unavailable;
+        if (!_block.TryOpen(Magic, 0)) return GlassesViewState.Unavailable;
         var v = _block.View;
-        if (v.ReadUInt32(0) != Magic) { _block.Close(); return GlassesViewState.Unavailable; }
         v.Write(32, (uint)Scale);
         EyeWidth = (int)v.ReadUInt32(12);
         EyeHeight = (int)v.ReadUInt32(16);

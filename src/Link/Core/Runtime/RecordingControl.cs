@@ -54,7 +54,7 @@ public sealed class RecordingControl : IDisposable
     /// null when no runtime answers.</summary>
     public RecordingStatus? Poll(bool preview, CameraMode? requested)
     {
-        if (!Open()) return null;
+        if (!_block.TryOpen(Magic, 32)) return null;
         var v = _block.View;
         v.Write(12, preview ? 1u : 0u);
         v.Write(16, requested?.Width ?? 0);
@@ -79,7 +79,7 @@ public sealed class RecordingControl : IDisposable
 
     bool Send(uint command, uint flags)
     {
-        if (!Open()) return false;
+        if (!_block.TryOpen(Magic, 32)) return false;
         var v = _block.View;
         var seq = ++_seq == 0 ? ++_seq : _seq;
         v.Write(4, command);
@@ -87,14 +87,6 @@ public sealed class RecordingControl : IDisposable
         v.Write(0, seq);
         for (var until = Environment.TickCount64 + 1000; Environment.TickCount64 < until; Thread.Sleep(20))
             if (v.ReadUInt32(36) == seq) return v.ReadUInt32(40) != 0;
-        return false;
-    }
-
-    bool Open()
-    {
-        if (!_block.TryOpen()) return false;
-        if (_block.View.ReadUInt32(32) == Magic) return true;
-        _block.Close();
         return false;
     }
 

@@ -16,8 +16,17 @@ internal sealed class SharedMemoryView : IDisposable
 
     public MemoryMappedViewAccessor View => _view!;
 
-    /// <summary>Opens the block if the runtime has made it; false while there is none.</summary>
-    public bool TryOpen()
+    /// <summary>Opens the block if the runtime has made it and it carries <paramref name="magic"/> at
+    /// <paramref name="at"/>; false while there is none (a block without its mark is let go, to be reopened).</summary>
+    public bool TryOpen(uint magic, long at)
+    {
+        if (!Open()) return false;
+        if (_view!.ReadUInt32(at) == magic) return true;
+        Close();
+        return false;
+    }
+
+    bool Open()
     {
         if (_view is not null) return true;
         try

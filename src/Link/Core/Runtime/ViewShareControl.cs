@@ -25,9 +25,8 @@ public sealed class ViewShareControl : IDisposable
     /// <summary>Writes the permission and reads the state; null when no runtime answers.</summary>
     public ViewShareStatus? Poll(bool allow)
     {
-        if (!_block.TryOpen()) return null;
+        if (!_block.TryOpen(Magic, 16)) return null;
         var v = _block.View;
-        if (v.ReadUInt32(16) != Magic) { _block.Close(); return null; }
         v.Write(0, allow ? 1u : 0u);
         var ip = _block.ReadString(32, 64);
         return new ViewShareStatus((ViewShareState)v.ReadUInt32(20), ip.Length > 0 ? ip : null, v.ReadUInt32(24), v.ReadUInt32(28));

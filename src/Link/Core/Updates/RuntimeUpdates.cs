@@ -39,15 +39,7 @@ public static class RuntimeUpdates
         return name.EndsWith(Suffix, StringComparison.OrdinalIgnoreCase) ? name[Prefix.Length..^Suffix.Length] : null;
     }
 
-    static int Remove(Func<string, bool> drop)
-    {
-        if (!Directory.Exists(Dir)) return 0;
-        int removed = 0;
-        foreach (var f in Directory.EnumerateFiles(Dir, Prefix + "*"))
-            if (drop(f))
-                try { File.Delete(f); removed++; } catch (IOException) { } catch (UnauthorizedAccessException) { }
-        return removed;
-    }
+    static int Remove(Func<string, bool> drop) => UpdateDownloads.RemoveFiles(Dir, Prefix + "*", drop);
 
     /// <summary>
     /// Up to date when the runtime here is at or past the feed's; needs other components first when the

@@ -17,11 +17,18 @@ public static class UpdateDownloads
 
     /// <summary>Removes everything in a version folder but the named file.</summary>
     public static void KeepFile(string dir, string fileName)
+        => RemoveFiles(dir, "*", f => !string.Equals(Path.GetFileName(f), fileName, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>Deletes the files of <paramref name="dir"/> matching <paramref name="pattern"/> that
+    /// <paramref name="drop"/> picks; one that can't be deleted is left for next time. The count removed.</summary>
+    internal static int RemoveFiles(string dir, string pattern, Func<string, bool> drop)
     {
-        if (!Directory.Exists(dir)) return;
-        foreach (var f in Directory.EnumerateFiles(dir))
-            if (!string.Equals(Path.GetFileName(f), fileName, StringComparison.OrdinalIgnoreCase))
-                try { File.Delete(f); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        if (!Directory.Exists(dir)) return 0;
+        int removed = 0;
+        foreach (var f in Directory.EnumerateFiles(dir, pattern))
+            if (drop(f))
+                try { File.Delete(f); removed++; } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        return removed;
     }
 
     static int Remove(string dir, Func<string, bool> drop)

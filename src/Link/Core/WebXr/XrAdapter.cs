@@ -1,6 +1,6 @@
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
+using Link.Core.Hosts;
 
 namespace Link.Core.WebXr;
 
@@ -16,20 +16,6 @@ public static class XrAdapter
     }
 
     const int AttachedToDesktop = 0x1, Primary = 0x4, MirroringDriver = 0x8;
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    struct DisplayDevice
-    {
-        public int cb;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string DeviceName;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string DeviceString;
-        public int StateFlags;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string DeviceID;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string DeviceKey;
-    }
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    static extern bool EnumDisplayDevicesW(string? device, uint index, ref DisplayDevice info, uint flags);
 
     /// <summary>The glasses' adapter, whether it is an integrated GPU (null: not known), and every adapter.</summary>
     public static (string? Gpu, bool? Integrated, IReadOnlyList<string> Adapters) Summary()
@@ -93,22 +79,16 @@ public static class XrAdapter
         var outputs = new List<Output>();
         try
         {
-            for (uint i = 0; Next(null, i, out var adapter); i++)
+            for (uint i = 0; LocalWindowsHost.DisplayDevice(null, i, out var adapter); i++)
             {
                 if ((adapter.StateFlags & MirroringDriver) != 0) continue;
                 var monitors = new List<string>();
-                for (uint j = 0; Next(adapter.DeviceName, j, out var monitor); j++)
+                for (uint j = 0; LocalWindowsHost.DisplayDevice(adapter.DeviceName, j, out var monitor); j++)
                     if ((monitor.StateFlags & AttachedToDesktop) != 0) monitors.Add(monitor.DeviceString);
                 outputs.Add(new Output(adapter.DeviceName, adapter.DeviceString, (adapter.StateFlags & Primary) != 0, monitors));
             }
         }
         catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { }
         return outputs;
-    }
-
-    static bool Next(string? device, uint index, out DisplayDevice info)
-    {
-        info = new DisplayDevice { cb = Marshal.SizeOf<DisplayDevice>() };
-        return EnumDisplayDevicesW(device, index, ref info, 0);
     }
 }
