@@ -21,6 +21,22 @@ public class SpineTests
     }
 
     [Fact]
+    public async Task TheShellsFirstCallIsServedByStartedServices()
+    {
+        Environment.SetEnvironmentVariable("LIQUID_UPDATE_FEED", "http://127.0.0.1:9/app.json");
+        try
+        {
+            using var hub = TestHub.Launch();
+            // Both go out before either answer, as the shell's first calls do.
+            var view = hub.CallAsync("glassesView.state");
+            var update = hub.CallAsync<Link.Backend.Services.UpdateService.StateDto>("update.state");
+            Assert.NotEqual("", (await view).GetProperty("View").GetProperty("StreamUrl").GetString());
+            Assert.True((await update).Configured);
+        }
+        finally { Environment.SetEnvironmentVariable("LIQUID_UPDATE_FEED", null); }
+    }
+
+    [Fact]
     public async Task DeveloperModeIsSavedAndPushed()
     {
         using var hub = await TestHub.StartAsync();

@@ -77,6 +77,9 @@ public sealed class TestHub : IDisposable
         return hub;
     }
 
+    /// <summary>Starts a hub without waiting for it, so that a test's call is the shell's first.</summary>
+    public static TestHub Launch() => new(Array.Empty<string>(), null, false, null);
+
     /// <summary>The exit code after the shell's end was closed (process mode).</summary>
     public int? ExitCode => _process is { HasExited: true } p ? p.ExitCode : null;
 
