@@ -2,7 +2,7 @@
  * device description file named by env LINK_DEVICE_FILE, the stand-in for the PC's USB devices and displays.
  * One device per line, `#` starts a comment line, values with spaces in double quotes:
  *   usb vid=35CA pid=1101 name="DORVIVIA Pro" driver=WinUSB problem=0 present=1 instance=USB\VID_35CA&PID_1101\0001
- *   display name="VITURE" width=3840 height=1200 hz=60 adapter="NVIDIA GeForce RTX 4070"
+ *   display name="DORVIVIA" width=3840 height=1200 hz=60 adapter="NVIDIA GeForce RTX 4070"
  *   gpu name="Intel(R) UHD Graphics"          (an adapter with no display on it)
  * Other keys (firmware=, dp=, boot=, held=) and other line kinds (head) are for the other stand-ins.
  * The file is read afresh on every call, so editing it plugs and unplugs devices at once. */

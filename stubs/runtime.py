@@ -60,7 +60,7 @@ def devices():
         if kind == "usb" and glasses is None and int(v.get("vid", "0"), 16) == VID and v.get("present", "1") != "0" \
                 and v.get("problem", "0") == "0" and v.get("driver") and "&MI_" not in v.get("instance", "").upper():
             glasses = {"pid": int(v.get("pid", "0"), 16), "firmware": v.get("firmware"), "held": v.get("held") == "1"}
-        elif kind == "display" and panel is None and ("VITURE" in v.get("name", "").upper() or v.get("height") == "1200"):
+        elif kind == "display" and panel is None and ("DORVIVIA" in v.get("name", "").upper() or v.get("height") == "1200"):
             panel = {"width": int(v.get("width", 1920)), "height": int(v.get("height", 1200)), "hz": int(v.get("hz", 60))}
         elif kind == "head":
             head = v.get("mounted") == "1"

@@ -10,7 +10,7 @@ namespace Link.Tests;
 public sealed class ChecksTests
 {
     const string Glasses = "usb vid=35CA pid=1101 name=\"DORVIVIA Pro\" driver=WinUSB problem=0 instance=USB\\VID_35CA&PID_1101\\0001";
-    const string Display = "display name=\"VITURE\" width=3840 height=1200 hz=60 adapter=\"NVIDIA GeForce RTX 4070\"";
+    const string Display = "display name=\"DORVIVIA\" width=3840 height=1200 hz=60 adapter=\"NVIDIA GeForce RTX 4070\"";
     readonly string _dir = Directory.CreateTempSubdirectory("checkstest").FullName;
     string DeviceFile => Path.Combine(_dir, "devices.txt");
     string Manifest => Path.Combine(_dir, "runtime.json");
@@ -62,7 +62,7 @@ public sealed class ChecksTests
         var s = await hub.CallAsync<AppService.RuntimeSnapshotDto>("runtime.snapshot", true);
         Assert.Equal((Manifest, Manifest, true), (s.ActiveManifestPath, s.VitureManifestPath, s.VitureIsActive));
         var r = Assert.Single(s.Runtimes);
-        Assert.Equal(("Viture", "DORVIVIA Runtime", "1.2.3", true, false, true, true),
+        Assert.Equal(("Dorvivia", "DORVIVIA Runtime", "1.2.3", true, false, true, true),
             (r.Vendor, r.DisplayName, r.Version, r.IsActive, r.IsRegistered, r.ManifestExists, r.ServiceExists));
 
         Runtime("SteamVR");
@@ -91,11 +91,11 @@ public sealed class ChecksTests
     [Theory]
     [InlineData("--xr-adapter", "Intel(R) UHD Graphics 770")]
     [InlineData("--xr-adapter-list", "\\\\.\\DISPLAY1  NVIDIA GeForce RTX 4070  (discrete, primary)\n    DELL U2720Q\n" +
-        "\\\\.\\DISPLAY2  Intel(R) UHD Graphics 770  (integrated)\n    VITURE  [glasses]\nXR adapter: Intel(R) UHD Graphics 770\n")]
+        "\\\\.\\DISPLAY2  Intel(R) UHD Graphics 770  (integrated)\n    DORVIVIA  [glasses]\nXR adapter: Intel(R) UHD Graphics 770\n")]
     public void AdapterOneShots_PrintOnStdoutAndExit(string arg, string expected)
     {
         Devices(Glasses, "display name=\"DELL U2720Q\" width=3840 height=2160 hz=60 adapter=\"NVIDIA GeForce RTX 4070\"",
-            "display name=\"VITURE\" width=1920 height=1200 hz=60 adapter=\"Intel(R) UHD Graphics 770\"");
+            "display name=\"DORVIVIA\" width=1920 height=1200 hz=60 adapter=\"Intel(R) UHD Graphics 770\"");
         var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "LiquidHubBackend"), arg) { RedirectStandardOutput = true };
         psi.Environment["LINK_DEVICE_FILE"] = DeviceFile;
         using var p = Process.Start(psi)!;
@@ -161,7 +161,7 @@ public sealed class ChecksTests
     public async Task GlassesChecks_ReadTheUsbDeviceAndItsDisplay(bool glasses, int problem, string? mode, string expected)
     {
         using var hub = await Start(glasses ? Glasses.Replace("problem=0", "problem=" + problem) : "",
-            mode is null ? "" : $"display name=\"VITURE\" {mode} adapter=\"NVIDIA GeForce RTX 4070\"");
+            mode is null ? "" : $"display name=\"DORVIVIA\" {mode} adapter=\"NVIDIA GeForce RTX 4070\"");
         Assert.Equal(expected, await Statuses(hub, "glasses.usb", "glasses.display"));
     }
 

@@ -13,7 +13,7 @@ namespace Link.Tests;
 public sealed class DevicesTests : IDisposable
 {
     const string G = "usb vid=35CA pid=1101 name=\"DORVIVIA Pro\" driver=WinUSB problem=0 instance=USB\\VID_35CA&PID_1101\\0001";
-    const string D = "display name=\"VITURE\" width=3840 height=1200 hz=60 adapter=\"NVIDIA GeForce RTX 4070\"";
+    const string D = "display name=\"DORVIVIA\" width=3840 height=1200 hz=60 adapter=\"NVIDIA GeForce RTX 4070\"";
     readonly string _dir = Directory.CreateTempSubdirectory("devicestest").FullName;
     Process? _runtime;
 

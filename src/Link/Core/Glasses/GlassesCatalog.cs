@@ -1,5 +1,6 @@
 using Link.Core.Hosts;
 using Link.Core.Localization;
+using Link.Core.WebXr;
 
 namespace Link.Core.Glasses;
 
@@ -25,7 +26,7 @@ public static class GlassesCatalog
     /// <summary>The glasses' display among the PC's displays, matched the way the devices page matches it: by
     /// name, or a 1200-high panel in 2D or 3D width.</summary>
     public static DisplayInfo? FindDisplay(IEnumerable<DisplayInfo> displays)
-        => displays.FirstOrDefault(x => x.FriendlyName.Contains("VITURE", StringComparison.OrdinalIgnoreCase)
+        => displays.FirstOrDefault(x => XrAdapter.IsGlassesMonitor(x.FriendlyName)
                                         || (x.Height == 1200 && (x.Width == 1920 || x.Width == 3840)));
 
     /// <summary>The connected glasses among the USB devices: this vendor, a known controller PID, present, and

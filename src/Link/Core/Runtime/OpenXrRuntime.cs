@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 namespace Link.Core.Runtime;
 
 /// <summary>Who made an OpenXR runtime, told from its manifest; sent over RPC by name.</summary>
-public enum RuntimeVendor { Other, Viture, SteamVR, WindowsMixedReality, Meta, Varjo, Pico, VirtualDesktop, Monado }
+public enum RuntimeVendor { Other, Dorvivia, SteamVR, WindowsMixedReality, Meta, Varjo, Pico, VirtualDesktop, Monado }
 
 /// <summary>One OpenXR runtime as its manifest JSON and the system's registration describe it.</summary>
 public sealed record OpenXrRuntime(
@@ -18,7 +18,7 @@ public sealed record OpenXrRuntime(
     // Name fragments, matched against the runtime's name and its library's file name.
     static readonly (string Fragment, RuntimeVendor Vendor)[] Makers =
     {
-        ("viture", RuntimeVendor.Viture), ("dorvivia", RuntimeVendor.Viture),
+        ("dorvivia", RuntimeVendor.Dorvivia),
         ("steamvr", RuntimeVendor.SteamVR), ("vrclient", RuntimeVendor.SteamVR),
         ("mixedreality", RuntimeVendor.WindowsMixedReality), ("mixed reality", RuntimeVendor.WindowsMixedReality),
         ("oculus", RuntimeVendor.Meta), ("meta", RuntimeVendor.Meta), ("varjo", RuntimeVendor.Varjo),

@@ -32,7 +32,7 @@ public sealed record RuntimeSnapshot(
             .ToList();
         // Where the brand runtime is registered more than once, the active one, else one whose
         // manifest is still there, is the one the hub works with.
-        var brand = runtimes.Where(r => r.Vendor == RuntimeVendor.Viture)
+        var brand = runtimes.Where(r => r.Vendor == RuntimeVendor.Dorvivia)
             .OrderByDescending(r => r.IsActive).ThenByDescending(r => r.ManifestExists).FirstOrDefault();
         return new RuntimeSnapshot(active, RuntimeSwitcher.Previous, runtimes, brand);
     }

@@ -57,7 +57,7 @@ public static class XrAdapter
 
     /// <summary>The glasses show up as a monitor carrying the brand's name.</summary>
     internal static bool IsGlassesMonitor(string name) =>
-        name.Contains("VITURE", StringComparison.OrdinalIgnoreCase) || name.Contains("DORVIVIA", StringComparison.OrdinalIgnoreCase);
+        name.Contains("DORVIVIA", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Integrated GPUs by their marketing names: Intel's (but the Arc A-series cards), AMD's
     /// "Radeon Graphics" and "Radeon 780M"-style parts, Qualcomm's Adreno. NVIDIA is always discrete.</summary>
