@@ -3,8 +3,9 @@
 
 Start: python3 stubs/runtime.py [--log PATH] [--version 2.4.0], or let the hub start it from a manifest
 (XR_RUNTIME_JSON). Serves the runtime tool pipe (Unix socket $TMPDIR/CoreFxPipe_dorvivia-runtime-tools: status,
-clients, to2d, framedump, stop, event, crash; `connect` keeps an XR client), writes the service log and render-log
-blocks, sees the glasses in $LINK_DEVICE_FILE. Details: README, "The XR runtime stand-in".
+clients, to2d, framedump, stop, event, crash; `connect` keeps an XR client, whose `frames` lines give the figures of
+its render-log blocks), writes the service log and render-log blocks, sees the glasses in $LINK_DEVICE_FILE.
+Details: README, "The XR runtime stand-in".
 """
 import json, os, random, re, socket, socketserver, sys, tempfile, threading, time
 from datetime import datetime
@@ -22,7 +23,7 @@ FALLBACK = float(os.environ.get("LINK_RUNTIME_FALLBACK_S", "30"))
 VID = 0x35CA
 
 lock = threading.RLock()
-clients = {}          # id -> {name, api, pid, since, session}
+clients = {}          # id -> {name, api, pid, since, session, frames: its last report}
 state = {"glasses": None, "firmware": None, "direct": False, "idle": None, "seq": 0, "frames": 0,
          "dumps": [], "dumpn": 0, "pose": None}
 
@@ -158,9 +159,12 @@ class Handler(socketserver.StreamRequestHandler):
         reason = "lost"
         for more in self.rfile:
             try:
-                if json.loads(more).get("cmd") == "disconnect":
-                    reason = json.loads(more).get("reason") or "exit"
+                msg = json.loads(more)
+                if msg.get("cmd") == "disconnect":
+                    reason = msg.get("reason") or "exit"
                     break
+                if msg.get("cmd") == "frames":
+                    with lock: clients[cid]["frames"] = msg
             except ValueError:
                 pass
         with lock:
@@ -171,25 +175,29 @@ class Handler(socketserver.StreamRequestHandler):
 
 
 def render_block(c, hz):
+    # The client's own last report (a client that has not reported yet has no figures to write). The panel shows
+    # at most hz frames a second: each refresh without a new frame is late, each frame over hz is dropped.
+    f = c.get("frames")
+    if not f: return
     state["seq"] += 1
-    fps = round(hz * random.uniform(0.93, 1.0), 1)
-    late = max(0, int(hz - fps))
+    fps = round(min(float(f["fps"]), hz), 1)
+    late, drops = int(round(hz - fps)), max(0, int(round(float(f["fps"]) - hz)))
     state["frames"] += int(fps)
     lines = ["renderlog begin seq=%d frames_total=%d" % (state["seq"], state["frames"]),
              "renderlog App | Info | name = %s" % c["name"],
              "renderlog App | Frames | fps = %s" % fps, "renderlog App | Frames | late = %d" % late]
-    def ms(key, base):
-        a = base * random.uniform(0.9, 1.1)
-        lines.append("renderlog %s = avg %.2f min %.2f max %.2f" % (key, a, a * 0.8, a * 1.6))
-    ms("App | Cost | frame", 1000.0 / hz * 0.6); ms("App | Cost | cpu", 1000.0 / hz * 0.35)
-    drops = 1 if random.random() < 0.1 else 0
+    def ms(key, a, lo, hi):
+        lines.append("renderlog %s = avg %.2f min %.2f max %.2f" % (key, a, lo, hi))
+    ms("App | Cost | frame", *f["frame"]); ms("App | Cost | cpu", *f["cpu"])
     lines += ["renderlog Warp | Frames | drawn = %d" % hz, "renderlog Warp | Frames | onTime = %d" % (hz - late),
               "renderlog Warp | Frames | late = %d" % late, "renderlog Warp | Frames | dropped = %d" % drops]
-    ms("Warp | Cost | frame", 1.2)
-    for k, base in (("mid", 24.0), ("top", 20.0), ("bottom", 28.0)): ms("M2P | Latency | " + k, base)
+    # The stand-in's warp and scan-out do no work of their own, so their times are constants.
+    ms("Warp | Cost | frame", 1.2, 1.2, 1.2)
+    for k, a in (("mid", 24.0), ("top", 20.0), ("bottom", 28.0)): ms("M2P | Latency | " + k, a, a, a)
     for n in range(late):
+        # The app draws on the CPU only: a late frame lost its time there.
         lines.append("renderlog late frame=%d slot=%d cpu=%.2f bridge=%.2f gpu=%.2f done=%.2f"
-                     % (state["frames"] - n, n % 3, 9.5, 0.4, 6.1, 17.2))
+                     % (state["frames"] - n, n % 3, f["cpu"][0], 0, 0, f["frame"][0]))
     lines.append("renderlog end")
     for l in lines: log(l)
 

@@ -3,7 +3,9 @@
 
 It connects to the runtime stand-in (stubs/runtime.py) as a client the way CONTRACTS.md describes: one JSON
 line {"cmd":"connect","app":<name>,"pid":<pid>} on the runtime-tool socket (<TMPDIR or /tmp>/CoreFxPipe_...), kept open while it runs, and
-{"cmd":"disconnect"} when it ends cleanly. The app name is its own file name without extension, so a copy
+{"cmd":"disconnect"} when it ends cleanly. Once a second it tells the runtime how it drew over that second:
+{"cmd":"frames","fps":F,"frame":[avg,min,max],"cpu":[avg,min,max]} (frame and CPU time per frame, in ms).
+The app name is its own file name without extension, so a copy
 named LiquidBenchmark(.py) is taken for the benchmark.
 
   testapp.py [--seconds N] [--crash-after S] [--load PCT] [--app NAME]
@@ -12,6 +14,7 @@ named LiquidBenchmark(.py) is taken for the benchmark.
 Environment (read when the option is absent, so a test can steer a program the hub starts):
   TESTAPP_SECONDS      run time; default: until killed (benchmark: until the sweep ends)
   TESTAPP_CRASH_AFTER  seconds after which it crashes (exit 3, no disconnect)
+  TESTAPP_LOAD         the work per frame, in percent (default 100)
   TESTAPP_RUNG_SECONDS benchmark time per rung (default 1.0)
 Exit codes: 0 done, 2 no runtime to connect to, 3 crashed on request, 4 runtime went away.
 """
@@ -52,20 +55,36 @@ def runtime_gone(conn):
         return True
 
 
+def send(conn, message):
+    (conn.write if os.name == "nt" else conn.sendall)((json.dumps(message) + "\n").encode())
+
+
+drawn = []   # (seconds, CPU seconds) of each frame since the last report
+
+
 def frame(load):
     """One frame's worth of work, proportional to the load; returns its duration in seconds."""
-    t = time.perf_counter()
+    t, cpu = time.perf_counter(), time.process_time()
     n = 0
     for i in range(int(2000 * max(load, 1))):
         n += i * i
-    return time.perf_counter() - t
+    drawn.append((time.perf_counter() - t, time.process_time() - cpu))
+    return drawn[-1][0]
+
+
+def report(conn, seconds):
+    """Tells the runtime the frame rate and frame times of the frames drawn over the last `seconds`."""
+    def ms(xs): return [round(1000 * sum(xs) / len(xs), 2), round(1000 * min(xs), 2), round(1000 * max(xs), 2)]
+    send(conn, {"cmd": "frames", "fps": round(len(drawn) / seconds, 1),
+                "frame": ms([f for f, _ in drawn]), "cpu": ms([c for _, c in drawn])})
+    drawn.clear()
 
 
 def main():
     ap = argparse.ArgumentParser()
     ap.add_argument("--seconds", type=float, default=float(os.environ.get("TESTAPP_SECONDS", "0") or 0))
     ap.add_argument("--crash-after", type=float, default=float(os.environ.get("TESTAPP_CRASH_AFTER", "0") or 0))
-    ap.add_argument("--load", type=float, default=100)
+    ap.add_argument("--load", type=float, default=float(os.environ.get("TESTAPP_LOAD", "100") or 100))
     ap.add_argument("--app", default=os.path.splitext(os.path.basename(sys.argv[0]))[0])
     ap.add_argument("--status")
     ap.add_argument("--out")
@@ -75,12 +94,16 @@ def main():
     stop = {"now": False}
     signal.signal(signal.SIGTERM, lambda *_: stop.update(now=True))
     start = time.time()
+    reported = {"at": start}
 
     def tick():
         if a.crash_after and time.time() - start >= a.crash_after:
             os._exit(3)
         if runtime_gone(conn):
             os._exit(4)
+        if drawn and time.time() - reported["at"] >= 1:
+            report(conn, time.time() - reported["at"])
+            reported["at"] = time.time()
         return not stop["now"] and not (a.seconds and time.time() - start >= a.seconds)
 
     if a.out:
@@ -90,7 +113,7 @@ def main():
             frame(a.load / 100.0)
             time.sleep(1 / 60)
     try:
-        (conn.write if os.name == "nt" else conn.sendall)((json.dumps({"cmd": "disconnect"}) + "\n").encode())
+        send(conn, {"cmd": "disconnect"})
         conn.close()
     except OSError:
         pass
@@ -119,6 +142,8 @@ def bench(a, tick):
                 if not tick():
                     return
                 times.append(frame(load / 100.0))
+                # Paced to the panel as the runtime paces an XR app; the rung's rate comes from the frame times.
+                time.sleep(max(0.0, 1 / refresh - times[-1]))
             fps = min(refresh, 1.0 / max(sum(times) / len(times), 1e-6))
             rungs.append({"load": load, "appFps": round(fps, 1), "runtimeAvailable": False, "runtimeFps": None})
             status(i, name, load, round(fps, 1))

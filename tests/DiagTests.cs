@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Link.Backend.Services;
+using Link.Core.Analysis;
 using Link.Core.Runtime;
 using Xunit;
 
@@ -12,7 +13,7 @@ public sealed class DiagTests : IDisposable
     public void Dispose()
     {
         StopRuntime();
-        foreach (var v in new[] { "XR_RUNTIME_JSON", "TESTAPP_CRASH_AFTER", "TESTAPP_RUNG_SECONDS" })
+        foreach (var v in new[] { "XR_RUNTIME_JSON", "TESTAPP_CRASH_AFTER", "TESTAPP_RUNG_SECONDS", "TESTAPP_LOAD" })
             Environment.SetEnvironmentVariable(v, null);
     }
 
@@ -151,6 +152,7 @@ public sealed class DiagTests : IDisposable
     {
         using var hub = await Hub();
         var id = await AddApp(hub, "SceneA");
+        Environment.SetEnvironmentVariable("TESTAPP_LOAD", "20000");   // about 18 frames a second
         var start = await hub.CallAsync<DiagService.RunState>("diag.start", Plan("standard", id));
         Assert.False(start.StartFailed, start.StartError);
         var p = await ProgressUntil(hub, p => p.RenderLogBlocks >= 1);
@@ -181,6 +183,8 @@ public sealed class DiagTests : IDisposable
         Assert.Equal(b.ZipPath, (await hub.CallAsync<DiagService.BundleDto>("diag.lastBundle")).ZipPath);
         var a = await hub.CallAsync<DiagService.AnalysisDto>("diag.reanalyze", b.Directory);
         Assert.Equal(b.Analysis?.Verdict, a.Verdict);
+        // The runtime's figures follow the program: a loaded one is seen drawing slowly.
+        Assert.InRange(SessionAnalysis.TryRead(b.Directory, SessionAnalysis.CurrentVersion)!.Counters["appFpsAvg"], 1, 30);
     }
 
     // A crash ends the run as failed unless the plan restarts the program; either way it is a problem.

@@ -214,14 +214,16 @@ public sealed class PerfTests : IDisposable
     {
         using var hub = await Hub();
         using var runtime = Stub(hub, "runtime.py");
-        using var app = Stub(hub, "testapp.py", "--app", "demo", "--seconds", "30");
+        using var app = Stub(hub, "testapp.py", "--app", "demo", "--seconds", "30", "--load", "20000");
         try
         {
             await hub.CallAsync("perf.log.setSwitch", true);
             await hub.CallAsync("perf.setVisible", true, 0);
             await hub.CallAsync("perf.monitor.start");
             var tick = await TickUntil(hub, t => t.GetProperty("Tiles")[0].GetProperty("Value").GetString() != "—");
-            Assert.NotEqual("—", tick.GetProperty("Tiles")[0].GetProperty("Value").GetString());
+            // A loaded app's own figures: about 18 fps, each frame tens of milliseconds.
+            Assert.InRange(double.Parse(tick.GetProperty("Tiles")[0].GetProperty("Value").GetString()!, CultureInfo.InvariantCulture), 1, 30);
+            Assert.InRange(double.Parse(tick.GetProperty("Tiles")[3].GetProperty("Value").GetString()!, CultureInfo.InvariantCulture), 20, 500);
 
             var capture = await hub.CallAsync<JsonElement>("perf.frames.capture", 3, "look here");
             Assert.True(capture.GetProperty("Ok").GetBoolean());
