@@ -191,7 +191,7 @@ public sealed partial class RecordsService
         // is preferred and the report is analysed only when none can be read.
         var analysis = report is null
             ? SessionAnalyzer.AnalyzeDirectory(directory, imported: imported)
-            : SessionAnalysis.TryRead(directory, 13) ?? SessionAnalyzer.Analyze(report);
+            : SessionAnalysis.TryRead(directory, SessionAnalysis.CurrentVersion) ?? SessionAnalyzer.Analyze(report);
         lock (_gate)
         {
             // Replacing an entry means a reanalysis from the frontend picks up

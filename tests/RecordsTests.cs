@@ -16,7 +16,7 @@ public class RecordsTests
     /// <summary>One session as a diagnostic run leaves it: session.json, render.log (one block a second),
     /// events.jsonl, facts.json.</summary>
     public sealed record Fx(string Id, int Seconds = 20, double Fps = 60, int OnTime = 60, int Dropped = 0,
-        string Outcome = "completed", string Gpu = "NVIDIA GeForce RTX 4070", bool Crash = false, bool Log = true);
+        string Outcome = "completed", string Gpu = "NVIDIA GeForce RTX 4070", bool Crash = false, bool Log = true, string Problem = "app.crash");
 
     static string SessionsOf(string root) => Path.Combine(root, "DORVIVIA", "Liquid", "Sessions");
 
@@ -40,7 +40,7 @@ public class RecordsTests
         File.WriteAllLines(Path.Combine(dir, "render.log"), log);
         var crashMs = new DateTimeOffset(start.AddSeconds(5)).ToUnixTimeMilliseconds();
         File.WriteAllText(Path.Combine(dir, "events.jsonl"), f.Crash
-            ? JsonSerializer.Serialize(new { kind = "runtime", code = "app.crash", epochMs = crashMs, message = "app crashed", isProblem = true }) + "\n" : "");
+            ? JsonSerializer.Serialize(new { kind = "runtime", code = f.Problem, epochMs = crashMs, message = "app crashed", isProblem = true }) + "\n" : "");
         File.WriteAllText(Path.Combine(dir, "session.json"), JsonSerializer.Serialize(new
         {
             schema = 1, id = f.Id, startedUtc = start.ToUniversalTime(), endedUtc = start.AddSeconds(f.Seconds + 1).ToUniversalTime(),
@@ -64,7 +64,8 @@ public class RecordsTests
         return (hub, SessionsOf(root));
     }
 
-    static readonly Fx Good = new("20260101-100000"), Bad = new("20260102-100000", OnTime: 50, Dropped: 3, Crash: true);
+    static readonly Fx Good = new("20260101-100000"), Bad = new("20260102-100000", OnTime: 50, Dropped: 3, Crash: true),
+        Down = new("20260103-100000", Crash: true, Problem: "runtime.down");
 
     [Fact]
     public async Task List_IsNewestFirst_WithTheAnalysisFigures()
@@ -83,12 +84,17 @@ public class RecordsTests
     [Fact]
     public async Task Analyze_AndLoad_FollowTheLanguage()
     {
-        var (hub, sessions) = await Start(Bad);
+        var (hub, sessions) = await Start(Bad, Down);
         using var _ = hub;
         var dir = Path.Combine(sessions, Bad.Id);
         var a = await hub.CallAsync<RecordsService.AnalysisDto>("records.analyze", dir, false);
         Assert.Equal("Issues", a.Verdict);
         Assert.Contains(a.Issues, f => f.Code == "app.crash" && f.Times.SequenceEqual(new[] { 5.0 }) && f.Title == "App crashed");
+        // A runtime that stopped is an issue too; a reading stored by an older analyzer is redone.
+        var down = Path.Combine(sessions, Down.Id);
+        File.WriteAllText(Path.Combine(down, "analysis.json"), $$"""{"analyzerVersion":{{SessionAnalysis.CurrentVersion - 1}},"verdict":"Healthy"}""");
+        Assert.Contains((await hub.CallAsync<RecordsService.DetailDto>("records.load", down, false)).Analysis.Issues,
+            f => f.Code == "runtime.down" && f.Title == "Runtime stopped");
         var en = await hub.CallAsync<RecordsService.DetailDto>("records.load", dir, false);
         Assert.True(en.HasRenderLog);
         Assert.Equal("Completed", en.OutcomeText);

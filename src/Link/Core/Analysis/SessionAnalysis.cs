@@ -9,7 +9,7 @@ namespace Link.Core.Analysis;
 public sealed class SessionAnalysis
 {
     /// <summary>Bumped whenever the rules change; readers ask for a minimum and reanalyse older files.</summary>
-    public const int CurrentVersion = 13;
+    public const int CurrentVersion = 14;
     const string FileName = "analysis.json";
 
     static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)

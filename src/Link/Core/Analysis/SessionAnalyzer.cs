@@ -44,6 +44,7 @@ public static class SessionAnalyzer
         var crashes = eventTimes("app.crash").ToList();
         var unplugs = eventTimes("glasses.detach").ToList();
         if (crashes.Count > 0) add("app.crash", FindingSeverity.Critical, crashes, crashes.Count);
+        if (eventTimes("runtime.down").ToList() is { Count: > 0 } downs) add("runtime.down", FindingSeverity.Critical, downs, downs.Count);
         if (eventTimes("compositor.stall").ToList() is { Count: > 0 } stalls) add("runtime.stall", FindingSeverity.Warning, stalls, stalls.Count);
         if (eventTimes("ptp.step").ToList() is { Count: > 0 } steps) add("clock.ptpStep", FindingSeverity.Warning, steps, steps.Count);
         if (unplugs.Count > 0) add("glasses.unplugged", FindingSeverity.Info, unplugs, unplugs.Count);
