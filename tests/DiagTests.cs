@@ -188,15 +188,18 @@ public sealed class DiagTests : IDisposable
     }
 
     // A crash ends the run as failed unless the plan restarts the program; either way it is a problem.
+    // The benchmark's too, though its path ends the run apart from the standard one.
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task Run_ProgramCrash(bool restart)
+    [InlineData(false, false)]
+    [InlineData(true, false)]
+    [InlineData(false, true)]
+    public async Task Run_ProgramCrash(bool restart, bool bench)
     {
         using var hub = await Hub();
-        var id = await AddApp(hub, "Crashy");
+        var id = bench ? null : await AddApp(hub, "Crashy");
+        if (bench) await hub.CallAsync("programs.set", "benchmark", App(hub, "LiquidBenchmark"));
         Environment.SetEnvironmentVariable("TESTAPP_CRASH_AFTER", "1.5");
-        var start = await hub.CallAsync<DiagService.RunState>("diag.start", Plan("standard", id, restartApp: restart));
+        var start = await hub.CallAsync<DiagService.RunState>("diag.start", Plan(bench ? "benchmark" : "standard", id, restartApp: restart));
         Assert.False(start.StartFailed, start.StartError);
         if (restart)
         {

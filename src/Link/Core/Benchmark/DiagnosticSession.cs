@@ -217,7 +217,12 @@ public sealed class DiagnosticSession
                     // The benchmark ends itself: its envelope is the result, a crash or a missing one a failure.
                     Pump(tail);
                     var env = Path.Combine(benchDir!, "benchmark.json");
-                    if (_proc!.ExitCode != 0) throw new InvalidOperationException(L.F("session.failure.crashed", _program.Name, _proc.ExitCode));
+                    if (_proc!.ExitCode != 0)
+                    {
+                        var why = L.F("session.failure.crashed", _program.Name, _proc.ExitCode);
+                        Note("app.crash", why, true);
+                        throw new InvalidOperationException(why);
+                    }
                     if (BenchmarkEnvelope.TryLoad(env) is null) throw new InvalidOperationException(L.T("session.failure.noResults"));
                     Record.Benchmarks.Add(File.ReadAllText(env));
                     break;
