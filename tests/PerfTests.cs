@@ -30,9 +30,10 @@ public sealed class PerfTests : IDisposable
     static string Line(DateTime local, string message) =>
         local.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + " " + message;
 
-    static string[] Block(DateTime local, int seq, double fps, double m2p, int dropped = 0, int frames = 90) =>
+    static string[] Block(DateTime local, int seq, double fps, double m2p, int dropped = 0, int frames = 90, string? app = null) =>
     [
         Line(local, $"renderlog begin seq={seq} frames_total={frames}"),
+        .. app is null ? [] : new[] { Line(local, $"renderlog App | Info | name = {app}") },
         Line(local, $"renderlog App | Frames | fps = {fps}"),
         Line(local, "renderlog App | Cost | frame = avg 5.5 min 3 max 9"),
         Line(local, "renderlog Warp | Frames | drawn = 60"),
@@ -76,7 +77,7 @@ public sealed class PerfTests : IDisposable
         await hub.CallAsync("perf.setVisible", true, 0);
         Assert.True((await hub.CallAsync<JsonElement>("perf.monitor.start")).GetProperty("IsRunning").GetBoolean());
         var t0 = DateTime.Now;
-        Append(hub, Block(t0, 1, 60, 12).Concat(Block(t0.AddSeconds(1), 2, 60, 45, dropped: 3))
+        Append(hub, Block(t0, 1, 60, 12, app: "Early").Concat(Block(t0.AddSeconds(1), 2, 60, 45, dropped: 3))
             .Append(Line(t0.AddSeconds(1), "event ptp.step problem offset=3ms")));
 
         var tick = await TickUntil(hub, t => t.GetProperty("Events").GetArrayLength() == 1);
@@ -96,6 +97,8 @@ public sealed class PerfTests : IDisposable
         Assert.Single(moment.GetProperty("Moment").GetProperty("LateFrames").EnumerateArray());
         Assert.Contains(moment.GetProperty("Log").EnumerateArray(), l => l.GetProperty("Kind").GetString() == "problem");
 
+        // One app was connected before the capture, the other during it: the saved plan names both.
+        Append(hub, [Line(t0.AddSeconds(2), "event client.connect info app=Late api=d3d11 pid=42")]);
         var stopped = await hub.CallAsync<JsonElement>("perf.monitor.stop");
         Assert.True(stopped.GetProperty("State").GetProperty("HasCapture").GetBoolean());
         var saved = await hub.CallAsync<JsonElement>("perf.monitor.save");
@@ -106,6 +109,7 @@ public sealed class PerfTests : IDisposable
         Assert.True(File.Exists(dir + ".zip"));
         var session = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "session.json"))).RootElement;
         Assert.Equal("monitor", session.GetProperty("plan").GetProperty("kind").GetString());
+        Assert.Equal("Early, Late", session.GetProperty("plan").GetProperty("programName").GetString());
         Assert.Equal("1.2.3", session.GetProperty("runtime").GetProperty("version").GetString());
         Assert.Equal(System.Runtime.InteropServices.RuntimeInformation.OSDescription, session.GetProperty("device").GetProperty("os").GetString());
         var events = File.ReadAllLines(Path.Combine(dir, "events.jsonl")).Select(l => JsonDocument.Parse(l).RootElement).ToList();
