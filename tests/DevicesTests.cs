@@ -58,9 +58,9 @@ public sealed class DevicesTests : IDisposable
     }
 
     /// <summary>Starts the runtime stand-in on the hub's data root and waits until it answers.</summary>
-    async Task StartRuntime()
+    async Task StartRuntime(string args = "")
     {
-        _runtime = Process.Start(new ProcessStartInfo("python3", Path.Combine(TestHub.StubsDir, "runtime.py")) { RedirectStandardError = true });
+        _runtime = Process.Start(new ProcessStartInfo("python3", Path.Combine(TestHub.StubsDir, "runtime.py") + args) { RedirectStandardError = true });
         for (var i = 0; i < 50 && Ask("{\"cmd\":\"status\"}") is null; i++) await Task.Delay(100);
     }
 
@@ -243,5 +243,28 @@ public sealed class DevicesTests : IDisposable
         await Pushed(hub, s => s.State.Code.StartsWith("ready"), 40000);
         Assert.Equal(2, ServiceLog(hub).Split("service start").Length - 1);
         Assert.Contains("bringing it back", File.ReadAllText(Path.Combine(hub.DataRoot, "DORVIVIA", "Liquid", "Logs", "hub.log")));
+    }
+
+    [Fact]
+    public async Task Recovery_LeavesARuntimeThatAnswersAlone()
+    {
+        Devices(G, D);
+        Manifest();
+        // The last run ended uncleanly: its service log ends on its start.
+        var root = Directory.CreateTempSubdirectory("hubtest").FullName;
+        var log = Path.Combine(root, "DORVIVIA", "Runtime", "logs", "service.log");
+        Directory.CreateDirectory(Path.GetDirectoryName(log)!);
+        File.WriteAllText(log, DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-dd HH:mm:ss.fff") + " service start version=2.4.0\n");
+        using var hub = await TestHub.StartAsync(dataRoot: root);
+        while ((await hub.CallAsync<HealthService.HealthSnapshot>("health.get")).State.Code != "reconnecting") await Task.Delay(50);
+        // Up again before the keeper's first look, just after a measurement and with no word in that log (as
+        // after a keeper's start the health has not seen): the health's own next look comes 3 s later, after
+        // the recovery's first wait of 2 s.
+        await hub.CallAsync("health.refresh");
+        await StartRuntime(" --log " + Path.Combine(_dir, "other.log"));
+        await Pushed(hub, s => s.State.Code.StartsWith("ready"));
+        await Task.Delay(2000);
+        Assert.False(_runtime!.HasExited);
+        Assert.DoesNotContain("[recovery]", File.ReadAllText(Path.Combine(root, "DORVIVIA", "Liquid", "Logs", "hub.log")));
     }
 }

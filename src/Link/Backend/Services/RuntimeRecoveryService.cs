@@ -54,6 +54,10 @@ public sealed class RuntimeRecoveryService(HubState state) : IHubService
             try
             {
                 if (FirmwareService.Instance?.Busy == true || RuntimeConnection.Instance.Paused) return;
+                // "reconnecting" may date from before a start the keeper has just made: measure again, so that a
+                // runtime that answers is left alone.
+                state.Health.Refresh();
+                if (state.Health.Current.Code != "reconnecting") return;
                 _attempts++;
                 _lastTry = now;
                 _shown = HealthState.Make("recovering", HealthLevel.Info, HealthRepair.Automatic, true, false, _attempts.ToString());
