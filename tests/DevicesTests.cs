@@ -137,6 +137,17 @@ public sealed class DevicesTests : IDisposable
         if (code == "device-error") Assert.Equal(new[] { "43" }, s.State.Args);
     }
 
+    [Theory]
+    [InlineData("Intel(R) Arc(TM) Graphics")]
+    [InlineData("AMD Radeon(TM) 780M")]
+    public async Task Health_TellsOfTheIntegratedPort_WhenTheDiscreteGpuHasPorts(string integrated)
+    {
+        Devices(G, D.Replace("NVIDIA GeForce RTX 4070", integrated), "display name=\"DELL\" width=2560 height=1440 hz=60 adapter=\"NVIDIA GeForce RTX 4070\"");
+        using var hub = await TestHub.StartAsync();
+        var s = await hub.CallAsync<HealthService.HealthSnapshot>("health.refresh");
+        Assert.Equal(new HealthService.IntegratedPortDto(integrated, "NVIDIA GeForce RTX 4070"), s.IntegratedPort);
+    }
+
     [Fact]
     public async Task Session_PushesHealth_ListsClients_AndTo2dOnlyWhenPromised()
     {

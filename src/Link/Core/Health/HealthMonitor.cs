@@ -5,6 +5,7 @@ using Link.Core.Glasses;
 using Link.Core.Hosts;
 using Link.Core.Logs;
 using Link.Core.Runtime;
+using Link.Core.WebXr;
 
 namespace Link.Core.Health;
 
@@ -215,9 +216,9 @@ public sealed class HealthMonitor : IDisposable
         }
         if (f.Status?["glassesOpen"]?.GetValue<bool>() == false) return Make("page-glasses", HealthLevel.Info, HealthRepair.None, false);
         if (f.Display is null && !f.DirectMode) return Make("no-display", HealthLevel.Warning, HealthRepair.User, true);
-        if (f.HagsOn) return f.HagsOff
-            ? Make("hags-restart", HealthLevel.Warning, HealthRepair.User, true, true)
-            : Make("hags-on", HealthLevel.Warning, HealthRepair.User, true, true);
+        // HAGS switched off waits for a restart of Windows: HwSchMode no longer says 2, so HagsOn is false by then.
+        if (f.HagsOff) return Make("hags-restart", HealthLevel.Warning, HealthRepair.User, true, true);
+        if (f.HagsOn) return Make("hags-on", HealthLevel.Warning, HealthRepair.User, true, true);
         if (f.SessionActive)
         {
             var fg = f.Clients.FirstOrDefault(c => c.Foreground);
@@ -292,10 +293,8 @@ public sealed class HealthMonitor : IDisposable
         return displays.Any(d => d.AdapterName == discrete) ? ((adapter, discrete), null) : (null, (adapter, discrete));
     }
 
-    static bool IsIntegrated(string gpu)
-        => gpu.Contains("Intel", StringComparison.OrdinalIgnoreCase) && !gpu.Contains("Arc", StringComparison.OrdinalIgnoreCase)
-           || gpu.Contains("Radeon", StringComparison.OrdinalIgnoreCase) && gpu.Contains("Graphics", StringComparison.OrdinalIgnoreCase)
-              && !gpu.Contains(" RX", StringComparison.OrdinalIgnoreCase);
+    // An adapter of unknown kind counts as discrete, as before.
+    static bool IsIntegrated(string gpu) => XrAdapter.IsIntegrated(gpu) == true;
 
     // A session of the hub's own XR page comes from a program in the hub's install folder.
     static bool IsHubOwn(int pid)
