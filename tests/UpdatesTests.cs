@@ -235,6 +235,7 @@ public class UpdatesTests
         feed.Manifest("webspace", "2.0.0", new { all = new { url = "w.zip" } }, new { app = needsApp });
         using var hub = await Start();
         Zip(Path.Combine(WebspacePlugin.DownloadDir, "webspace-1.0.0.zip"), "1.0.0");
+        Assert.Equal("1.0.0", (await hub.CallAsync<PluginsService.PluginsState>("plugins.refresh")).Version);
 
         await hub.CallAsync("plugins.checkUpdate");
         var page = await hub.CallAsync<PluginsService.PluginsState>("plugins.refresh");

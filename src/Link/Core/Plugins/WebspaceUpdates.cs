@@ -13,7 +13,7 @@ public static class WebspaceUpdates
     const string Prefix = "webspace-", Suffix = ".zip";
     static int _generation;
 
-    /// <summary>Changes whenever a new package lands, so the Plugins page knows to look again.</summary>
+    /// <summary>Changes whenever a new package lands or a sweep deletes one, so the Plugins page knows to look again.</summary>
     public static int Generation => Volatile.Read(ref _generation);
 
     public static void Touch() => Interlocked.Increment(ref _generation);
@@ -37,7 +37,12 @@ public static class WebspaceUpdates
         => version == null ? 0
             : Remove(dir, f => VersionOf(f) is { } v && WebspacePlugin.VersionComparer.Instance.Compare(v, version) <= 0);
 
-    static int Remove(string dir, Func<string, bool> drop) => UpdateDownloads.RemoveFiles(dir, Prefix + "*", drop);
+    static int Remove(string dir, Func<string, bool> drop)
+    {
+        var removed = UpdateDownloads.RemoveFiles(dir, Prefix + "*", drop);
+        if (removed > 0) Touch();
+        return removed;
+    }
 
     /// <summary>
     /// Nothing to fetch when the feed's version is no newer than both what is installed and what the Hub
