@@ -33,6 +33,9 @@ public sealed partial class RecordsService
     /// that empties both caches.
     /// </summary>
     private string _cacheLanguage = L.Language;
+    /// <summary>The packs counted when the caches were last emptied: a pack rewrites its session folder
+    /// (BundleBuilder), so a later one empties both.</summary>
+    private int _cachePacks = BundleBuilder.Packs;
     private readonly object _gate = new();
 
     public const int MaxOverlay = 3;
@@ -43,19 +46,20 @@ public sealed partial class RecordsService
         _store = new SessionStore(_state.SessionsRoot);
     }
 
-    /// Whatever we present follows the current language. The cache is reset wholesale
-    /// on change — it's small and can't distinguish which keys were in each report.
+    /// Whatever we present follows the current language and the folders as packed last. The cache
+    /// is reset wholesale on change — it's small and can't distinguish which keys were in each report.
     private void CheckLanguage()
     {
         // The compare and both clears happen under one lock, so no reader sees the new language
         // paired with entries built in the old one.
         lock (_gate)
         {
-            if (_cacheLanguage == L.Language)
+            if (_cacheLanguage == L.Language && _cachePacks == BundleBuilder.Packs)
             {
                 return;
             }
             _cacheLanguage = L.Language;
+            _cachePacks = BundleBuilder.Packs;
             _cache.Clear();
             _analyses.Clear();
         }
@@ -221,8 +225,8 @@ public sealed partial class RecordsService
     public Task<AnalysisDto> Analyze(string directory, bool imported) =>
         Task.Run(() => Dto(AnalysisFor(directory, imported, null)));
 
-    /// <summary>Loaded, parsed and laid out. Cached per directory — a session is
-    /// immutable except for analysis.json, which nothing here rewrites.</summary>
+    /// <summary>Loaded, parsed and laid out. Cached per directory until a pack rewrites
+    /// a session folder (see CheckLanguage).</summary>
     private SessionReport Load(string directory, bool imported)
     {
         // The language is checked first, so a report cached under the old language is never handed

@@ -185,6 +185,13 @@ public sealed class DiagTests : IDisposable
         Assert.Equal(b.Analysis?.Verdict, a.Verdict);
         // The runtime's figures follow the program: a loaded one is seen drawing slowly.
         Assert.InRange(SessionAnalysis.TryRead(b.Directory, SessionAnalysis.CurrentVersion)!.Counters["appFpsAvg"], 1, 30);
+
+        // A repack rewrites the folder, and the records read it afresh.
+        foreach (var note in new[] { "slow", "slow, repacked" })
+        {
+            await hub.CallAsync("diag.pack", note, true, null, false);
+            Assert.EndsWith(note, (await hub.CallAsync<RecordsService.DetailDto>("records.load", b.Directory, false)).NoteText);
+        }
     }
 
     // A crash ends the run as failed unless the plan restarts the program; either way it is a problem.

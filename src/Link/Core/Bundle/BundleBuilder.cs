@@ -23,6 +23,10 @@ public sealed record BundleResult(string Directory, string ZipPath, long ZipByte
 public sealed class BundleBuilder(IDeviceHost host, LinkSettings settings)
 {
     static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+    static int _packs;
+
+    /// <summary>Changes whenever a pack has written a session folder, so readers that keep one know to read it again.</summary>
+    public static int Packs => Volatile.Read(ref _packs);
 
     public BundleResult Build(SessionRecord record, RuntimeSnapshot runtime, IReadOnlyDictionary<string, CheckResult>? checks,
         IReadOnlyList<string> logTail, string? note, UserFeedback? feedback)
@@ -109,6 +113,7 @@ public sealed class BundleBuilder(IDeviceHost host, LinkSettings settings)
         SessionAnalysis? analysis = null;
         try { analysis = SessionAnalyzer.AnalyzeDirectory(dir, imported: false); }
         catch (Exception ex) { HubLog.Write("diag", "analysis failed: " + ex.Message); }
+        Interlocked.Increment(ref _packs);
 
         var zip = dir + ".zip";
         File.Delete(zip);
