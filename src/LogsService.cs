@@ -13,6 +13,8 @@ namespace Link.Backend.Services;
 public sealed class LogsService
 {
     HubState hub;
+    // The single-run guard: exports (window, tray, help) run one at a time, as two at once pick the same zip name.
+    readonly object _exporting = new();
 
     public LogsService(HubState state) => hub = state;
 
@@ -55,7 +57,7 @@ public sealed class LogsService
         var checks = hub.Services.OfType<DevicesService>().First().LastEndUserResults;
         // The token only stops the work before it starts; once the export is running it is not
         // passed on.
-        var result = await Task.Run(() => LogExport.Export(hub.Host, hub.Settings, hub.CheckContext.Runtime, hub.Health, checks, range), ct);
+        var result = await Task.Run(() => { lock (_exporting) return LogExport.Export(hub.Host, hub.Settings, hub.CheckContext.Runtime, hub.Health, checks, range); }, ct);
         AnalyticsService.Current?.Event("diagnostics:log_export", new JsonObject
         {
             ["range"] = range.AnalyticsName,

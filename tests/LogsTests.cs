@@ -72,6 +72,16 @@ public class LogsTests
     }
 
     [Fact]
+    public async Task Export_ThreeAtOnce_RunOneAtATime()
+    {
+        using var hub = await TestHub.StartAsync();
+        Append(LinkPaths.LinkLog, Enumerable.Repeat(Line(TimeSpan.FromMinutes(1), "[x] a log long enough for the exports to overlap"), 30_000).ToArray());
+        var dtos = await Task.WhenAll(Enumerable.Range(0, 3).Select(_ => hub.CallAsync<LogsService.ExportDto>("logs.export", null, true)));
+        // None collided, and the last one's hub log tells of the two exports before it.
+        Assert.Single(dtos, d => dtos.Count(o => ZipText(d.ZipPath).Contains(o.ZipPath)) == 2);
+    }
+
+    [Fact]
     public async Task TrayExport_WithoutConsent_SendsTheUserToSettings_WithConsent_ExportsAndToasts()
     {
         using var hub = await TestHub.StartAsync();
