@@ -1118,9 +1118,10 @@ public sealed class FirmwareService : IHubService, IDisposable {
 	/// <summary>Takes the glasses from the runtime, reads them, and hands them back.</summary>
 	private async Task<ChildResult> LendAndReadAsync(int pid) {
 		lock (_state.RuntimeOperationGate) {
-			// During recovery the glasses are not taken. The caller gets an empty result and sees
-			// an unread version.
-			if (_state.Recovery?.IsRecovering ?? false) return default;
+			// During recovery, or once an update has reserved the glasses since the caller's busy
+			// check, the glasses are not taken. The caller gets an empty result and sees an unread
+			// version.
+			if (Busy || (_state.Recovery?.IsRecovering ?? false)) return default;
 			SetProgress(new Progress("checking", null, 0, false, null, null, null));
 			RuntimeConnection.Instance.SetPaused(true);
 		}

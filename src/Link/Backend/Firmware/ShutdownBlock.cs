@@ -116,7 +116,9 @@ internal sealed class ShutdownBlock : IDisposable
     public void Dispose()
     {
         // Posted, not sent, because the window belongs to the worker thread. The join is capped at
-        // two seconds.
+        // two seconds. A window still being made when the constructor stopped waiting is waited
+        // for first, so it is closed too.
+        _ready.Wait();
         if (_hwnd != IntPtr.Zero) PostMessageW(_hwnd, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
         _thread.Join(TimeSpan.FromSeconds(2));
     }
