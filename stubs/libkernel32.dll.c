@@ -1,5 +1,6 @@
 /* Stand-in for Windows' kernel32.dll: the standard-handle calls Program.Main makes to detach the
- * JSON-RPC pipe from the process's standard handles. Handles are the process's own file descriptors.
+ * JSON-RPC pipe from the process's standard handles and close their originals. Handles are the process's own
+ * file descriptors.
  * GetStdHandle tags its answer (fd + STD_TAG) so that stdin, descriptor 0, is never read as "no handle";
  * DuplicateHandle gives back a real, untagged descriptor that .NET's SafeFileHandle can own.
  * GetSystemPowerStatus (LocalWindowsHost.GetPowerInfo) answers from an optional `power ac=<0|1> battery=<0-100>`
@@ -34,11 +35,22 @@ intptr_t GetStdHandle(int which)
     return fd < 0 ? -1 : (intptr_t)fd + STD_TAG;
 }
 
+/* Set once a slot's descriptor holds the file SetStdHandle put there: dup2 has then released the original. */
+static int replaced[3];
+
 int SetStdHandle(int which, intptr_t handle)
 {
     int fd = std_fd(which);
     if (fd < 0) return 0;
-    return dup2(handle_fd(handle), fd) >= 0;
+    return (replaced[fd] = dup2(handle_fd(handle), fd) >= 0);
+}
+
+/* A tagged handle names a standard slot's original: already released once the slot was replaced. */
+int CloseHandle(intptr_t h)
+{
+    int fd = handle_fd(h);
+    if (h >= STD_TAG && fd < 3 && replaced[fd]) return 1;
+    return close(fd) == 0;
 }
 
 intptr_t GetCurrentProcess(void) { return -1; }

@@ -36,6 +36,9 @@ namespace Link.Backend
         private static extern bool DuplicateHandle(IntPtr sourceProcess, IntPtr sourceHandle,
             IntPtr targetProcess, out IntPtr targetHandle, uint desiredAccess, bool inheritHandle, uint options);
 
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr handle);
+
         [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
         private static extern IntPtr CreateFileW(string fileName, uint desiredAccess, uint shareMode,
             IntPtr securityAttributes, uint creationDisposition, uint flagsAndAttributes, IntPtr templateFile);
@@ -86,12 +89,12 @@ namespace Link.Backend
             TaskScheduler.UnobservedTaskException += (_, e) =>
             {
                 HubLog.Write("unobserved", e.Exception.ToString());
-                // When the aggregate wraps exactly one exception, that inner exception is reported
-                // on its own. For example, one faulted task yields its own exception rather than
-                // the AggregateException around it.
+                // When the flattened aggregate wraps exactly one exception, that inner exception is
+                // reported on its own. For example, one faulted task yields its own exception rather
+                // than the AggregateException around it.
                 AnalyticsService.Current?.Exception(
                     e.Exception.Flatten().InnerExceptions.Count == 1
-                        ? e.Exception.InnerException
+                        ? e.Exception.Flatten().InnerException
                         : (Exception)e.Exception,
                     false, false);
             };
@@ -119,7 +122,7 @@ namespace Link.Backend
             }
 
             // The stream owns the duplicate, so disposing it closes only that copy. The original
-            // handle is left open even after the slot is replaced.
+            // handle is closed once the slot is replaced, so no child can inherit it.
             var stream = new FileStream(
                 new Microsoft.Win32.SafeHandles.SafeFileHandle(duplicate, ownsHandle: true),
                 access, bufferSize: 1, isAsync: false);
@@ -132,8 +135,8 @@ namespace Link.Backend
                 IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
             // If NUL cannot be opened, the slot keeps the original handle, and children can still
             // inherit the pipe.
-            if (nul != INVALID_HANDLE_VALUE)
-                SetStdHandle(which, nul);
+            if (nul != INVALID_HANDLE_VALUE && SetStdHandle(which, nul))
+                CloseHandle(original);
 
             return stream;
         }
