@@ -152,6 +152,8 @@ public sealed class RuntimeUpdateService : IHubService, IDisposable
             manifest = _manifest;
             package = _package;
             installer = _installer;
+            // Taken now, so a second request (a double click) no longer finds it ready.
+            _state = "installing";
         }
 
         // what is about to run is the verified package, held open so that it cannot be swapped before the installer starts
@@ -195,6 +197,7 @@ public sealed class RuntimeUpdateService : IHubService, IDisposable
         catch (Exception ex)
         {
             pinned.Dispose();
+            lock (_gate) _state = "ready";
             ComponentPending.Clear(RuntimeUpdates.Dir);
             HubLog.Write(Tag, $"could not start {installer}: {ex.Message}");
             TrackInstallFail("launch", "other", manifest.Version, package);
@@ -476,9 +479,9 @@ public sealed class RuntimeUpdateService : IHubService, IDisposable
             HubLog.Write(Tag, $"downloaded {manifest.Version}: {target}");
             lock (_gate)
             {
-                // Reference comparison: a check that installed a new manifest object, even of the
-                // same version, makes this result stale and it is discarded.
-                if (_manifest != manifest)
+                // A check that found another version or package meanwhile makes this result stale
+                // and it is discarded; the same package found again keeps it.
+                if (_manifest?.Version != manifest.Version || _package?.Sha256 != package.Sha256)
                 {
                     return; // a newer update came in while this one was being downloaded
                 }

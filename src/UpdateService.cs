@@ -288,9 +288,9 @@ public sealed class UpdateService : IHubService, IDisposable
             HubLog.Write("update", "downloaded " + manifest.Version + ": " + target);
             lock (_gate)
             {
-                // A check that found a different version while this ran wins; this file is not
-                // offered for it.
-                if (_manifest != manifest) return; // a newer check replaced this one
+                // A check that found a different version or package while this ran wins; this file
+                // is not offered for it. The same package found again keeps it.
+                if (_manifest?.Version != manifest.Version || _package?.Sha256 != package.Sha256) return;
                 _installer = target;
                 _progress = null;
                 _networkFailures = 0;
@@ -584,6 +584,8 @@ public sealed class UpdateService : IHubService, IDisposable
             if (_state != "ready" || _manifest == null || _package == null || _installer == null)
                 return new InstallResult(false, L.T("lq.update.notReady"));
             (manifest, package, installer) = (_manifest, _package, _installer);
+            // Taken now, so a second request (a double click) no longer finds it ready.
+            _state = "installing";
         }
 
         // The returned stream holds the file open, so what is run is what was just hashed.
@@ -626,6 +628,7 @@ public sealed class UpdateService : IHubService, IDisposable
         catch (Exception e)
         {
             held.Dispose();
+            lock (_gate) _state = "ready";
             // The installer never ran, so the next start must not read a pending install.
             UpdatePending.Clear(LinkPaths.UpdatesDir);
             HubLog.Write("update", "could not start " + installer + ": " + e.Message);
