@@ -13,8 +13,14 @@ public sealed partial class RecordsService
     [JsonRpcMethod("records.fleetCsv")]
     public Task FleetCsv(string path) => Task.Run(() =>
     {
+        // Sessions that fail to load or analyse are left out, as in the fleet view.
         var records = _store.List()
-            .Select(e => new FleetRecord(e.Directory, e.StartedUtc, e.Imported, AnalysisFor(e.Directory, e.Imported, null)))
+            .Select(e =>
+            {
+                try { return new FleetRecord(e.Directory, e.StartedUtc, e.Imported, AnalysisFor(e.Directory, e.Imported, null)); }
+                catch { return null; }
+            })
+            .OfType<FleetRecord>()
             .ToList();
         // Written with a byte order mark so spreadsheet tools read it as UTF-8.
         File.WriteAllText(path, FleetSummary.ToCsv(records), new UTF8Encoding(true));

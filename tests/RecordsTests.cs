@@ -161,6 +161,10 @@ public class RecordsTests
         var onTime = Assert.Single(fleet.Issues, i => i.Code == "warp.onTime");
         Assert.Equal("2 of 2 devices", onTime.CountText);
 
+        // A session that cannot be read (its render log a dangling link) is left out of the CSV as out of the view.
+        var broken = Write(sessions, new Fx("20260106-100000"));
+        File.Delete(Path.Combine(broken, "render.log"));
+        File.CreateSymbolicLink(Path.Combine(broken, "render.log"), Path.Combine(broken, "gone.log"));
         var csv = Path.Combine(sessions, "..", "fleet.csv");
         await hub.CallAsync("records.fleetCsv", csv);
         var bytes = File.ReadAllBytes(csv);
