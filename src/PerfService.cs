@@ -245,14 +245,14 @@ public sealed class PerfService : IHubService, IDisposable
         LiveMonitor? monitor;
         lock (_gate)
         {
-            monitor = _monitor;
+            // The Stop that clears the running capture's timer takes the capture; a second Stop
+            // while the first one is awaiting finds the timer gone and leaves the monitor alone.
+            monitor = _tick is not null ? _monitor : null;
             _tick?.Dispose();
             _tick = null;
         }
 
-        // _running is read outside the lock here. A second Stop still finds it true while the
-        // first one is awaiting, so both can reach monitor.Stop.
-        if (monitor is not null && _running)
+        if (monitor is not null)
         {
             await Task.Run(monitor.Stop);
 
@@ -351,6 +351,8 @@ public sealed class PerfService : IHubService, IDisposable
             // state is reset.
             if (!_hasCapture || _busy) return State();
             monitor = _monitor;
+            // Busy while discarding, so a Save cannot write the capture being thrown away.
+            _busy = true;
         }
 
         if (monitor is not null)
@@ -360,6 +362,7 @@ public sealed class PerfService : IHubService, IDisposable
         {
             _monitor = null;
             _hasCapture = false;
+            _busy = false;
             _status = "";
             return State();
         }
