@@ -157,9 +157,9 @@ public sealed class DevicesService(HubState state)
             foreach (var check in d)
             {
                 // A check that throws is dropped from the results rather than reported, so the
-                // returned list can be shorter than the set of end-user checks.
+                // returned list can be shorter than the set of end-user checks. A cancelled run ends here.
                 try { list.Add((check, await check.RunAsync(settings, ct))); }
-                catch { /* never let one check error break the page */ }
+                catch when (!ct.IsCancellationRequested) { /* never let one check error break the page */ }
             }
             // Replaced only after a full run, so LastEndUserResults never shows a half-finished
             // list; a cancelled run leaves the previous results in place.

@@ -802,6 +802,7 @@ public sealed class GlassesViewService : IHubService, IDisposable
 
     public void Dispose()
     {
+        L.LanguageChanged -= Push;
         _poll?.Dispose();
         // Stopping the loop also restores the system timer resolution in its finally block.
         lock (_gate) StopLoop();

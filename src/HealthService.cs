@@ -176,13 +176,15 @@ public sealed class HealthService : IHubService, IDisposable
     {
         // The push is moved to the thread pool so the code raising Changed never waits on Snapshot
         // or Notify. The Unsafe variant does not carry the raiser's execution context along.
-        ks.Health.Changed += _ => ThreadPool.UnsafeQueueUserWorkItem(_ => Push(), null);
+        ks.Health.Changed += OnChanged;
 
         // Another replenishment (#4.8.2): window activity (#5), runtime clients (#3).
         // 1 c — not to be confused with the legal «window is transparent» trick, but with rails it is worth the changes being heard quickly.
         _timer = new System.Threading.Timer(_ => Push(), null,
             TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
     }
+
+    void OnChanged(HealthState _) => ThreadPool.UnsafeQueueUserWorkItem(_ => Push(), null);
 
     void Push()
     {
@@ -207,8 +209,11 @@ public sealed class HealthService : IHubService, IDisposable
     }
 
     /// <summary>
-    /// Only the timer is stopped. The Changed handler added in Start stays attached, so a Changed
-    /// event after Dispose can still push.
+    /// The timer is stopped and the Changed handler added in Start detached, so nothing pushes after Dispose.
     /// </summary>
-    public void Dispose() => _timer?.Dispose();
+    public void Dispose()
+    {
+        ks.Health.Changed -= OnChanged;
+        _timer?.Dispose();
+    }
 }

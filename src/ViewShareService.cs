@@ -140,15 +140,14 @@ public sealed class ViewShareService : IHubService, IDisposable
             // Permission changes need no seam here — _allow only ever flips
             // through SetAllow, the single owner-intent door.
             NoteStreaming(allowNow);
-        }
 
-        json = JsonSerializer.Serialize(dto);
-        // Poll runs both on the timer thread and inside SetAllow and Disconnect, so this
-        // comparison and write happen outside _gate and two concurrent polls can both push the
-        // same payload.
-        if (json == _lastJson) return;
-        _lastJson = json;
-        _state.Server.Notify("viewShare.changed", dto);
+            // Poll runs both on the timer thread and inside SetAllow and Disconnect, so the
+            // comparison and the push stay under _gate: an older state is never pushed after a newer one.
+            json = JsonSerializer.Serialize(dto);
+            if (json == _lastJson) return;
+            _lastJson = json;
+            _state.Server.Notify("viewShare.changed", dto);
+        }
     }
 
     private void NoteStreaming(bool allowNow)
