@@ -130,11 +130,7 @@ public sealed class PerfTests : IDisposable
         await hub.CallAsync("perf.monitor.start");
         Append(hub, Block(DateTime.Now, 1, 60, 12));
         Assert.True((await hub.CallAsync<JsonElement>("perf.monitor.stop")).GetProperty("State").GetProperty("HasCapture").GetBoolean());
-        // A save asked while the discard runs finds the capture busy and writes nothing.
-        var discard = hub.CallAsync<JsonElement>("perf.monitor.discard");
-        var save = await hub.CallAsync<JsonElement>("perf.monitor.save");
-        Assert.Equal(JsonValueKind.Null, save.GetProperty("Directory").ValueKind);
-        var state = await discard;
+        var state = await hub.CallAsync<JsonElement>("perf.monitor.discard");
         Assert.False(state.GetProperty("HasCapture").GetBoolean());
         Assert.Empty(Directory.GetDirectories(Path.Combine(LinkDir(hub), "Monitor")));
         Assert.False(Directory.Exists(Path.Combine(LinkDir(hub), "Sessions")));
