@@ -93,8 +93,8 @@ namespace Link.Backend
                 // reported on its own. For example, one faulted task yields its own exception rather
                 // than the AggregateException around it.
                 AnalyticsService.Current?.Exception(
-                    e.Exception.Flatten().InnerExceptions.Count == 1
-                        ? e.Exception.Flatten().InnerException
+                    e.Exception.Flatten() is { InnerExceptions.Count: 1 } flat
+                        ? flat.InnerException
                         : (Exception)e.Exception,
                     false, false);
             };
