@@ -375,7 +375,7 @@ public sealed class FirmwareService : IHubService, IDisposable {
 		bool wrote_the_other;
 		// "000_000000" is treated as an unwritten display firmware throughout this file.
 		if (after.AppVersion != marker.Target && after.AppVersion != marker.From
-			&& after.PeripheralVersion is { } p && p != "000_000000") {
+			&& after.PeripheralVersion is { } p && p != FirmwarePackage.BlankDisplay) {
 			wrote_the_other = true;
 		} else {
 			wrote_the_other = false;
@@ -440,7 +440,7 @@ public sealed class FirmwareService : IHubService, IDisposable {
 				HubLog.Write("firmware", "could not read the glasses after the page gave them back");
 				return;
 			}
-			var displayOk = after.PeripheralVersion != "000_000000";
+			var displayOk = after.PeripheralVersion != FirmwarePackage.BlankDisplay;
 			var changed = after.AppVersion != session.AppBefore;
 			HubLog.Write("firmware", $"after the page: app {session.AppBefore ?? "?"} -> {after.AppVersion}, dp {after.PeripheralVersion ?? "?"}");
 			if (!displayOk) {
@@ -1091,7 +1091,7 @@ public sealed class FirmwareService : IHubService, IDisposable {
 			r = await RunChildAsync(["--firmware-info", "--pid", pid.ToString("X4")], null, ct);
 			// An unread version, or a display that is unwritten or unread, gets one more second
 			// before the unplug check.
-			if (r.AppVersion == null || r.PeripheralVersion is null or "000_000000") await Task.Delay(1000, ct);
+			if (r.AppVersion == null || r.PeripheralVersion is null or FirmwarePackage.BlankDisplay) await Task.Delay(1000, ct);
 			if (Lost()) return null;
 			if (r.AppVersion != null) return r;
 			HubLog.Write("firmware", $"reading the glasses failed ({r.Error} {r.Message}), attempt {i + 1}");
@@ -1109,7 +1109,7 @@ public sealed class FirmwareService : IHubService, IDisposable {
 		var r = await LendAndReadAsync(pid);
 		HubLog.Write("firmware", "display check: app " + (r.AppVersion ?? "?") + ", dp " + (r.PeripheralVersion ?? "?"));
 		if (r.AppVersion == null) return "unknown";
-		if (r.PeripheralVersion != "000_000000") return "ok";
+		if (r.PeripheralVersion != FirmwarePackage.BlankDisplay) return "ok";
 		// An unwritten display firmware: marked so the repair is offered.
 		new FirmwareMarker(pid, r.AppVersion, r.AppVersion, null, true, "bundled", "flashing", DateTime.UtcNow, 1).Save();
 		return "broken";
