@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using StreamJsonRpc;
+using Link.Backend.Firmware;
 using Link.Core;
 using Link.Core.Glasses;
 using Link.Core.Hosts;
@@ -711,7 +712,7 @@ public sealed class FirmwareService : IHubService, IDisposable {
 					var failedPhase = flash.FailedPhase ?? -1;
 					// -1 (no phase reported), 4 and 5 count as MCU phases. Only those are retried,
 					// only once, never for a peripheral plan, and never after a user cancel.
-					var mcuPhase = failedPhase is -1 or 4 or 5;
+					var mcuPhase = failedPhase is -1 or GfuNative.PhaseTransfer or GfuNative.PhaseVerify;
 					if (flash.Error == -13 || !mcuPhase || plan.Peripheral || run == 2) break;
 					HubLog.Write("firmware", $"flash failed in the MCU phase ({flash.Error}); retrying without a replug");
 				}
@@ -937,16 +938,16 @@ public sealed class FirmwareService : IHubService, IDisposable {
 		var phase = e.GetProperty("phase").GetInt32();
 		var overall = e.GetProperty("overall").GetInt32();
 		// Phases 9-11 are not shown.
-		if (phase is >= 9 and <= 11) return;
+		if (phase is >= GfuNative.PhaseDone and <= GfuNative.PhaseCancelled) return;
 		var target = _progress.Target;
 		SetProgress(new Progress("flashing", PhaseName(phase), overall,
-			phase is 4 or 5, null, null, target));
+			phase is GfuNative.PhaseTransfer or GfuNative.PhaseVerify, null, null, target));
 	}
 
 	private static string PhaseName(int phase) => phase switch {
-		4 => "transfer",
-		5 => "verify",
-		8 => "peripheral",
+		GfuNative.PhaseTransfer => "transfer",
+		GfuNative.PhaseVerify => "verify",
+		GfuNative.PhasePeripheral => "peripheral",
 		_ => "other",
 	};
 
