@@ -251,32 +251,32 @@ public sealed class FirmwareService : IHubService, IDisposable {
 		var package = FirmwarePackage.Scan(BundledDir);
 		var bundledApp = pid is int r ? package.AppsFor(r, test: false).FirstOrDefault()?.Version : null;
 		// The cloud's firmware is offered instead when it is the one to choose.
-		var bundled = bundledApp;
-		var bundledSource = bundledApp is null ? null : "bundled";
+		var available = bundledApp;
+		var availableSource = bundledApp is null ? null : "bundled";
 		string? note = null;
 		bool forceUpdate = false;
 		var cs = _cloudState;
 		if (pid is int cp && cs?.Newest is { } newest && FirmwarePackage.FamilyOf(cs.Pid) == FirmwarePackage.FamilyOf(cp) &&
-			FirmwarePackage.ChooseSource(false, false, bundled, newest.Version) == FirmwareSource.Cloud) {
-			bundled = newest.Version; bundledSource = "cloud"; note = newest.Note; forceUpdate = newest.ForceUpdate;
+			FirmwarePackage.ChooseSource(false, false, available, newest.Version) == FirmwareSource.Cloud) {
+			available = newest.Version; availableSource = "cloud"; note = newest.Note; forceUpdate = newest.ForceUpdate;
 		}
 		// Only a glasses that IS answering compares against what is offered: in boot mode
 		// `current` is null and any version looks newer than nothing
-		var level = pid is int && !boot ? FirmwarePackage.LevelFor(current, bundled, forceUpdate) : FirmwareUpdateLevel.Normal;
+		var level = pid is int && !boot ? FirmwarePackage.LevelFor(current, available, forceUpdate) : FirmwareUpdateLevel.Normal;
 
 		var marker = FirmwareMarker.Load();
-		var incomplete = false;
+		var pendingReplug = false;
 		var bootMode = boot;
 		if (marker != null && !Busy) {
-			var (mIncomplete, mWantsMode2, mPendingReplug) = MarkerStatus(marker, pid);
+			var (mIncomplete, mNotReadSinceFlash, mPendingReplug) = MarkerStatus(marker, pid);
 			// While an unfinished flash is still being checked, it is not reported yet.
 			bool unknown_yet = _unfinishedPending && !_unfinishedChecked;
 			if (mIncomplete && unknown_yet) mIncomplete = false;
 			bootMode |= mIncomplete;
-			incomplete = mWantsMode2;
+			pendingReplug = mNotReadSinceFlash;
 			// MarkerStatus may have deleted a confirmed marker. Reloading tells whether it is
 			// gone, so the stale target is not shown.
-			if (!mIncomplete && !mWantsMode2 && !mPendingReplug && FirmwareMarker.Load() == null) marker = null;
+			if (!mIncomplete && !mNotReadSinceFlash && !mPendingReplug && FirmwareMarker.Load() == null) marker = null;
 		}
 		if (bootMode) level = FirmwareUpdateLevel.Repair;
 		var progress = _progress;
@@ -284,7 +284,7 @@ public sealed class FirmwareService : IHubService, IDisposable {
 		// attempts (2).
 		var retryable = bootMode && marker != null && marker.Attempts >= WebsiteAfterAttempts;
 		return new StateDto(pid, pid is int f ? (FirmwarePackage.FamilyOf(f) == "09" ? "P6S" : "P6SP") : null, boot, present.Count, current, bundledApp, level.ToString().ToLowerInvariant(),
-			bootMode, marker?.Target, incomplete, _state.IsDeveloper, progress, bundled, bundledSource, note,
+			bootMode, marker?.Target, pendingReplug, _state.IsDeveloper, progress, available, availableSource, note,
 			_cloud != null, cs?.CheckedUtc, retryable);
 	}
 
@@ -293,7 +293,7 @@ public sealed class FirmwareService : IHubService, IDisposable {
 	/// runtime has not read the glasses since the flash, or the display firmware still has to be
 	/// confirmed. A marker that the runtime's reading confirms is deleted here.
 	/// </summary>
-	private static (bool Incomplete, bool WantsMode2, bool PendingReplug) MarkerStatus(FirmwareMarker marker, int? pid) {
+	private static (bool Incomplete, bool NotReadSinceFlash, bool PendingReplug) MarkerStatus(FirmwareMarker marker, int? pid) {
 		// A "flashing" marker always means incomplete, whatever device is present.
 		if (marker.State == "flashing") return (true, false, false);
 		if (marker.State != "pending-replug" || pid is not int id || FirmwarePackage.FamilyOf(id) != FirmwarePackage.FamilyOf(marker.Pid))
@@ -303,7 +303,7 @@ public sealed class FirmwareService : IHubService, IDisposable {
 		var appPid = FirmwarePackage.IsBootPid(marker.Pid) ? marker.Pid + 1 : marker.Pid;
 		var reading = RuntimeFirmwareLog.Shared.Latest(appPid);
 		// No runtime reading newer than the marker's start means the glasses have not been read
-		// since the flash. That is reported as WantsMode2, which GetState shows as PendingReplug.
+		// since the flash. That is reported as NotReadSinceFlash, which GetState shows as PendingReplug.
 		if (reading?.ReadAt is not { } readAt || readAt.ToUniversalTime() <= marker.StartedUtc) return (false, true, false);
 		// The runtime saw another version after the flash, so the update did not take.
 		if (reading.Version != marker.Target) return (true, false, false);
@@ -355,11 +355,11 @@ public sealed class FirmwareService : IHubService, IDisposable {
 			if (display == "ok") { FirmwareMarker.Delete(); return; }
 			// Failed: the marker keeps its target but says "flashing" again, so the repair re-arms.
 			(marker with { State = "flashing" }).Save();
-			var after2 = new FirmwareHistoryEntry(DateTime.UtcNow, pid, marker.From, marker.Target,
+			var entry = new FirmwareHistoryEntry(DateTime.UtcNow, pid, marker.From, marker.Target,
 				marker.TargetDp, marker.Peripheral, marker.Source, "failed", display,
 				display == "display" ? after.PeripheralVersion : after.AppVersion, 0);
-			FirmwareHistory.Append(after2);
-			var item = FirmwareReport.Build(after2, null, AppVersion.Current);
+			FirmwareHistory.Append(entry);
+			var item = FirmwareReport.Build(entry, null, AppVersion.Current);
 			if (item != null) _ = ReportAsync(item);
 		} finally { Interlocked.Exchange(ref _confirming, 0); }
 	}
