@@ -95,7 +95,7 @@ namespace Link.Backend
                 AnalyticsService.Current?.Exception(
                     e.Exception.Flatten() is { InnerExceptions.Count: 1 } flat
                         ? flat.InnerException
-                        : (Exception)e.Exception,
+                        : e.Exception,
                     false, false);
             };
             // HubServer gets the detached streams, because Console.Out now writes to stderr.
