@@ -6,7 +6,7 @@ namespace Link.Backend.Services;
 /// Start-with-Windows, via the HKCU Run key — no admin: each user turns it on for
 /// themselves, only writing their own registry. The registered command carries
 /// `--tray` so a boot start comes up as the tray icon rather than the window, and
-/// `ShellApp` makes it open *this* layout (issue #97).
+/// `ShellApp` makes it open *this* layout.
 /// </summary>
 [SupportedOSPlatform("windows")]
 public static class AutoStart
@@ -18,7 +18,7 @@ public static class AutoStart
     public const string TrayArg = "--tray";
 
     /// <summary>
-    /// The app to run at boot (#97). Set from argv before anything reads the
+    /// The app to run at boot. Set from argv before anything reads the
     /// toggle — an autostart launch is `--tray --app C:\…\layout-game.exe`.
     /// </summary>
     public static string? ShellApp { get; set; }
@@ -27,7 +27,7 @@ public static class AutoStart
     public static string ShellExe { get; set; } = Environment.ProcessPath ?? "";
 
     // `"<exe>" "<app>" --tray` when picked, `"<exe>" --tray` otherwise — the
-    // #62 path-stable shape, so a repath only has to rebuild this value.
+    // path-stable shape, so a repath only has to rebuild this value.
     private static string Command => ShellApp is null
         ? "\"" + ShellExe + "\" " + TrayArg
         : $"\"{ShellExe}\" \"{ShellApp}\" {TrayArg}";
