@@ -727,7 +727,7 @@ public sealed class PerfService : IHubService, IDisposable
     /// <summary>The frame dumps already on disk, newest first. Empty when there are none.</summary>
     [JsonRpcMethod("perf.frames.list")]
     public IReadOnlyList<CaptureDto> FramesList()
-        => Link.Core.Logs.FrameDump.List(20).Select(c
+        => FrameDump.List(20).Select(c
             => new CaptureDto(c.Name, c.Dir, c.Time.ToString("yyyy-MM-dd HH:mm:ss",
                 System.Globalization.CultureInfo.InvariantCulture), c.Frames,
                 c.Note, c.CrossGpu, Output: c.Output)).ToList();
@@ -747,7 +747,7 @@ public sealed class PerfService : IHubService, IDisposable
         string waitFor;
         try
         {
-            waitFor = Link.Core.Logs.FrameDump.Ask(frames, note, null);
+            waitFor = FrameDump.Ask(frames, note, null);
         }
         catch (Exception ex)
         {
@@ -756,7 +756,7 @@ public sealed class PerfService : IHubService, IDisposable
 
         _ = Task.Run(async () =>
         {
-            var result = new Link.Core.Logs.FrameDump.Result(Link.Core.Logs.FrameDump.Outcome.None, null, 0, null);
+            var result = new FrameDump.Result(FrameDump.Outcome.None, null, 0, null);
             // The watcher polls every 500 ms for up to 20 s. It stops early once the outcome is
             // anything other than None or Pending.
             var until = DateTime.UtcNow + TimeSpan.FromSeconds(20);
@@ -765,19 +765,19 @@ public sealed class PerfService : IHubService, IDisposable
                 await Task.Delay(500);
                 try
                 {
-                    result = Link.Core.Logs.FrameDump.Scan(watch.ReadNewLines(), waitFor, result);
+                    result = FrameDump.Scan(watch.ReadNewLines(), waitFor, result);
                 }
                 catch { }
-                if (result.Outcome != Link.Core.Logs.FrameDump.Outcome.None
-                    && result.Outcome != Link.Core.Logs.FrameDump.Outcome.Pending)
+                if (result.Outcome != FrameDump.Outcome.None
+                    && result.Outcome != FrameDump.Outcome.Pending)
                     break;
             }
 
             // Still pending when time runs out means "timeout", while never seeing any response
             // means "noResponse".
-            var word = result.Outcome == Link.Core.Logs.FrameDump.Outcome.Written ? "written"
-                : result.Outcome == Link.Core.Logs.FrameDump.Outcome.Failed ? "failed"
-                : result.Outcome == Link.Core.Logs.FrameDump.Outcome.Pending ? "timeout"
+            var word = result.Outcome == FrameDump.Outcome.Written ? "written"
+                : result.Outcome == FrameDump.Outcome.Failed ? "failed"
+                : result.Outcome == FrameDump.Outcome.Pending ? "timeout"
                 : "noResponse";
 
             Notify("perf.frames.done", new FrameDumpDoneDto(waitFor, word, result.Dir, result.Frames, result.Reason));
