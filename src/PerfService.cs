@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Globalization;
 using System.Text.Json;
 using Link.Core.Analysis;
 using Link.Core.Benchmark;
@@ -453,8 +454,8 @@ public sealed class PerfService : IHubService, IDisposable
         // The hour field appears only from one hour on: 75 s shows as "1:15" and 3725 s as
         // "1:02:05".
         return span.TotalHours >= 1
-            ? span.ToString(@"h\:mm\:ss", System.Globalization.CultureInfo.InvariantCulture)
-            : span.ToString(@"m\:ss", System.Globalization.CultureInfo.InvariantCulture);
+            ? span.ToString(@"h\:mm\:ss", CultureInfo.InvariantCulture)
+            : span.ToString(@"m\:ss", CultureInfo.InvariantCulture);
     }
 
     /// <summary>The whole live state, one round trip. Charts are null when there is nothing to draw yet.</summary>
@@ -479,9 +480,9 @@ public sealed class PerfService : IHubService, IDisposable
         var latest = snap.BlocksSoFar.LastOrDefault();
         var session = snap.Kpis;
         string Avg(double? v, string format)
-            => v is null ? "" : L.F("perf.tile.avg", v.Value.ToString(format, System.Globalization.CultureInfo.InvariantCulture));
+            => v is null ? "" : L.F("perf.tile.avg", v.Value.ToString(format, CultureInfo.InvariantCulture));
         string Now(double? v, string format)
-            => v is null ? "—" : v.Value.ToString(format, System.Globalization.CultureInfo.InvariantCulture);
+            => v is null ? "—" : v.Value.ToString(format, CultureInfo.InvariantCulture);
 
         // The on-time percentage is computed only when both counts exist and DrawTop is positive,
         // so there is no division by zero. For example, 81 on time out of 90 gives 90%. The tile
@@ -729,7 +730,7 @@ public sealed class PerfService : IHubService, IDisposable
     public IReadOnlyList<CaptureDto> FramesList()
         => FrameDump.List(20).Select(c
             => new CaptureDto(c.Name, c.Dir, c.Time.ToString("yyyy-MM-dd HH:mm:ss",
-                System.Globalization.CultureInfo.InvariantCulture), c.Frames,
+                CultureInfo.InvariantCulture), c.Frames,
                 c.Note, c.CrossGpu, Output: c.Output)).ToList();
 
     /// <summary>One dump. Watches the service log itself and reports back as perf.frames.done.</summary>
