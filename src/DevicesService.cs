@@ -18,7 +18,7 @@ namespace Link.Backend.Services;
 [SupportedOSPlatform("windows")]
 public sealed class DevicesService(HubState state)
 {
-    readonly HubState kb = state;
+    readonly HubState _state = state;
 
     public record FirmwareDto(string Version, string Display, System.DateTime? ReadAt);
     public record DisplayDto(int Width, int Height, int Hz);
@@ -27,7 +27,7 @@ public sealed class DevicesService(HubState state)
     [JsonRpcMethod("devices.poll")]
     public DevicesPoll Poll()
     {
-        IDeviceHost h = kb.Host;
+        IDeviceHost h = _state.Host;
         UsbDeviceInfo? dev = null;
         FirmwareReading? fw = null;
         DisplayInfo? display = null;
@@ -46,7 +46,7 @@ public sealed class DevicesService(HubState state)
         catch { }
 
         // The panel mode the runtime last reported, if any.
-        var panel = kb.Health.PanelMode;
+        var panel = _state.Health.PanelMode;
 
         return new DevicesPoll(
             dev is not null,
@@ -63,7 +63,7 @@ public sealed class DevicesService(HubState state)
     [JsonRpcMethod("devices.computer")]
     public ComputerInfo Computer()
     {
-        IDeviceHost h = kb.Host;
+        IDeviceHost h = _state.Host;
         UsbDeviceInfo? dev = null;
         DisplayInfo? display = null;
         try { dev = GlassesCatalog.FindGlasses(h.GetUsbDevices()); }
@@ -102,8 +102,8 @@ public sealed class DevicesService(HubState state)
     {
         // A false reply or any failure from the shell falls through to the host opening the page
         // itself.
-        try { if (await kb.Server.AskAsync<bool>("shell.openInBrowser", new { url = "https://www.viture.com/firmware/update" })) return; } catch { }
-        kb.Host.OpenUrl("https://www.viture.com/firmware/update");
+        try { if (await _state.Server.AskAsync<bool>("shell.openInBrowser", new { url = "https://www.viture.com/firmware/update" })) return; } catch { }
+        _state.Host.OpenUrl("https://www.viture.com/firmware/update");
     }
 
     // ---- checks ------------------------------------------------------------------
@@ -139,17 +139,17 @@ public sealed class DevicesService(HubState state)
         await _checkGate.WaitAsync(ct);
         try
         {
-            var settings = kb.CheckContext;
+            var settings = _state.CheckContext;
             // Drops cached runtime state so each run reads it fresh rather than reusing what the
             // previous run saw.
             settings.InvalidateRuntime();
             List<ICheck> d;
             // Any of these health codes means the glasses are missing or mid-transition, so the
             // display check would only report a spurious failure; direct mode also leaves it out.
-            bool checkDisplay = kb.Health.Current.Code is not ("no-glasses" or "recovering" or "driver-missing"
+            bool checkDisplay = _state.Health.Current.Code is not ("no-glasses" or "recovering" or "driver-missing"
                                                                or "in-xr" or "app-in-xr" or "switching"
                                                                or "attaching" or "starting" or "reconnecting")
-                                && !kb.Health.DirectMode;
+                                && !_state.Health.DirectMode;
             // Only "glasses.display" is ever filtered; every other end-user check runs regardless
             // of state.
             d = [.. _endUserChecks.Where(c => checkDisplay || c.Id != "glasses.display")];
@@ -190,7 +190,7 @@ public sealed class DevicesService(HubState state)
     {
         var check = _endUserChecks.FirstOrDefault(c => c.Id == id);
         if (check is not null)
-            try { await check.FixAsync(kb.CheckContext, ct); } catch { }
+            try { await check.FixAsync(_state.CheckContext, ct); } catch { }
         // Runs inside the check gate on its own; the fixer above runs outside it, so a fix can
         // overlap a check run started elsewhere.
         var results = await RunEndUserChecks(ct);
@@ -213,35 +213,35 @@ public sealed class DevicesService(HubState state)
     {
         // Outside dev mode, or while a firmware update is busy, the current snapshot is returned
         // unchanged and the runtime is left alone.
-        if (!kb.DevModeFromArgs)
-            return kb.Services.OfType<HealthService>().First().Snapshot();
+        if (!_state.DevModeFromArgs)
+            return _state.Services.OfType<HealthService>().First().Snapshot();
         if (FirmwareService.Instance?.Busy == true)
-            return kb.Services.OfType<HealthService>().First().Snapshot();
+            return _state.Services.OfType<HealthService>().First().Snapshot();
 
         // Waiting here can be cancelled; if it is, the finally block never runs and no repairing
         // notice is sent.
         await _repairGate.WaitAsync(ct);
         try
         {
-            kb.Server.Notify("devices.repairing", new { repairing = true });
+            _state.Server.Notify("devices.repairing", new { repairing = true });
             // Read before stopping the runtime, while the runtime information still describes it.
-            var manifest = kb.CheckContext.Runtime.Viture?.ManifestPath;
+            var manifest = _state.CheckContext.Runtime.Viture?.ManifestPath;
             try
             {
-                await RuntimeRestart.StopAsync(kb.Host, ct);
+                await RuntimeRestart.StopAsync(_state.Host, ct);
                 // With no manifest the runtime is only stopped, not brought back.
                 if (manifest is not null)
                     await RuntimeConnection.Instance.EnsureAsync(manifest, System.TimeSpan.FromSeconds(30));
-                kb.Health.Refresh();
+                _state.Health.Refresh();
             }
             catch { }
-            return kb.Services.OfType<HealthService>().First().Snapshot();
+            return _state.Services.OfType<HealthService>().First().Snapshot();
         }
         finally
         {
             // Sent in finally so View always leaves the repairing state, even on cancellation or
             // failure.
-            kb.Server.Notify("devices.repairing", new { repairing = false });
+            _state.Server.Notify("devices.repairing", new { repairing = false });
             _repairGate.Release();
         }
     }
@@ -275,7 +275,7 @@ public sealed class DevicesService(HubState state)
     {
         // Stop the runtime first so it isn't left running against a GPU mode that
         // is about to change; Windows would kill it anyway, but not cleanly.
-        try { await RuntimeRestart.StopAsync(kb.Host, ct); } catch { }
+        try { await RuntimeRestart.StopAsync(_state.Host, ct); } catch { }
 
         try
         {
