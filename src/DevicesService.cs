@@ -139,11 +139,11 @@ public sealed class DevicesService(HubState state)
         await _checkGate.WaitAsync(ct);
         try
         {
-            var settings = _state.CheckContext;
+            var context = _state.CheckContext;
             // Drops cached runtime state so each run reads it fresh rather than reusing what the
             // previous run saw.
-            settings.InvalidateRuntime();
-            List<ICheck> d;
+            context.InvalidateRuntime();
+            List<ICheck> checks;
             // Any of these health codes means the glasses are missing or mid-transition, so the
             // display check would only report a spurious failure; direct mode also leaves it out.
             bool checkDisplay = _state.Health.Current.Code is not ("no-glasses" or "recovering" or "driver-missing"
@@ -152,13 +152,13 @@ public sealed class DevicesService(HubState state)
                                 && !_state.Health.DirectMode;
             // Only "glasses.display" is ever filtered; every other end-user check runs regardless
             // of state.
-            d = [.. _endUserChecks.Where(c => checkDisplay || c.Id != "glasses.display")];
+            checks = [.. _endUserChecks.Where(c => checkDisplay || c.Id != "glasses.display")];
             var list = new List<(ICheck Check, CheckResult Result)>();
-            foreach (var check in d)
+            foreach (var check in checks)
             {
                 // A check that throws is dropped from the results rather than reported, so the
                 // returned list can be shorter than the set of end-user checks. A cancelled run ends here.
-                try { list.Add((check, await check.RunAsync(settings, ct))); }
+                try { list.Add((check, await check.RunAsync(context, ct))); }
                 catch when (!ct.IsCancellationRequested) { /* never let one check error break the page */ }
             }
             // Replaced only after a full run, so LastEndUserResults never shows a half-finished
