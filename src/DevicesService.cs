@@ -52,7 +52,7 @@ public sealed class DevicesService(HubState state)
             dev is not null,
             fw is null ? null : new FirmwareDto(fw.Version, FirmwareUpdates.DisplayVersion(fw.Version), fw.ReadAt),
             display is null ? null : new DisplayDto(display.Width, display.Height, display.RefreshHz),
-            panel is null ? null : new DisplayDto(panel.Value.Item1, panel.Value.Item2, panel.Value.Item3));
+            panel is null ? null : new DisplayDto(panel.Value.Width, panel.Value.Height, panel.Value.Hz));
     }
 
     /// <summary>The USB, driver, display and adapter lines shown for the computer.</summary>
