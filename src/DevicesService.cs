@@ -20,7 +20,7 @@ public sealed class DevicesService(HubState state)
 {
     readonly HubState _state = state;
 
-    public record FirmwareDto(string Version, string Display, System.DateTime? ReadAt);
+    public record FirmwareDto(string Version, string Display, DateTime? ReadAt);
     public record DisplayDto(int Width, int Height, int Hz);
     public record DevicesPoll(bool Connected, FirmwareDto? Firmware, DisplayDto? Display, DisplayDto? PanelMode);
 
@@ -40,7 +40,7 @@ public sealed class DevicesService(HubState state)
             // The glasses' display is matched by name, or by a 1200-high panel at 1920 or 3840
             // wide; it is only looked for once the USB device is found.
             display = dev is null ? null
-                : h.GetDisplays().FirstOrDefault(x => x.FriendlyName.Contains("VITURE", System.StringComparison.OrdinalIgnoreCase)
+                : h.GetDisplays().FirstOrDefault(x => x.FriendlyName.Contains("VITURE", StringComparison.OrdinalIgnoreCase)
                                                       || (x.Height == 1200 && (x.Width == 1920 || x.Width == 3840)));
         }
         catch { }
@@ -72,7 +72,7 @@ public sealed class DevicesService(HubState state)
         {
             // Unlike Poll, the display is looked up even without the USB device, so a panel seen
             // before USB enumeration still shows its mode.
-            display = h.GetDisplays().FirstOrDefault(x => x.FriendlyName.Contains("VITURE", System.StringComparison.OrdinalIgnoreCase)
+            display = h.GetDisplays().FirstOrDefault(x => x.FriendlyName.Contains("VITURE", StringComparison.OrdinalIgnoreCase)
                                                           || (x.Height == 1200 && (x.Width == 1920 || x.Width == 3840)));
         }
         catch { }
@@ -98,7 +98,7 @@ public sealed class DevicesService(HubState state)
     /// <summary>Opens the firmware update page: through the shell's browser first,
     /// falling back to the host when the shell can't.</summary>
     [JsonRpcMethod("devices.openFirmwarePage")]
-    public async System.Threading.Tasks.Task OpenFirmwarePage()
+    public async Task OpenFirmwarePage()
     {
         // A false reply or any failure from the shell falls through to the host opening the page
         // itself.
@@ -108,16 +108,16 @@ public sealed class DevicesService(HubState state)
 
     // ---- checks ------------------------------------------------------------------
 
-    readonly System.Collections.Generic.IReadOnlyList<ICheck> _endUserChecks =
+    readonly IReadOnlyList<ICheck> _endUserChecks =
         StandardChecks.Create().Where(c => c.ForEndUsers).ToList();
-    readonly System.Threading.SemaphoreSlim _checkGate = new(1, 1);
-    readonly System.Threading.SemaphoreSlim _repairGate = new(1, 1);
+    readonly SemaphoreSlim _checkGate = new(1, 1);
+    readonly SemaphoreSlim _repairGate = new(1, 1);
 
-    System.Collections.Generic.IReadOnlyList<(ICheck Check, CheckResult Result)> _last =
-        System.Array.Empty<(ICheck, CheckResult)>();
+    IReadOnlyList<(ICheck Check, CheckResult Result)> _last =
+        Array.Empty<(ICheck, CheckResult)>();
 
     /// <summary>The results of the last end-user check run.</summary>
-    public System.Collections.Generic.IReadOnlyList<(ICheck Check, CheckResult Result)> LastEndUserResults => _last;
+    public IReadOnlyList<(ICheck Check, CheckResult Result)> LastEndUserResults => _last;
 
     /// <summary>A check's outcome as sent to View.</summary>
     public record CheckDto(
@@ -132,7 +132,7 @@ public sealed class DevicesService(HubState state)
     /// <summary>Runs the end-user checks one after another; the display check is
     /// left out while the glasses are away or changing state, and in direct mode.</summary>
     [JsonRpcMethod("devices.checks")]
-    public async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<CheckDto>> RunEndUserChecks(CancellationToken ct)
+    public async Task<IReadOnlyList<CheckDto>> RunEndUserChecks(CancellationToken ct)
     {
         // Serializes runs so two pages or a fix and a poll can't interleave checks against the
         // same context.
@@ -186,7 +186,7 @@ public sealed class DevicesService(HubState state)
     /// <summary>Runs one check's fixer and then re-runs the checks; a failing
     /// fixer never stops the re-check.</summary>
     [JsonRpcMethod("devices.fix")]
-    public async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<CheckDto>> Fix(string id, CancellationToken ct)
+    public async Task<IReadOnlyList<CheckDto>> Fix(string id, CancellationToken ct)
     {
         var check = _endUserChecks.FirstOrDefault(c => c.Id == id);
         if (check is not null)
@@ -209,7 +209,7 @@ public sealed class DevicesService(HubState state)
     /// reports the health snapshot. Only in dev mode, and never while a firmware
     /// update is busy.</summary>
     [JsonRpcMethod("devices.repair")]
-    public async System.Threading.Tasks.Task<HealthService.HealthSnapshot> Repair(CancellationToken ct)
+    public async Task<HealthService.HealthSnapshot> Repair(CancellationToken ct)
     {
         // Outside dev mode, or while a firmware update is busy, the current snapshot is returned
         // unchanged and the runtime is left alone.
@@ -231,7 +231,7 @@ public sealed class DevicesService(HubState state)
                 await RuntimeRestart.StopAsync(_state.Host, ct);
                 // With no manifest the runtime is only stopped, not brought back.
                 if (manifest is not null)
-                    await RuntimeConnection.Instance.EnsureAsync(manifest, System.TimeSpan.FromSeconds(30));
+                    await RuntimeConnection.Instance.EnsureAsync(manifest, TimeSpan.FromSeconds(30));
                 _state.Health.Refresh();
             }
             catch { }
@@ -249,7 +249,7 @@ public sealed class DevicesService(HubState state)
     /// <summary>Turns off hardware-accelerated GPU scheduling and restarts Windows.
     /// If the switch fails, says so instead of restarting.</summary>
     [JsonRpcMethod("devices.turnOffHags")]
-    public async System.Threading.Tasks.Task<TurnOffHagsResult> TurnOffHags(CancellationToken ct)
+    public async Task<TurnOffHagsResult> TurnOffHags(CancellationToken ct)
     {
         var (ok, error) = await HagsSwitch.TurnOffAsync(ct);
         if (!ok)
@@ -265,13 +265,13 @@ public sealed class DevicesService(HubState state)
 
     /// <summary>Restarts Windows to finish turning off GPU scheduling.</summary>
     [JsonRpcMethod("devices.restartWindows")]
-    public System.Threading.Tasks.Task<TurnOffHagsResult> RestartWindows(CancellationToken ct)
+    public Task<TurnOffHagsResult> RestartWindows(CancellationToken ct)
     {
         HubLog.Write("health", "restarting Windows to finish turning off hardware-accelerated GPU scheduling");
         return RestartWindowsAsync(ct);
     }
 
-    async System.Threading.Tasks.Task<TurnOffHagsResult> RestartWindowsAsync(CancellationToken ct)
+    async Task<TurnOffHagsResult> RestartWindowsAsync(CancellationToken ct)
     {
         // Stop the runtime first so it isn't left running against a GPU mode that
         // is about to change; Windows would kill it anyway, but not cleanly.
@@ -285,7 +285,7 @@ public sealed class DevicesService(HubState state)
             using var p = Process.Start(psi);
             return new TurnOffHagsResult(true, "");
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             HubLog.Write("health", $"could not restart Windows: {ex.Message}");
             return new TurnOffHagsResult(false, ex.Message);
