@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.Versioning;
 using System.Text.Json;
@@ -21,7 +22,7 @@ public sealed class ViewShareService : IHubService, IDisposable
     private readonly HubState _state;
     private readonly object _gate = new();
     private readonly ViewShareControl _control = new("Local\\dorvivia-viewshare");
-    private System.Threading.Timer? _timer;
+    private Timer? _timer;
 
     // Owner-approved permission state, mutated by viewShare.setAllow /
     // viewShare.disconnect under _gate.
@@ -51,7 +52,7 @@ public sealed class ViewShareService : IHubService, IDisposable
     {
         // A due time of 0 runs the first poll at once. Timer callbacks can overlap if a poll takes
         // longer than 500 ms, and _gate is what serializes them.
-        _timer = new System.Threading.Timer(_ => Poll(), null, 0, 500);
+        _timer = new Timer(_ => Poll(), null, 0, 500);
     }
 
     // ------------------------------------------------------------------
@@ -203,13 +204,13 @@ public sealed class ViewShareService : IHubService, IDisposable
             // default gateway is a real network route, tunnel noise
             // (Cloudflare WARP's CGNAT 100.x) never has one, and ordering by
             // it puts the Wi-Fi/Ethernet address first.
-            return System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
-                .Where(n => n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up &&
-                            n.NetworkInterfaceType is not (System.Net.NetworkInformation.NetworkInterfaceType.Loopback or System.Net.NetworkInformation.NetworkInterfaceType.Tunnel))
+            return NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.OperationalStatus == OperationalStatus.Up &&
+                            n.NetworkInterfaceType is not (NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel))
                 .Select(n => (Props: n.GetIPProperties(), Nic: n))
-                .OrderByDescending(x => x.Props.GatewayAddresses.Any(g => g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork))
+                .OrderByDescending(x => x.Props.GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork))
                 .SelectMany(x => x.Props.UnicastAddresses)
-                .Where(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !a.Address.ToString().StartsWith("169.254."))
+                .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork && !a.Address.ToString().StartsWith("169.254."))
                 .Select(a => a.Address.ToString())
                 .Distinct()
                 .Take(3)
