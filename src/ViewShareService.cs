@@ -78,7 +78,7 @@ public sealed class ViewShareService : IHubService, IDisposable
             _pauseUntil = 0;
         }
 
-        // Outside the lock (P9: no blocking I/O under _gate). Grant AND revoke
+        // Outside the lock (no blocking I/O under _gate). Grant AND revoke
         // fire — turning allow OFF mid-stream is exactly the user story the
         // setting exists for.
         if (changed)
@@ -198,7 +198,7 @@ public sealed class ViewShareService : IHubService, IDisposable
     {
         try
         {
-            // The PHONE connects TO the PC (P8), so the one stat the answer
+            // The PHONE connects TO the PC, so the one stat the answer
             // card shows — and the Hub's INFO chip copies — must be an
             // address the phone is ON, not an arbitrary one. A NIC with a
             // default gateway is a real network route, tunnel noise
