@@ -700,7 +700,7 @@ public sealed class GlassesViewService : IHubService, IDisposable
     {
         // The per-eye size is divided by the scale, e.g. 1920×1080 at scale 3 gives 640×360; with
         // no size known yet, the label carries no numbers.
-        string Label(int t, string key) => _eyeWidth <= 0 ? L.T(key) : L.F($"{key}Px", _eyeWidth / t, _eyeHeight / t);
+        string Label(int scale, string key) => _eyeWidth <= 0 ? L.T(key) : L.F($"{key}Px", _eyeWidth / scale, _eyeHeight / scale);
 
         var state = _viewState switch
         {
@@ -744,7 +744,7 @@ public sealed class GlassesViewService : IHubService, IDisposable
             : "";
         // Both unavailable and without a picture, the view shows no status line, since the
         // empty-state text already covers it.
-        var statusText = !_isAvailable && !hasOverlay ? "" : status;
+        var recordNotice = !_isAvailable && !hasOverlay ? "" : status;
 
         var aspect = _frameWidth > 0 && _frameHeight > 0
             ? (double)_frameWidth / _frameHeight
@@ -764,7 +764,7 @@ public sealed class GlassesViewService : IHubService, IDisposable
         return new StateDto(new ViewDto(state, _eyeWidth, _eyeHeight, aspect, _reader.Scale, options,
             _http != null ? $"http://127.0.0.1:{_port}/glasses.mjpg?g={_streamGeneration}" : "",
             _windowOpen, caption, empty, navStatus, navDot,
-            _recordCamera, _recordCamera && _cameraModes.Length == 0, statusText),
+            _recordCamera, _recordCamera && _cameraModes.Length == 0, recordNotice),
             new RecordingDto(_isAvailable, _isRecording, _elapsed, _waitingForPicture, buttonText,
                 status, ShowsSaved, _lastFile, CanToggle, _optionsLocked, CameraLocked, _recordMicrophone, _recordCamera,
                 PcSoundOn, CanChoosePcSound, _camera.ToString().ToLowerInvariant(),
