@@ -1,8 +1,8 @@
+using System.Text.Json.Nodes;
 using Link.Core.Localization;
 using Link.Core.Logs;
 using Link.Core.Updates;
 using StreamJsonRpc;
-using SystemJsonObject = System.Text.Json.Nodes.JsonObject;
 
 namespace Link.Backend.Services;
 
@@ -118,7 +118,7 @@ public sealed class RuntimeUpdateService : IHubService, IDisposable
     /// Reports <c>update:install_fail</c>: the <c>step</c> that failed and its <c>error_code</c>; <c>from</c> is the runtime
     /// here, <c>to</c> the target.
     /// </summary>
-    private void TrackInstallFail(string step, string code, string to, UpdatePackage package) => _hub.Analytics?.Event("update:install_fail", new SystemJsonObject
+    private void TrackInstallFail(string step, string code, string to, UpdatePackage package) => _hub.Analytics?.Event("update:install_fail", new JsonObject
     {
         ["component"] = "runtime",
         ["from"] = Installed ?? "none",
@@ -571,7 +571,7 @@ public sealed class RuntimeUpdateService : IHubService, IDisposable
         // the outcome of an install started by an earlier run
         var notes = NotesFor(p.Notes);
         var analytics = _hub.Analytics;
-        analytics?.Event("update:install_end", new SystemJsonObject
+        analytics?.Event("update:install_end", new JsonObject
         {
             ["component"] = "runtime",
             ["to"] = p.Version,
