@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.Json.Nodes;
 using Link.Core.Localization;
 using Link.Core.Logs;
@@ -15,7 +16,7 @@ public sealed class RuntimeUpdateService : IHubService, IDisposable
 {
     private readonly object _gate = new();
     private readonly HubState _hub;
-    private readonly System.Net.Http.HttpClient _http;
+    private readonly HttpClient _http;
     private readonly CancellationTokenSource _stop = new();
 
     // the first check comes quickly, the feed can be changed at any time and nothing here pushes; then every few hours
@@ -32,10 +33,10 @@ public sealed class RuntimeUpdateService : IHubService, IDisposable
     private const int MaxIntegrityFailures = 3;
 
     private const string Tag = "runtime-update";
-    private Link.Core.Updates.UpdateConfig? _config;
+    private UpdateConfig? _config;
     private string _state;
-    private Link.Core.Updates.UpdateManifest? _manifest;
-    private Link.Core.Updates.UpdatePackage? _package;
+    private UpdateManifest? _manifest;
+    private UpdatePackage? _package;
     private string? _installer;
     private (long Received, long Total)? _progress;
     private string? _error;
@@ -184,10 +185,10 @@ public sealed class RuntimeUpdateService : IHubService, IDisposable
         new ComponentPending("runtime", manifest.Version, installer, log, DateTime.UtcNow, package, new Dictionary<string, string>(manifest.Notes))
             .Save(RuntimeUpdates.Dir);
 
-        System.Diagnostics.Process process;
+        Process process;
         try
         {
-            process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(installer)
+            process = Process.Start(new ProcessStartInfo(installer)
             {
                 UseShellExecute = true, // so that the installer may run elevated
                 Arguments = $"/SILENT /SUPPRESSMSGBOXES /NORESTART /UPDATE /LOG=\"{log}\"",
