@@ -2,6 +2,7 @@ using System.Linq;
 using System.Net.Http;
 using Link.Core.Localization;
 using Link.Core.Logs;
+using Link.Core.Plugins;
 using Link.Core.Updates;
 using StreamJsonRpc;
 
@@ -28,7 +29,7 @@ public sealed class PluginUpdateService : IHubService
     readonly CancellationTokenSource _stop = new();
     readonly object _gate = new();
     UpdateConfig? _config;
-    System.Threading.Timer? _timer;
+    Timer? _timer;
     int _checking;
     DateTime _lastAttempt = DateTime.MinValue;
     (string Needed, IReadOnlyList<(string Id, string Need)> Unmet)? _blocked;
@@ -38,7 +39,7 @@ public sealed class PluginUpdateService : IHubService
     {
         _config = UpdateConfig.Load();
         // Whatever the download directory still holds for Webspace, and Liquid already ships at least as new, is stale
-        var swept = Link.Core.Plugins.WebspaceUpdates.RemoveNotNewerThan(Link.Core.Plugins.WebspacePlugin.DownloadDir, Link.Core.Plugins.WebspacePlugin.BundledPackage()?.Version);
+        var swept = WebspaceUpdates.RemoveNotNewerThan(WebspacePlugin.DownloadDir, WebspacePlugin.BundledPackage()?.Version);
         if (swept > 0)
             HubLog.Write("plugin-update", $"removed {swept} downloaded plugin package(s) no newer than the one Liquid brings");
         // With no update config the sweep above still runs, but no timer is started and page
@@ -47,7 +48,7 @@ public sealed class PluginUpdateService : IHubService
         HubLog.Write("plugin-update", $"feed {_config.ManifestUrlFor("webspace")}");
         // The first check runs after FirstCheck and then repeats every Every; the returned task is
         // dropped, so CheckAsync must catch its own errors.
-        _timer = new System.Threading.Timer(_ => _ = CheckAsync(false), null, FirstCheck, Every);
+        _timer = new Timer(_ => _ = CheckAsync(false), null, FirstCheck, Every);
     }
 
     /// <summary>
@@ -106,7 +107,7 @@ public sealed class PluginUpdateService : IHubService
             // holds off page-triggered checks for PageCheckGap.
             lock (_gate) _lastAttempt = DateTime.UtcNow;
 
-            Link.Core.Updates.UpdateManifest manifest;
+            UpdateManifest manifest;
             try
             {
                 manifest = await UpdateFeed.FetchAsync(_http, config, "webspace", _stop.Token);
@@ -119,22 +120,22 @@ public sealed class PluginUpdateService : IHubService
             }
 
             // What is on the machine now
-            var installed = Link.Core.Plugins.WebspacePlugin.InstalledVersion();
-            var bundled = Link.Core.Plugins.WebspacePlugin.BundledPackage()?.Version;
-            var decision = Link.Core.Plugins.WebspaceUpdates.Decide(manifest, installed, bundled, ComponentVersions.Of);
+            var installed = WebspacePlugin.InstalledVersion();
+            var bundled = WebspacePlugin.BundledPackage()?.Version;
+            var decision = WebspaceUpdates.Decide(manifest, installed, bundled, ComponentVersions.Of);
             UpdateService.TrackCheck("plugin", RuntimeUpdateService.ResultOf(decision.Verdict), trigger, null);
-            var dir = Link.Core.Plugins.WebspacePlugin.DownloadDir;
-            var file = Link.Core.Plugins.WebspaceUpdates.FileNameFor(manifest.Version);
+            var dir = WebspacePlugin.DownloadDir;
+            var file = WebspaceUpdates.FileNameFor(manifest.Version);
             var here = $"installed {installed ?? "none"}, Liquid brings {bundled ?? "none"}";
             switch (decision.Verdict)
             {
-                case Link.Core.Updates.ComponentVerdict.UpToDate:
+                case ComponentVerdict.UpToDate:
                     lock (_gate) _blocked = null;
                     // Nothing newer is wanted, so only the feed version's file may stay
-                    Link.Core.Plugins.WebspaceUpdates.KeepOnly(dir, file);
+                    WebspaceUpdates.KeepOnly(dir, file);
                     HubLog.Write("plugin-update", $"checked: {manifest.Version} on the feed, {here}: nothing to download");
                     return;
-                case Link.Core.Updates.ComponentVerdict.Blocked:
+                case ComponentVerdict.Blocked:
                     // Blocked leaves the directory as it is, so a download kept from an earlier
                     // check stays until a later verdict clears it.
                     lock (_gate) _blocked = (manifest.Version, decision.Unmet);
@@ -148,7 +149,7 @@ public sealed class PluginUpdateService : IHubService
             var package = decision.Package!;
             var target = Path.Combine(dir, file);
             // Before fetching: only the new version's file is kept in the download directory
-            Link.Core.Plugins.WebspaceUpdates.KeepOnly(dir, file);
+            WebspaceUpdates.KeepOnly(dir, file);
             // An earlier run may have already fetched this exact package; in that case it is not
             // downloaded again.
             if (UpdateFeed.Matches(target, package))
@@ -167,10 +168,10 @@ public sealed class PluginUpdateService : IHubService
                 return;
             }
             // The package's own version, not the file name
-            var read = Link.Core.Plugins.WebspacePlugin.ReadPackage(target);
+            var read = WebspacePlugin.ReadPackage(target);
             // A download whose own version differs from the feed's is deleted, even when its hash
             // matched, so a mislabelled package never stays in the download directory.
-            if (read is null || Link.Core.Updates.LiquidComponent.Compare("webspace", read.Version, manifest.Version) != 0)
+            if (read is null || LiquidComponent.Compare("webspace", read.Version, manifest.Version) != 0)
             {
                 // A failed delete is ignored; the next KeepOnly sweep gets another chance to
                 // remove the file.
@@ -178,7 +179,7 @@ public sealed class PluginUpdateService : IHubService
                 HubLog.Write("plugin-update", $"{file} is version {read?.Version ?? "unreadable"}, not {manifest.Version}: removed");
                 return;
             }
-            Link.Core.Plugins.WebspaceUpdates.Touch();
+            WebspaceUpdates.Touch();
             HubLog.Write("plugin-update", $"downloaded {manifest.Version} ({here}): {target}");
         }
         catch (OperationCanceledException) when (_stop.IsCancellationRequested)
