@@ -248,11 +248,10 @@ public sealed class RuntimeUpdateService : IHubService, IDisposable
                 return;
             }
 
-            var step = "launch";
             // The log is deleted before launch, so its presence now means the installer itself ran
             // and wrote it.
             var errorCode = File.Exists(log) ? $"exit_{code}" : "uac_canceled";
-            TrackInstallFail(step, errorCode, manifest.Version, package);
+            TrackInstallFail("launch", errorCode, manifest.Version, package);
             lock (_gate)
             {
                 // The state falls back to "ready" because the verified package is still on disk
@@ -531,11 +530,10 @@ public sealed class RuntimeUpdateService : IHubService, IDisposable
             HubLog.Write(Tag, $"download of {manifest.Version} stopped: {ex.Message}; again in {wait.TotalMinutes:0} min");
 
             // step "download", error_code = http_<status> or network
-            var step = "download";
             // A response status becomes e.g. "http_404"; a failure without a status (DNS, reset,
             // timeout) is reported as "network".
             var errorCode = ex is HttpRequestException { StatusCode: { } status } ? $"http_{(int)status}" : "network";
-            TrackInstallFail(step, errorCode, manifest.Version, package);
+            TrackInstallFail("download", errorCode, manifest.Version, package);
             StartDownloadLater(wait);
         }
     }
@@ -571,8 +569,7 @@ public sealed class RuntimeUpdateService : IHubService, IDisposable
 
         // the outcome of an install started by an earlier run
         var notes = NotesFor(p.Notes);
-        var analytics = _hub.Analytics;
-        analytics?.Event("update:install_end", new JsonObject
+        _hub.Analytics?.Event("update:install_end", new JsonObject
         {
             ["component"] = "runtime",
             ["to"] = p.Version,

@@ -578,8 +578,7 @@ public sealed class UpdateService : IHubService, IDisposable
             // A device update and a Hub update are not the same machine. The Hub
             // restarting into a new version would drop a running firmware update
             // on the floor.
-            var fw = FirmwareService.Instance;
-            if (fw?.Busy == true) return new InstallResult(false, L.T("devices.fw.busyNoInstall"));
+            if (FirmwareService.Instance?.Busy == true) return new InstallResult(false, L.T("devices.fw.busyNoInstall"));
 
             if (_state != "ready" || _manifest == null || _package == null || _installer == null)
                 return new InstallResult(false, L.T("lq.update.notReady"));
