@@ -9,7 +9,6 @@ using Link.Core.Hosts;
 using Link.Core.Logs;
 using Link.Core.Updates;
 using Microsoft.Win32;
-using H = Link.Core.Health.RuntimeLogEvents;
 
 namespace Link.Backend.Services;
 

@@ -11,7 +11,6 @@ using Link.Core.Logs;
 using Link.Core.Updates;
 using Microsoft.Win32;
 using StreamJsonRpc;
-using H = Link.Core.Health.RuntimeLogEvents;
 
 namespace Link.Backend.Services;
 
@@ -336,7 +335,7 @@ public sealed partial class AnalyticsService : IHubService, IDisposable
 
     // --- runtime log events ----------------------------------------------
 
-    void OnRuntimeEvent(H.Event e)
+    void OnRuntimeEvent(RuntimeLogEvents.Event e)
     {
         switch (e.Name)
         {
@@ -573,7 +572,7 @@ public sealed partial class AnalyticsService : IHubService, IDisposable
                 TrackCrash((string?)o["process"] ?? "backend",
                     (string?)o["reason"] ?? "exited", (int?)o["exit_code"], at);
             }
-            catch (Exception e) when (e is System.Text.Json.JsonException
+            catch (Exception e) when (e is JsonException
                 or InvalidOperationException or FormatException) { /* bad line: skip */ }
         }
     }
