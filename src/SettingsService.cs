@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Link.Backend.Rpc;
 using Link.Core;
 using Link.Core.Analytics;
@@ -77,7 +78,7 @@ public sealed class SettingsService
         // updates.
         foreach (var (name, value) in changes)
             AnalyticsService.Current?.Event("settings:value_change",
-                new System.Text.Json.Nodes.JsonObject
+                new JsonObject
                 {
                     ["setting"] = name,
                     ["value"] = value,
@@ -118,7 +119,7 @@ public sealed class SettingsService
 
     [JsonRpcMethod("consent.get")]
     public ConsentInfo ConsentGet() => new(
-        Consent.IsAccepted(_state.Settings), 4,
+        Consent.IsAccepted(_state.Settings), Consent.CurrentVersion,
         _state.Settings.ConsentVersion, _state.Settings.ConsentAcceptedUtc);
 
     [JsonRpcMethod("consent.accept")]
