@@ -7,7 +7,7 @@ using StreamJsonRpc;
 
 namespace Link.Backend.Services;
 
-/// <summary>应用级能力：信息、设置、开发者模式、本地化；以及 OpenXR 运行时注册信息。</summary>
+/// <summary>App-level calls: info, settings, developer mode, localization; and the OpenXR runtime registrations.</summary>
 [SupportedOSPlatform("windows")]
 public sealed class AppService
 {
@@ -43,13 +43,13 @@ public sealed class AppService
     // ---------------- i18n ----------------
 
     /// <summary>
-    /// 下发 zh-CN 与当前语言的字典。界面只取用已知键，文案 100% 取自这里。
+    /// Sends the string table for zh-CN and the current language. The UI uses only known keys and takes all its text from here.
     /// </summary>
     [JsonRpcMethod("i18n.table")]
     public Dictionary<string, string> Table(string? language = null)
     {
         var chosen = L.Resolve(language ?? L.Language);
-        // 全部先用 zh-CN 兜底：chosen 缺的键自动落回 zh-CN（L.T 的语义）
+        // zh-CN backs every key: a key missing in the chosen language falls back to zh-CN (as L.T does).
         var table = new Dictionary<string, string>(StringComparer.Ordinal);
         // Every key known for zh-CN is filled first, so the table covers the full zh-CN key set
         // even when the chosen language lacks some entries.
@@ -61,7 +61,7 @@ public sealed class AppService
         return table;
     }
 
-    /// <summary>把界面实际提供的语言交给后端（仅接受 zh-CN 与 en，都不在时用 en）。</summary>
+    /// <summary>Tells the backend the languages the UI actually offers (only zh-CN and en are accepted; en when neither is).</summary>
     [JsonRpcMethod("i18n.offer")]
     public string Offer(string[] languages)
     {
@@ -72,7 +72,7 @@ public sealed class AppService
         // set.
         if (offered.Length == 0) offered = ["en"];
         L.Offer(offered);
-        // 按设置里保存的语言重新解析一次，使界面语言落在已提供的语言上。
+        // Resolves the language saved in settings again, so the UI language lands on an offered one.
         L.SetLanguage(L.Resolve(_state.Settings.Language));
         return L.Language;
     }
@@ -101,7 +101,7 @@ public sealed class AppService
         return _state.IsDeveloper;
     }
 
-    /// <summary>用默认浏览器打开链接。</summary>
+    /// <summary>Opens the link in the default browser.</summary>
     [JsonRpcMethod("app.openUrl")]
     public void OpenUrl(string url) => _state.Host.OpenUrl(url);
 
@@ -122,7 +122,7 @@ public sealed class AppService
             s.Viture?.ManifestPath, s.VitureIsActive);
     }
 
-    /// <summary>激活指定清单对应的运行时。</summary>
+    /// <summary>Makes the runtime of the given manifest the active one.</summary>
     [JsonRpcMethod("runtime.setActive")]
     public async Task<SwitchResult> SetActive(string manifestPath, CancellationToken ct)
     {
