@@ -30,7 +30,7 @@ public sealed partial class RecordsService
         public IReadOnlyList<FactGroupDto> FactGroups { get => bcn; init => bcn = value; }
         public IReadOnlyList<FileDto> Files { get => bco; init => bco = value; }
 
-        // The backing fields of the properties above; the constructor in RecordsService.6.cs sets each one.
+        // The backing fields of the properties above; the constructor in RecordsService.DetailDtos.cs sets each one.
         private string? bby;
         private string bbz = "", bca = "", bcc = "", bci = "", bcj = "", bcm = "";
         private bool bcb, bcg;
