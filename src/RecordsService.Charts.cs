@@ -1,4 +1,5 @@
 using Link.Core.Analysis;
+using Link.Core.Localization;
 using Link.Core.Logs;
 using Link.Core.Monitoring;
 using Link.Core.Reports;
@@ -22,19 +23,19 @@ public sealed partial class RecordsService
             .ToList();
         var blocks = r.Blocks;
         var noRef = Array.Empty<ReferenceDto>();
-        string frames = Link.Core.Localization.L.T("reports.unit.frames");
+        string frames = L.T("reports.unit.frames");
 
         // FPS (what the viewer saw) ··· warp on-time (the PC's own readout).
-        var fpsSeries = new List<SeriesDto> { new(Link.Core.Localization.L.T("reports.metric.appFps"), 0, Points(r, blocks, b => b.AppFps), "") };
+        var fpsSeries = new List<SeriesDto> { new(L.T("reports.metric.appFps"), 0, Points(r, blocks, b => b.AppFps), "") };
         // Warp on-time is preferred as the second FPS series. Warp frame counts are shown only
         // when no block carries on-time at all.
         if (blocks.Any(b => b.OnTime is not null))
-            fpsSeries.Add(new SeriesDto(Link.Core.Localization.L.T("reports.series.warpOnTime"), 1, Points(r, blocks, b => b.OnTime), ""));
+            fpsSeries.Add(new SeriesDto(L.T("reports.series.warpOnTime"), 1, Points(r, blocks, b => b.OnTime), ""));
         else if (blocks.Any(b => b.DrawTop is not null))
-            fpsSeries.Add(new SeriesDto(Link.Core.Localization.L.T("reports.series.warpFrames"), 1, Points(r, blocks, b => b.DrawTop), ""));
-        charts.Add(new ChartDto(Link.Core.Localization.L.T("reports.chart.fps.title"), Link.Core.Localization.L.T("reports.chart.fps.subtitle"), fpsSeries, markers, noRef,
+            fpsSeries.Add(new SeriesDto(L.T("reports.series.warpFrames"), 1, Points(r, blocks, b => b.DrawTop), ""));
+        charts.Add(new ChartDto(L.T("reports.chart.fps.title"), L.T("reports.chart.fps.subtitle"), fpsSeries, markers, noRef,
             "seconds", "lines", "fps", "",
-            0, span, Link.Core.Localization.L.T("reports.chart.fps.empty"), 170, false, true));
+            0, span, L.T("reports.chart.fps.empty"), 170, false, true));
 
         // M2P — motion-to-photon, where the logs carry it.
         var m2p = new List<SeriesDto>();
@@ -45,38 +46,38 @@ public sealed partial class RecordsService
         else
         {
             if (blocks.Any(b => b.M2pTopAvg is not null))
-                m2p.Add(new SeriesDto(Link.Core.Localization.L.T("reports.series.screenTop"), 0, Points(r, blocks, b => b.M2pTopAvg), ""));
+                m2p.Add(new SeriesDto(L.T("reports.series.screenTop"), 0, Points(r, blocks, b => b.M2pTopAvg), ""));
             if (blocks.Any(b => b.M2pBottomAvg is not null))
-                m2p.Add(new SeriesDto(Link.Core.Localization.L.T("reports.series.screenBottom"), 1, Points(r, blocks, b => b.M2pBottomAvg), ""));
+                m2p.Add(new SeriesDto(L.T("reports.series.screenBottom"), 1, Points(r, blocks, b => b.M2pBottomAvg), ""));
         }
         if (m2p.Count > 0)
-            charts.Add(new ChartDto(Link.Core.Localization.L.T("reports.metric.m2p"), Link.Core.Localization.L.T("reports.chart.m2p.subtitle"), m2p, markers, noRef,
+            charts.Add(new ChartDto(L.T("reports.metric.m2p"), L.T("reports.chart.m2p.subtitle"), m2p, markers, noRef,
                 "seconds", "lines", "ms", "",
-                0, span, Link.Core.Localization.L.T("reports.chart.m2p.empty"), 150, false, true));
+                0, span, L.T("reports.chart.m2p.empty"), 150, false, true));
 
         // Cost — app CPU and the compositor's own synthesis cost (skip frames with FPS=0: no work).
         var cost = new List<SeriesDto>();
         if (blocks.Any(b => b.AppCpuAvg is not null))
-            cost.Add(new SeriesDto(Link.Core.Localization.L.T("reports.series.appCpu"), 0, Points(r, blocks, b => b.AppFps is > 0 ? b.AppCpuAvg : null), ""));
+            cost.Add(new SeriesDto(L.T("reports.series.appCpu"), 0, Points(r, blocks, b => b.AppFps is > 0 ? b.AppCpuAvg : null), ""));
         if (blocks.Any(b => b.WarpCostAvg is not null))
-            cost.Add(new SeriesDto(Link.Core.Localization.L.T("reports.series.compositor"), 1, Points(r, blocks, b => b.WarpCostAvg), ""));
+            cost.Add(new SeriesDto(L.T("reports.series.compositor"), 1, Points(r, blocks, b => b.WarpCostAvg), ""));
         if (cost.Count > 0)
-            charts.Add(new ChartDto(Link.Core.Localization.L.T("reports.chart.cost.title"), Link.Core.Localization.L.T("reports.chart.cost.subtitle"), cost, markers, noRef,
+            charts.Add(new ChartDto(L.T("reports.chart.cost.title"), L.T("reports.chart.cost.subtitle"), cost, markers, noRef,
                 "seconds", "lines", "ms", "",
-                0, span, Link.Core.Localization.L.T("reports.chart.cost.empty"), 150, false, true));
+                0, span, L.T("reports.chart.cost.empty"), 150, false, true));
 
         // Bad frames — compositor drops against app-submitter lates.
         var bad = blocks.Any(b => b.DropTotal > 0 || (b.LateTop ?? 0) > 0 || (b.AppLate ?? 0) > 0)
             ? new List<SeriesDto>
             {
-                new(Link.Core.Localization.L.T("reports.metric.drops"), 0, blocks.Select(b => new PointDto(Math.Round(r.SecondsOf(b.ArrivedUtc)), b.DropTotal)).ToList(), frames),
-                new(Link.Core.Localization.L.T("reports.metric.warpLate"), 2, blocks.Select(b => new PointDto(Math.Round(r.SecondsOf(b.ArrivedUtc)), b.LateTop ?? 0)).ToList(), frames),
-                new(Link.Core.Localization.L.T("reports.metric.appLate"), 1, blocks.Select(b => new PointDto(Math.Round(r.SecondsOf(b.ArrivedUtc)), b.AppLate ?? 0)).ToList(), frames),
+                new(L.T("reports.metric.drops"), 0, blocks.Select(b => new PointDto(Math.Round(r.SecondsOf(b.ArrivedUtc)), b.DropTotal)).ToList(), frames),
+                new(L.T("reports.metric.warpLate"), 2, blocks.Select(b => new PointDto(Math.Round(r.SecondsOf(b.ArrivedUtc)), b.LateTop ?? 0)).ToList(), frames),
+                new(L.T("reports.metric.appLate"), 1, blocks.Select(b => new PointDto(Math.Round(r.SecondsOf(b.ArrivedUtc)), b.AppLate ?? 0)).ToList(), frames),
             }
             : new List<SeriesDto>();
-        charts.Add(new ChartDto(Link.Core.Localization.L.T("reports.chart.bad.title"), Link.Core.Localization.L.T("reports.chart.bad.subtitle"), bad, markers, noRef,
+        charts.Add(new ChartDto(L.T("reports.chart.bad.title"), L.T("reports.chart.bad.subtitle"), bad, markers, noRef,
             "seconds", "columns", frames, "",
-            0, span, Link.Core.Localization.L.T("reports.chart.bad.empty"), 130, false, true));
+            0, span, L.T("reports.chart.bad.empty"), 130, false, true));
         return charts;
     }
 
@@ -113,41 +114,41 @@ public sealed partial class RecordsService
         // Header parts that are null or empty are filtered out before joining, so missing fields
         // leave no stray separators.
         header = string.Join("  ·  ",
-            new[] { bench.DeviceModel, bench.GraphicsApi, bench.RefreshHz is { } h ? Link.Core.Localization.L.F("reports.bench.panel", $"{bench.RefreshHz:0}") : null,
-                bench.BudgetMs is { } b ? Link.Core.Localization.L.F("reports.bench.budget", $"{bench.BudgetMs:0.0}") : null,
-                bench.BaselineAppFps is { } base0 ? Link.Core.Localization.L.F("reports.bench.baseline", $"{bench.BaselineAppFps:0}") : null,
-                bench.SchemaVersion is { } v ? Link.Core.Localization.L.F("reports.bench.schema", bench.SchemaVersion) : null }.Where(s => !string.IsNullOrEmpty(s)));
+            new[] { bench.DeviceModel, bench.GraphicsApi, bench.RefreshHz is { } h ? L.F("reports.bench.panel", $"{bench.RefreshHz:0}") : null,
+                bench.BudgetMs is { } b ? L.F("reports.bench.budget", $"{bench.BudgetMs:0.0}") : null,
+                bench.BaselineAppFps is { } base0 ? L.F("reports.bench.baseline", $"{bench.BaselineAppFps:0}") : null,
+                bench.SchemaVersion is { } v ? L.F("reports.bench.schema", bench.SchemaVersion) : null }.Where(s => !string.IsNullOrEmpty(s)));
         // Workloads with no rungs are skipped and get no chart.
         foreach (var w in bench.Workloads.Where(w => w.Rungs.Count > 0)) {
             var series = new List<SeriesDto> {
-                new(Link.Core.Localization.L.T("reports.metric.appFps"), 0, w.Rungs.Select(x => new PointDto(x.Load, x.AppFps)).ToList(), "fps"),
+                new(L.T("reports.metric.appFps"), 0, w.Rungs.Select(x => new PointDto(x.Load, x.AppFps)).ToList(), "fps"),
             };
             // Runtime FPS is added only when at least one rung is instrumented and reports a
             // positive value. Rungs without runtime data plot as null points, not zero.
             if (w.Rungs.Any(x => x.RuntimeAvailable && x.RuntimeFps is > 0))
-                series.Add(new SeriesDto(Link.Core.Localization.L.T("reports.series.runtimeFps"), 1, w.Rungs.Select(x => new PointDto(x.Load, x.RuntimeAvailable ? x.RuntimeFps : null)).ToList(), "fps"));
+                series.Add(new SeriesDto(L.T("reports.series.runtimeFps"), 1, w.Rungs.Select(x => new PointDto(x.Load, x.RuntimeAvailable ? x.RuntimeFps : null)).ToList(), "fps"));
             var markers = new List<MarkerDto>();
             if (w.HasKnee)
-                markers.Add(new(w.KneeLoad, Link.Core.Localization.L.F("reports.bench.kneeMarker", w.KneeLoad), false));
+                markers.Add(new(w.KneeLoad, L.F("reports.bench.kneeMarker", w.KneeLoad), false));
             // A collapse load of zero or less means no collapse was found, so no marker is drawn.
             if (w.CollapseLoad > 0)
-                markers.Add(new(w.CollapseLoad, Link.Core.Localization.L.F("reports.bench.collapseMarker", w.CollapseLoad), false));
+                markers.Add(new(w.CollapseLoad, L.F("reports.bench.collapseMarker", w.CollapseLoad), false));
             var refs = new List<ReferenceDto>();
             // The panel refresh rate becomes a horizontal reference line, but only when it is
             // known and positive.
             if (bench.RefreshHz is > 0)
-                refs.Add(new(bench.RefreshHz.Value, Link.Core.Localization.L.F("reports.bench.panel", $"{bench.RefreshHz:0}")));
+                refs.Add(new(bench.RefreshHz.Value, L.F("reports.bench.panel", $"{bench.RefreshHz:0}")));
             // The bottleneck is appended only when it is set and not "Indeterminate". Without a
             // knee, the wording depends on whether the phase is "auto-partial". The rung count is
             // always shown.
             string subtitle = (w.HasKnee
-                ? Link.Core.Localization.L.F("reports.bench.knee", w.KneeLoad, w.Unit) + (string.IsNullOrEmpty(w.BottleneckAtKnee) || w.BottleneckAtKnee == "Indeterminate" ? "" : " · " + Link.Core.Localization.L.F("reports.bench.bottleneck", w.BottleneckAtKnee))
-                : w.Phase == "auto-partial" ? Link.Core.Localization.L.T("reports.bench.noKneePartial") : Link.Core.Localization.L.T("reports.bench.noKnee")) + " · " + Link.Core.Localization.L.F("reports.bench.rungs", w.Rungs.Count);
+                ? L.F("reports.bench.knee", w.KneeLoad, w.Unit) + (string.IsNullOrEmpty(w.BottleneckAtKnee) || w.BottleneckAtKnee == "Indeterminate" ? "" : " · " + L.F("reports.bench.bottleneck", w.BottleneckAtKnee))
+                : w.Phase == "auto-partial" ? L.T("reports.bench.noKneePartial") : L.T("reports.bench.noKnee")) + " · " + L.F("reports.bench.rungs", w.Rungs.Count);
             // Benchmark charts use a log x axis and pass null bounds, so the range comes from the
             // data.
             list.Add(new ChartDto(w.DisplayName, subtitle, series, markers, refs,
                 "log", "lines", "fps", w.Unit,
-                null, null, Link.Core.Localization.L.T("reports.chart.noPoints"), 190, false, false));
+                null, null, L.T("reports.chart.noPoints"), 190, false, false));
         }
         charts = list;
     }
@@ -157,11 +158,11 @@ public sealed partial class RecordsService
     public static MomentDto MomentFrom(MomentReport m) {
         // A missing value renders as the localized null placeholder, and a unit is appended only
         // to present numbers.
-        string nullDash(double? v, string? u = null) => v is { } x ? Html.Num(x) + (string.IsNullOrEmpty(u) ? "" : " " + u) : Link.Core.Localization.L.T("moment.nullValue");
+        string nullDash(double? v, string? u = null) => v is { } x ? Html.Num(x) + (string.IsNullOrEmpty(u) ? "" : " " + u) : L.T("moment.nullValue");
 
         var fields = m.Fields
             .Select(section => {
-                string title = Link.Core.Localization.L.T("moment.field.section." + section.Name);
+                string title = L.T("moment.field.section." + section.Name);
                 // When no translation exists, the lookup result still starts with the key prefix,
                 // so the raw section name is used as the title instead.
                 if (title.StartsWith("moment.field.", StringComparison.Ordinal)) title = section.Name;
@@ -184,7 +185,7 @@ public sealed partial class RecordsService
         return new MomentDto(
             m.Seconds,
             "+" + Clock(m.Seconds),
-            string.Join("  ·  ", new[] { m.Clock, m.BlockIndex is { } i ? Link.Core.Localization.L.F("reports.moment.block", i) : Link.Core.Localization.L.T("reports.moment.noBlock") }.Where(s => !string.IsNullOrEmpty(s))),
+            string.Join("  ·  ", new[] { m.Clock, m.BlockIndex is { } i ? L.F("reports.moment.block", i) : L.T("reports.moment.noBlock") }.Where(s => !string.IsNullOrEmpty(s))),
             m.Insights.Select(x => new InsightDto(
                 x.Severity == FindingSeverity.Info ? "i" : "!",
                 x.Severity.ToString(),
@@ -194,7 +195,7 @@ public sealed partial class RecordsService
                 nullDash(x.Value, x.Unit), nullDash(x.Previous, x.Unit), nullDash(x.Typical, x.Unit),
                 x.Notable)).ToList(),
             lateFrames,
-            Link.Core.Localization.L.F("reports.moment.lateFrames", lateFrames.Count),
+            L.F("reports.moment.lateFrames", lateFrames.Count),
             m.Events.Select(e => new MomentEventDto("+" + Clock(e.Offset), e.Message, e.IsProblem)).ToList(),
             string.Join(Environment.NewLine, m.RawLines),
             fields,
