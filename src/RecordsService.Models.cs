@@ -8,39 +8,39 @@ public sealed partial class RecordsService
         /// Every property is init-only, so a DetailDto cannot change after it is built. Producing a
         /// changed copy needs a with-expression.
         /// </summary>
-        public string? FailureText { get => bby; init => bby = value; }
-        public string NoteText { get => bbz; init => bbz = value; }
-        public string FeedbackText { get => bca; init => bca = value; }
-        public bool FeedbackHasYes { get => bcb; init => bcb = value; }
-        public string MetaLine { get => bcc; init => bcc = value; }
-        public AnalysisDto Analysis { get => bcd; init => bcd = value; }
+        public string? FailureText { get => _failureText; init => _failureText = value; }
+        public string NoteText { get => _noteText; init => _noteText = value; }
+        public string FeedbackText { get => _feedbackText; init => _feedbackText = value; }
+        public bool FeedbackHasYes { get => _feedbackHasYes; init => _feedbackHasYes = value; }
+        public string MetaLine { get => _metaLine; init => _metaLine = value; }
+        public AnalysisDto Analysis { get => _analysis; init => _analysis = value; }
         /// <summary>
         /// Collections are typed as IReadOnlyList, so callers of this shape can only read the
         /// items, not add or remove them.
         /// </summary>
-        public IReadOnlyList<KpiDto> Kpis { get => bce; init => bce = value; }
-        public IReadOnlyList<ChartDto> TimelineCharts { get => bcf; init => bcf = value; }
-        public bool HasRenderLog { get => bcg; init => bcg = value; }
-        public double EndSeconds { get => bch; init => bch = value; }
-        public string NoRenderLogText { get => bci; init => bci = value; }
-        public string BenchmarkHeader { get => bcj; init => bcj = value; }
-        public IReadOnlyList<ChartDto> BenchmarkCharts { get => bck; init => bck = value; }
-        public IReadOnlyList<EventRowDto> Events { get => bcl; init => bcl = value; }
-        public string EventsTabHeader { get => bcm; init => bcm = value; }
-        public IReadOnlyList<FactGroupDto> FactGroups { get => bcn; init => bcn = value; }
-        public IReadOnlyList<FileDto> Files { get => bco; init => bco = value; }
+        public IReadOnlyList<KpiDto> Kpis { get => _kpis; init => _kpis = value; }
+        public IReadOnlyList<ChartDto> TimelineCharts { get => _timelineCharts; init => _timelineCharts = value; }
+        public bool HasRenderLog { get => _hasRenderLog; init => _hasRenderLog = value; }
+        public double EndSeconds { get => _endSeconds; init => _endSeconds = value; }
+        public string NoRenderLogText { get => _noRenderLogText; init => _noRenderLogText = value; }
+        public string BenchmarkHeader { get => _benchmarkHeader; init => _benchmarkHeader = value; }
+        public IReadOnlyList<ChartDto> BenchmarkCharts { get => _benchmarkCharts; init => _benchmarkCharts = value; }
+        public IReadOnlyList<EventRowDto> Events { get => _events; init => _events = value; }
+        public string EventsTabHeader { get => _eventsTabHeader; init => _eventsTabHeader = value; }
+        public IReadOnlyList<FactGroupDto> FactGroups { get => _factGroups; init => _factGroups = value; }
+        public IReadOnlyList<FileDto> Files { get => _files; init => _files = value; }
 
         // The backing fields of the properties above; the constructor in RecordsService.DetailDtos.cs sets each one.
-        private string? bby;
-        private string bbz = "", bca = "", bcc = "", bci = "", bcj = "", bcm = "";
-        private bool bcb, bcg;
-        private double bch;
-        private AnalysisDto bcd = null!;
-        private IReadOnlyList<KpiDto> bce = [];
-        private IReadOnlyList<ChartDto> bcf = [], bck = [];
-        private IReadOnlyList<EventRowDto> bcl = [];
-        private IReadOnlyList<FactGroupDto> bcn = [];
-        private IReadOnlyList<FileDto> bco = [];
+        private string? _failureText;
+        private string _noteText = "", _feedbackText = "", _metaLine = "", _noRenderLogText = "", _benchmarkHeader = "", _eventsTabHeader = "";
+        private bool _feedbackHasYes, _hasRenderLog;
+        private double _endSeconds;
+        private AnalysisDto _analysis = null!;
+        private IReadOnlyList<KpiDto> _kpis = [];
+        private IReadOnlyList<ChartDto> _timelineCharts = [], _benchmarkCharts = [];
+        private IReadOnlyList<EventRowDto> _events = [];
+        private IReadOnlyList<FactGroupDto> _factGroups = [];
+        private IReadOnlyList<FileDto> _files = [];
     }
 
     /// <summary>
