@@ -6,7 +6,7 @@ namespace Link.Backend.Services;
 public sealed partial class RecordsService
 {
     // ---------------------------------------------------------------
-    // 보내는 모양(record). 화면 쪽이 이걸 그대로 쓴다.
+    // The shapes that are sent (records). The UI side uses them as they are.
     // ---------------------------------------------------------------
 
     public sealed record KpiDto(string Label, string Value, string Unit, string Note, bool IsProblem = false, string Tip = "");
