@@ -3,7 +3,7 @@ using System.Runtime.Versioning;
 namespace Link.Backend.Services
 {
     /// <summary>
-    /// The Records surface (H-R003) rewritten over Link.Core.Reports (W-05–W-08):
+    /// The Records surface rewritten over Link.Core.Reports:
     /// the Local fleet, the device drill-down and the version comparison — files-only
     /// cross-device report analysis, all on-box, no account needed. DTOs mirror the
     /// Mac LinkCore Reports value types 1:1.
@@ -13,7 +13,7 @@ namespace Link.Backend.Services
     {
         /// <summary>
         /// A common, copy-pasteable issue surfaced across a set of devices in the
-        /// Local fleet — worst first, plain English (W-06).
+        /// Local fleet — worst first, plain English.
         /// </summary>
         /// <param name="Code">Stable code: "elevated", "hz-off", …</param>
         /// <param name="Glyph">Row glyph: "!" or "~".</param>
@@ -26,21 +26,20 @@ namespace Link.Backend.Services
             string CountText, double BarFraction, string Devices);
 
         /// <summary>
-        /// One byte-for-byte "post this to R-007" row: device, capture log, issues,
-        /// and the single copy-paste snippet for that device — bugs only (W-06).
+        /// One device row of the Local fleet: its heading, summary line, verdict, averaged
+        /// figures and issues.
         /// </summary>
         /// <param name="Name">Device / log name.</param>
         /// <param name="Sub">Count line: "12 captures · Apr 12".</param>
-        /// <param name="Verdict">V3Verdict.Rawly ("pass","warn","fail","about").</param>
+        /// <param name="Verdict">The AnalysisVerdict name ("Healthy", "Issues", "Failed", …).</param>
         /// <param name="VerdictText">The plain-English verdict line.</param>
-        /// <param name="Baseline">Decoder baseline version; empty when unknown.</param>
+        /// <param name="Baseline">Baseline app FPS as a display string; an em dash when unknown.</param>
         /// <param name="LatePct">LatePct as a display string, e.g. "15.1%".</param>
         /// <param name="DropsPerMinute">DropsPerMinute as a display string, e.g. "720".</param>
         /// <param name="IssuesText">Brackets form, e.g. "[elevated] [hz-off]".</param>
-        /// <param name="NewestDirectory">The log's directory — set only when the log
-        /// itself advertises a newer capture client offline (W-07 verdict (c)).</param>
+        /// <param name="NewestDirectory">The directory of the device's newest session.</param>
         /// <param name="IssueCodes">Every issue code on this log, for callers that
-        /// must relate it back to a whole-fleet scope — unlike Issues, not capped (W-06).</param>
+        /// must relate it back to a whole-fleet scope — unlike Issues, not capped.</param>
         public sealed record FleetDeviceDto(string Name, string Sub, string Verdict, string VerdictText,
             string Baseline, string LatePct, string DropsPerMinute, string IssuesText, string NewestDirectory,
             IReadOnlyList<string> IssueCodes, string GpuVendor);
