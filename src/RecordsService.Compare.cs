@@ -20,11 +20,11 @@ public sealed partial class RecordsService
         var imp = L.T("reports.badge.imported");
         // Only the first three columns get a palette slot (0, 1, 2), and the rest get null. With
         // five tests, columns 3 and 4 carry no colour and are left out of the charts.
-        var columns = reports.Select((r, i) => new CompareColumnDto(r.StartedLocal?.ToString("MM-dd HH:mm") ?? r.Id, r.PlanName + (r.Imported ? " · " + imp : ""), i < 3 ? i : null)).ToList();
+        var columns = reports.Select((r, i) => new CompareColumnDto(r.StartedLocal?.ToString("MM-dd HH:mm") ?? r.Id, r.PlanName + (r.Imported ? " · " + imp : ""), i < MaxOverlay ? i : null)).ToList();
         var title = L.F("reports.compare.title", reports.Count);
         // Past three tests the subtitle switches to the note that names the count and the
         // three-column chart limit.
-        var sub = reports.Count > 3 ? L.F("reports.compare.noteMany", reports.Count, 3) : L.T("reports.compare.note");
+        var sub = reports.Count > MaxOverlay ? L.F("reports.compare.noteMany", reports.Count, MaxOverlay) : L.T("reports.compare.note");
         return new ComparisonDto(title, sub, columns, BuildRows(reports, analyses), BuildCompareCharts(reports, columns));
     });
 
@@ -105,7 +105,7 @@ public sealed partial class RecordsService
     /// benchmark workload.
     private static IReadOnlyList<ChartDto> BuildCompareCharts(IReadOnlyList<SessionReport> reports, IReadOnlyList<CompareColumnDto> columns)
     {
-        var palette = 3;
+        var palette = MaxOverlay;
         var charts = new List<ChartDto>();
         // The palette index t.i is taken before filtering, so each test keeps the same colour as
         // its column even when an earlier test has no render log.
