@@ -40,7 +40,7 @@ public sealed partial class RecordsService
         // worst marks. Values are formatted with the invariant culture, which keeps a point as the
         // decimal separator whatever the UI language.
         void number(string label, Func<SessionReport, double?> value, string format, string unit, RecordsService.Better better) =>
-            rows.Add(new CompareRowDto(label, reports.Select(r => { var v = value(r); return v is { } d ? new CompareCellDto(d.ToString(format, CultureInfo.InvariantCulture), unit) : null; }).ToList(), true, bestBadge, better, format, worstBadge));
+            rows.Add(new CompareRowDto(label, reports.Select(r => value(r) is { } d ? new CompareCellDto(d.ToString(format, CultureInfo.InvariantCulture), unit) : null).ToList(), true, bestBadge, better, format, worstBadge));
 
         section(L.T("reports.compare.section.session"));
         text(L.T("reports.compare.outcome"), r => OutcomeText(r.Outcome));
@@ -52,7 +52,7 @@ public sealed partial class RecordsService
         // Outcome analysis per column: verdict, issues, unplugs, crashes and steady-state warp figures.
         var byReport = reports.Select((r, i) => (r, analyses[i])).ToDictionary(x => x.r, x => x.Item2);
         section(L.T("reports.compare.section.analysis"));
-        text(L.T("reports.compare.verdict"), r => { var a = byReport[r]; return Dto(a).VerdictLabel; });
+        text(L.T("reports.compare.verdict"), r => Dto(byReport[r]).VerdictLabel);
         // Counts are passed as doubles so that they share the numeric ladder and the best and
         // worst marking with the measured figures.
         number(L.T("reports.compare.issueCount"), r => byReport[r].Findings.Count, "0", "", RecordsService.Better.Lower);
