@@ -34,17 +34,17 @@ public sealed partial class RecordsService
         var rows = new List<CompareRowDto>();
         var bestBadge = L.T("reports.compare.best");
         var worstBadge = L.T("reports.compare.worst");
-        void section(string title) => rows.Add(new CompareRowDto(title, null, false, null, RecordsService.Better.None, section: true));
-        void text(string label, Func<SessionReport, string?> value) => rows.Add(new CompareRowDto(label, reports.Select(value).ToList(), false, bestBadge, RecordsService.Better.None));
+        void section(string title) => rows.Add(new CompareRowDto(title, null, false, null, Better.None, section: true));
+        void text(string label, Func<SessionReport, string?> value) => rows.Add(new CompareRowDto(label, reports.Select(value).ToList(), false, bestBadge, Better.None));
         // A missing value gives a null cell, not a zero, so it can't win or lose the best and
         // worst marks. Values are formatted with the invariant culture, which keeps a point as the
         // decimal separator whatever the UI language.
-        void number(string label, Func<SessionReport, double?> value, string format, string unit, RecordsService.Better better) =>
+        void number(string label, Func<SessionReport, double?> value, string format, string unit, Better better) =>
             rows.Add(new CompareRowDto(label, reports.Select(r => value(r) is { } d ? new CompareCellDto(d.ToString(format, CultureInfo.InvariantCulture), unit) : null).ToList(), true, bestBadge, better, format, worstBadge));
 
         section(L.T("reports.compare.section.session"));
         text(L.T("reports.compare.outcome"), r => OutcomeText(r.Outcome));
-        text(L.T("reports.compare.duration"), r => r.Duration is { } d ? RecordsService.Clock(d.TotalSeconds) : null);
+        text(L.T("reports.compare.duration"), r => r.Duration is { } d ? Clock(d.TotalSeconds) : null);
         text(L.T("reports.compare.glasses"), r => r.GlassesModel is { } m ? m + (r.GlassesDisplayMode is { } dm ? $" {dm} {r.GlassesDisplayHz} Hz" : "") : null);
         text(L.T("reports.compare.firmware"), r => r.GlassesFirmware);
         text("Runtime", r => r.RuntimeVersion);
@@ -55,34 +55,34 @@ public sealed partial class RecordsService
         text(L.T("reports.compare.verdict"), r => Dto(byReport[r]).VerdictLabel);
         // Counts are passed as doubles so that they share the numeric ladder and the best and
         // worst marking with the measured figures.
-        number(L.T("reports.compare.issueCount"), r => byReport[r].Findings.Count, "0", "", RecordsService.Better.Lower);
-        number(L.T("reports.compare.unplugs"), r => byReport[r].UserOpts.Count, "0", "", RecordsService.Better.None);
-        number(L.T("reports.compare.crashes"), r => byReport[r].Crashes.Count, "0", "", RecordsService.Better.Lower);
-        number(L.T("reports.compare.warpLateSteady"), r => byReport[r].BenchmarkQuality is { } q ? q.WarpLatePct : null, "0.##", "%", RecordsService.Better.Lower);
-        number(L.T("reports.compare.warpDropsSteady"), r => byReport[r].BenchmarkQuality is { } q ? q.WarpDropsPerMinute : null, "0", L.T("reports.unit.frames"), RecordsService.Better.Lower);
+        number(L.T("reports.compare.issueCount"), r => byReport[r].Findings.Count, "0", "", Better.Lower);
+        number(L.T("reports.compare.unplugs"), r => byReport[r].UserOpts.Count, "0", "", Better.None);
+        number(L.T("reports.compare.crashes"), r => byReport[r].Crashes.Count, "0", "", Better.Lower);
+        number(L.T("reports.compare.warpLateSteady"), r => byReport[r].BenchmarkQuality is { } q ? q.WarpLatePct : null, "0.##", "%", Better.Lower);
+        number(L.T("reports.compare.warpDropsSteady"), r => byReport[r].BenchmarkQuality is { } q ? q.WarpDropsPerMinute : null, "0", L.T("reports.unit.frames"), Better.Lower);
 
         section(L.T("reports.compare.section.device"));
         text(L.T("reports.compare.model"), r => r.DeviceModel);
-        text(L.T("reports.compare.cpu"), r => RecordsService.ShortCpu(r.Cpu));
-        text(L.T("reports.compare.gpu"), r => RecordsService.ShortGpu(r.Gpu));
+        text(L.T("reports.compare.cpu"), r => ShortCpu(r.Cpu));
+        text(L.T("reports.compare.gpu"), r => ShortGpu(r.Gpu));
         text(L.T("reports.compare.os"), r => r.Os);
 
         var fpm = L.T("reports.unit.framesPerMinute");
         section(L.T("reports.compare.section.runtime"));
         // A render log of zero seconds shows as empty rather than as "0", because a zero here
         // means no diagnostic data was recorded.
-        number(L.T("reports.compare.diagData"), r => r.Kpis.RenderLogSeconds > 0 ? (double?)r.Kpis.RenderLogSeconds : null, "0", L.T("reports.unit.seconds"), RecordsService.Better.None);
-        number(L.T("reports.kpi.baseline"), r => r.Benchmarks.LastOrDefault()?.BaselineAppFps, "0", "fps", RecordsService.Better.Higher);
-        number(L.T("reports.compare.appFpsAvg"), r => r.Kpis.AppFpsAvg, "0.0", "fps", RecordsService.Better.Higher);
-        number(L.T("reports.compare.appFpsLow5"), r => r.Kpis.AppFpsLow5, "0", "fps", RecordsService.Better.Higher);
-        number(L.T("reports.metric.warpOnTime"), r => r.Kpis.WarpOnTimePct, "0.0", "%", RecordsService.Better.Higher);
-        number(L.T("reports.metric.drops"), r => r.Kpis.DropsPerMinute, "0.#", fpm, RecordsService.Better.Lower);
-        number(L.T("reports.metric.appLate"), r => r.Kpis.AppLatePerMinute, "0.#", fpm, RecordsService.Better.Lower);
-        number(L.T("reports.metric.m2p"), r => r.Kpis.M2pAvgMs, "0.0", "ms", RecordsService.Better.Lower);
-        number(L.T("reports.compare.appCost"), r => r.Kpis.AppCostAvgMs, "0.0", "ms", RecordsService.Better.Lower);
+        number(L.T("reports.compare.diagData"), r => r.Kpis.RenderLogSeconds > 0 ? (double?)r.Kpis.RenderLogSeconds : null, "0", L.T("reports.unit.seconds"), Better.None);
+        number(L.T("reports.kpi.baseline"), r => r.Benchmarks.LastOrDefault()?.BaselineAppFps, "0", "fps", Better.Higher);
+        number(L.T("reports.compare.appFpsAvg"), r => r.Kpis.AppFpsAvg, "0.0", "fps", Better.Higher);
+        number(L.T("reports.compare.appFpsLow5"), r => r.Kpis.AppFpsLow5, "0", "fps", Better.Higher);
+        number(L.T("reports.metric.warpOnTime"), r => r.Kpis.WarpOnTimePct, "0.0", "%", Better.Higher);
+        number(L.T("reports.metric.drops"), r => r.Kpis.DropsPerMinute, "0.#", fpm, Better.Lower);
+        number(L.T("reports.metric.appLate"), r => r.Kpis.AppLatePerMinute, "0.#", fpm, Better.Lower);
+        number(L.T("reports.metric.m2p"), r => r.Kpis.M2pAvgMs, "0.0", "ms", Better.Lower);
+        number(L.T("reports.compare.appCost"), r => r.Kpis.AppCostAvgMs, "0.0", "ms", Better.Lower);
         // Benchmark-only plans report no problem events, so the cell is left empty instead of
         // showing 0, which would win "best".
-        number(L.T("reports.metric.problems"), r => r.PlanKind == "benchmark-only" ? null : r.Kpis.ProblemEvents, "0", L.T("reports.unit.events"), RecordsService.Better.Lower);
+        number(L.T("reports.metric.problems"), r => r.PlanKind == "benchmark-only" ? null : r.Kpis.ProblemEvents, "0", L.T("reports.unit.events"), Better.Lower);
 
         // Knee load per workload: the one number that compares renderer cost.
         var workloads = reports.SelectMany(r => r.Benchmarks.LastOrDefault()?.Workloads ?? []).GroupBy(w => w.Id).Select(g => (Id: g.Key, Name: g.First().DisplayName, Unit: g.First().Unit)).ToList();
@@ -94,7 +94,7 @@ public sealed partial class RecordsService
                 // A workload whose KPI key is "switch" compares the load at its switch knee, and
                 // every other workload uses its plain knee load. A test that lacks the workload
                 // gets an empty cell.
-                number(w.Name, r => r.Benchmarks.LastOrDefault()?.Workloads.FirstOrDefault(q => q.Id == w.Id)?.Kpi?.Key == "switch" ? r.Benchmarks.Last().Workloads.First(q => q.Id == w.Id).Knee?.Switch?.Load : r.Benchmarks.LastOrDefault()?.Workloads.FirstOrDefault(q => q.Id == w.Id)?.Knee?.Load, "0", w.Unit, RecordsService.Better.Higher);
+                number(w.Name, r => r.Benchmarks.LastOrDefault()?.Workloads.FirstOrDefault(q => q.Id == w.Id)?.Kpi?.Key == "switch" ? r.Benchmarks.Last().Workloads.First(q => q.Id == w.Id).Knee?.Switch?.Load : r.Benchmarks.LastOrDefault()?.Workloads.FirstOrDefault(q => q.Id == w.Id)?.Knee?.Load, "0", w.Unit, Better.Higher);
             }
         }
 
