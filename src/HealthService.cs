@@ -19,12 +19,12 @@ namespace Link.Backend.Services;
 [SupportedOSPlatform("windows")]
 public sealed class HealthService : IHubService, IDisposable
 {
-    HubState ks;
+    private readonly HubState _state;
     System.Threading.Timer?                    _timer;
     HealthSnapshot?                   _last;
     int _pushing;
 
-    public HealthService(HubState state) { this.ks = state; }
+    public HealthService(HubState state) { _state = state; }
 
     // DTO — выключенный проброс Core- Что такого-то обещал Core.
 
@@ -85,7 +85,7 @@ public sealed class HealthService : IHubService, IDisposable
     /// We tie them together by VID/PID — so that one «scan» and NEXT « scan » will give the same identified.
     public HealthSnapshot Snapshot()
     {
-        var h = ks.Health;
+        var h = _state.Health;
         var usb = h.Glasses;
 
         GlassesDto? glasses = null;
@@ -118,7 +118,7 @@ public sealed class HealthService : IHubService, IDisposable
         (int Width, int Height, int Hz)? panelMode = h.PanelMode;
         (string? Glasses, string? Discrete)? integratedPort = h.IntegratedPort;
         return new HealthSnapshot(
-            Dto(ks.Recovery?.Present(h.Current) ?? h.Current),   // лечащаяся болезнь не врёт в подробностях
+            Dto(_state.Recovery?.Present(h.Current) ?? h.Current),   // лечащаяся болезнь не врёт в подробностях
             glasses,
             h.FirmwareOld, h.NoDirectMode, h.DirectMode, h.HeadMounted,
             h.SessionActive, h.FallbackTo2dAt,
@@ -137,20 +137,20 @@ public sealed class HealthService : IHubService, IDisposable
     /// <summary>"Нажмите „Сканировать"" — перемерить по запросу и вернуть уже новый снимок,
     /// чтобы страница всё-таки не дергала `get` отдельным запросом.</summary>
     [JsonRpcMethod("health.refresh")]
-    public HealthSnapshot Refresh() { ks.Health.Refresh(); return Snapshot(); }
+    public HealthSnapshot Refresh() { _state.Health.Refresh(); return Snapshot(); }
 
     /// <summary>Журнал переходов — для отладки и друзей, которых ведут по поверхности руками.
     /// (Ред. 1.3.)</summary>
     [JsonRpcMethod("health.history")]
     public IReadOnlyList<HealthStateDto> History()
-        => ks.Health.History().Select(Dto).ToList();
+        => _state.Health.History().Select(Dto).ToList();
 	
     /// <summary>
     /// Подписи, что сейчас требуют от очков прямого режима (#3.B.1) — страница объясняет, почему
     /// интерфейс показывает болезнь, даже когда происходит.
     /// </summary>
     [JsonRpcMethod("health.clients")]
-    public IReadOnlyList<RuntimeClient> Clients() => ks.Health.RuntimeClients();
+    public IReadOnlyList<RuntimeClient> Clients() => _state.Health.RuntimeClients();
 
     /// <summary>
     /// "Переключиться на 2D", если установка, что мы его обещали (#3.B.3). 
@@ -164,7 +164,7 @@ public sealed class HealthService : IHubService, IDisposable
         // Analytics is optional; when no analytics service is set, the request still goes ahead.
         AnalyticsService.Current?.To2dAsked("glasses_page");   // Отсюда выяснить, кто становится большим.
         // Health decides whether the switch happens; false means nothing was done.
-        return ks.Health.RequestTo2d();
+        return _state.Health.RequestTo2d();
     }
 
     /// <summary>
@@ -176,7 +176,7 @@ public sealed class HealthService : IHubService, IDisposable
     {
         // The push is moved to the thread pool so the code raising Changed never waits on Snapshot
         // or Notify. The Unsafe variant does not carry the raiser's execution context along.
-        ks.Health.Changed += OnChanged;
+        _state.Health.Changed += OnChanged;
 
         // Another replenishment (#4.8.2): window activity (#5), runtime clients (#3).
         // 1 c — not to be confused with the legal «window is transparent» trick, but with rails it is worth the changes being heard quickly.
@@ -203,7 +203,7 @@ public sealed class HealthService : IHubService, IDisposable
             if (_last is not null && _last == snap) return;        // an equal record — it is not an event
             // _last is only written inside the _pushing gate, so two pushes never race on it.
             _last = snap;
-            ks.Server.Notify("health.changed", snap);
+            _state.Server.Notify("health.changed", snap);
         }
         finally { Interlocked.Exchange(ref _pushing, 0); }
     }
@@ -213,7 +213,7 @@ public sealed class HealthService : IHubService, IDisposable
     /// </summary>
     public void Dispose()
     {
-        ks.Health.Changed -= OnChanged;
+        _state.Health.Changed -= OnChanged;
         _timer?.Dispose();
     }
 }
