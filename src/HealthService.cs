@@ -10,11 +10,11 @@ using StreamJsonRpc;
 namespace Link.Backend.Services;
 
 /// <summary>
-/// Bekämpa лупа здоровья:
-///   - <b>health.get</b> — текущий снимок (то, что страница рисует на первом кадре);
-///   - <b>health.refresh</b> — перемерить по запросу { "Нажмите „Сканировать" }` ($ 17.3 — вручную);
-///   - события <b>health.changed</b> — сервер сам пушит при изменении,
-///     а не ждет опроса.
+/// The health loop:
+///   - <b>health.get</b> — the current snapshot (what the page draws on its first frame);
+///   - <b>health.refresh</b> — measures again when the user asks for it;
+///   - <b>health.changed</b> events — the server pushes them itself on a change,
+///     rather than waiting to be polled.
 /// </summary>
 [SupportedOSPlatform("windows")]
 public sealed class HealthService : IHubService, IDisposable
@@ -26,19 +26,17 @@ public sealed class HealthService : IHubService, IDisposable
 
     public HealthService(HubState state) { _state = state; }
 
-    // DTO — выключенный проброс Core- Что такого-то обещал Core.
-
-    /// <summary>Одно состояние болезни на проводе.</summary>
+    /// <summary>One health state on the wire.</summary>
     public sealed record HealthStateDto(
-        string Code,                            // Показать, что страница показывает.
-        string Level,                  // ok · info · warning · error — страница красится по этому.
+        string Code,
+        string Level,                  // ok · info · warning · error — the page is coloured by this.
         string Repair,
         DateTime Since,
         IReadOnlyList<string> Args,
-        string Short,                  /* Короткое имя болезни — первая строчка и строка.*/
-        string Message,                    /* Полное человеческое описание — раскрытие по клику.       */
-        string? Action,                    // Короткий хвост под «исправляем сами», когда он понятен.
-        bool IsProblem);                   /* Страница красит шесть по этому флагу.*/
+        string Short,                  /* Short name of the state, for its first line. */
+        string Message,                    /* Full human-readable description, expanded on click. */
+        string? Action,                    // A short line on what to do about it, when that is clear.
+        bool IsProblem);                   /* The page colours by this flag. */
 
     /// <summary>
     /// Level goes out in lower case, so Warning becomes "warning". Repair keeps its enum name
@@ -48,41 +46,41 @@ public sealed class HealthService : IHubService, IDisposable
         s.Code, s.Level.ToString().ToLowerInvariant(), s.Repair.ToString(),
         s.Since, s.Args, s.Short, s.Message, s.Action, s.IsProblem);
 
-    /// <summary>Всё это, что страница рисует в разделе «Очки» — одним снимком.</summary>
+    /// <summary>Everything the page draws in its "Glasses" section, in one snapshot.</summary>
     public sealed record GlassesDto(
         int Vid, int Pid, string? Name, string Driver, int? ErrorCode,
-        // Что мы про очки знаем — `null`, если они не из нашего каталога (кроме Supported). (4.D.1/3)
+        // What we know about the glasses: `null` when they are not in our catalogue (except Supported).
         string? ModelName, bool? Supported, string? Note, string? Tracking);
 
     public sealed record HealthSnapshot(
-        HealthStateDto State,                   // Главное — ровно одна строка, уже без дубля в статусе.      
-        GlassesDto? Glasses,                  /* Очки — собираются из двух мест, их увязываем в одном снимке.*/
+        HealthStateDto State,                   // The main state: exactly one line, with no duplicate in the status.
+        GlassesDto? Glasses,                  /* Glasses: gathered from two places and tied together in one snapshot. */
         bool FirmwareOld,
         bool NoDirectMode, bool DirectMode, bool HeadMounted,
-        /* Whether some runtime client (OpenXR/OpenVR) is active. (4.A.3) */
+        /* Whether some runtime client (OpenXR/OpenVR) is active. */
         bool SessionActive,
-        /*Если сейчас идёт предупреждение о переходе в 2D показывает, когда. (3.B.3)*/
+        /* While a warning of the switch to 2D is showing, when the switch happens. */
         DateTime? FallbackTo2dAt,
-        /*На каком панели запущены очки сейчас — чтобы говорить точно (4.D.3, knock-out #3).*/
+        /* The panel mode the glasses run in now, so the page can be exact. */
         PanelModeDto? PanelMode,
         IntegratedPortDto? IntegratedPort,
-        /* Так-же no-direct — но в этом момент это графический run (#4.). Разблокирует верификацию HAGS vs SDD.*/
+        /* Also no direct mode, but because of the GPU scheduling (HAGS). */
         bool GpuNoDirectMode,
-        /*Окно, которое сейчас активно — `null`, если `auto` его не видит (`#5.B.1/3`).*/
+        /* The app whose window is active now; `null` when none is seen. */
         string? ActiveApp,
-        // We determined directly with the mode at least once since the start, but in this moment — no.  
-        // Ставит страницу «Верификацию» без то, что вы увидите 'true' /и/ 'false' подряд. (4.C.3)        
+        // "supported" once direct mode was seen since the start, even when it is off at this moment,
+        // so the page does not show it flipping between yes and no.
         string? DirectModeProbe,
         string? Hags);
 
-    /// <summary>Текущее окгам в очках (#4.8.3, крушение #3).</summary>
+    /// <summary>The current display mode of the glasses.</summary>
     public sealed record PanelModeDto(int Width, int Height, int Hz);
 
-    /// <summary>Порт очков и дискретной видеосистемы (#5.B).</summary>
+    /// <summary>The port of the glasses and the discrete GPU.</summary>
     public sealed record IntegratedPortDto(string? Glasses, string? Discrete);
 
-    /// We collect a snapshot of everything the page is displayed. We think about how to do it right: 'Health' knows the diagnostics, 'GlassesRegistry' knows which glasses fell off.
-    /// We tie them together by VID/PID — so that one «scan» and NEXT « scan » will give the same identified.
+    /// Collects a snapshot of everything the page shows. Health knows the diagnostics, GlassesCatalog knows the model
+    /// of the glasses; they are tied together by PID, so one scan and the next give the same answer.
     public HealthSnapshot Snapshot()
     {
         var h = _state.Health;
@@ -91,23 +89,22 @@ public sealed class HealthService : IHubService, IDisposable
         GlassesDto? glasses = null;
         if (usb != null)
         {
-            // Client by VID/PID from the catalogue. A catalogue is a dictionary of names, not an acceptance gate:
-            // unknown glasses will still live on 3DOF.
+            // Looked up by PID in the catalogue. The catalogue is a dictionary of names, not an acceptance gate:
+            // unknown glasses still work in 3DOF.
             var model = GlassesCatalog.Lookup(usb.Pid);
             // Glasses stays null when Health reports no USB glasses, so the page gets no glasses
             // block at all.
             glasses = new GlassesDto(usb.Vid, usb.Pid, usb.Name, usb.Driver, usb.ErrorCode,
                 model?.Name,
-                // `supported` is not «Normal», but «Normal and allowed here and now». (#4.D.1, 5)
-                // Such a string lets you explain the beta «do not fix the glass itself.»
+                // `supported` is not «supported» but «supported and allowed here and now».
                 //
-                // Only an explicit false means no; a missing model or missing knowledge is not a refusal. (#4.D.2)
+                // Only an explicit false means no; a missing model or missing knowledge is not a refusal.
                 !(model?.Supported == false) && BetaGlassesSupport.Allows(usb.Pid),
                 model?.Note,
                 model?.Tracking switch
                 {
-                    /* Hands are glasses with 6DOF head and our camera tracking. It is found out about the model, and not about HMDHand: 
-			 * the USB describer does not say "camera" to the hand controllers. */
+                    /* Hands: glasses with a 6DOF head and our camera hand tracking. This comes from the model, not
+			 * from the device: the USB descriptor does not say "camera" for hand tracking. */
                     GlassesTracking.SixDof      => "6dof-hands",
                     GlassesTracking.Rotational3 => "3dof-native",
                     GlassesTracking.Rotational0 => "3dof",
@@ -118,7 +115,7 @@ public sealed class HealthService : IHubService, IDisposable
         (int Width, int Height, int Hz)? panelMode = h.PanelMode;
         (string? Glasses, string? Discrete)? integratedPort = h.IntegratedPort;
         return new HealthSnapshot(
-            Dto(_state.Recovery?.Present(h.Current) ?? h.Current),   // лечащаяся болезнь не врёт в подробностях
+            Dto(_state.Recovery?.Present(h.Current) ?? h.Current),   // while a recovery runs, the page sees that rather than the measured state
             glasses,
             h.FirmwareOld, h.NoDirectMode, h.DirectMode, h.HeadMounted,
             h.SessionActive, h.FallbackTo2dAt,
@@ -130,47 +127,44 @@ public sealed class HealthService : IHubService, IDisposable
             h.HagsAdvice);
     }
 
-    /// <summary>Что страница просит первым кадром.</summary>
+    /// <summary>What the page asks for on its first frame.</summary>
     [JsonRpcMethod("health.get")]
     public HealthSnapshot Get() => Snapshot();
 
-    /// <summary>"Нажмите „Сканировать"" — перемерить по запросу и вернуть уже новый снимок,
-    /// чтобы страница всё-таки не дергала `get` отдельным запросом.</summary>
+    /// <summary>The user asked to scan: measures again and returns the new snapshot,
+    /// so the page does not have to follow up with a separate `get`.</summary>
     [JsonRpcMethod("health.refresh")]
     public HealthSnapshot Refresh() { _state.Health.Refresh(); return Snapshot(); }
 
-    /// <summary>Журнал переходов — для отладки и друзей, которых ведут по поверхности руками.
-    /// (Ред. 1.3.)</summary>
+    /// <summary>The log of transitions, for debugging.</summary>
     [JsonRpcMethod("health.history")]
     public IReadOnlyList<HealthStateDto> History()
         => _state.Health.History().Select(Dto).ToList();
 	
     /// <summary>
-    /// Подписи, что сейчас требуют от очков прямого режима (#3.B.1) — страница объясняет, почему
-    /// интерфейс показывает болезнь, даже когда происходит.
+    /// The runtime clients that now ask the glasses for direct mode; the page uses them to explain
+    /// the state it shows.
     /// </summary>
     [JsonRpcMethod("health.clients")]
     public IReadOnlyList<RuntimeClient> Clients() => _state.Health.RuntimeClients();
 
     /// <summary>
-    /// "Переключиться на 2D", если установка, что мы его обещали (#3.B.3). 
-    /// Если мы пока ничего не обещали — `false`, и ничего не делаем, чтобы не разлёта 
-    /// Flaringari (#3.8). "От страницы его достаем": это кнопка, и её жмут руками (#4.B.7). 
-	/// Ставит страницу «Верификацию» без то, что запрос не настроен — сделали, но очки всё ещё так. ($ 4.6)
+    /// "Switch to 2D", when we have promised it (a warning of the switch is showing).
+    /// If we have promised nothing yet, returns `false` and does nothing. Called from the page: it is a
+    /// button, pressed by hand.
     /// </summary>
     [JsonRpcMethod("health.requestTo2d")]
     public bool RequestTo2d()
     {
         // Analytics is optional; when no analytics service is set, the request still goes ahead.
-        AnalyticsService.Current?.To2dAsked("glasses_page");   // Отсюда выяснить, кто становится большим.
+        AnalyticsService.Current?.To2dAsked("glasses_page");
         // Health decides whether the switch happens; false means nothing was done.
         return _state.Health.RequestTo2d();
     }
 
     /// <summary>
-    /// It pushes <b>health.changed</b> itself when anything changes. We do not wait for the page to knock — this is  
-    /// what «be able to see yourself» means: the glasses were unplugged — the screen sees it immediately (1.4), instead of waiting for the click. 
-	/// When tracking is not implemented (dok. 2.B.5) — without the click "the click will do".
+    /// Pushes <b>health.changed</b> itself when anything changes, rather than waiting for the page to ask: when the
+    /// glasses are unplugged, the screen shows it at once instead of after a click.
     /// </summary>
     public void Start()
     {
@@ -178,8 +172,8 @@ public sealed class HealthService : IHubService, IDisposable
         // or Notify. The Unsafe variant does not carry the raiser's execution context along.
         _state.Health.Changed += OnChanged;
 
-        // Another replenishment (#4.8.2): window activity (#5), runtime clients (#3).
-        // 1 c — not to be confused with the legal «window is transparent» trick, but with rails it is worth the changes being heard quickly.
+        // A second source of pushes: window activity and runtime clients.
+        // Once a second, so that these changes are heard quickly.
         _timer = new System.Threading.Timer(_ => Push(), null,
             TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
     }
