@@ -20,7 +20,7 @@ namespace Link.Backend.Services;
 public sealed class HealthService : IHubService, IDisposable
 {
     private readonly HubState _state;
-    System.Threading.Timer?                    _timer;
+    Timer? _timer;
     HealthSnapshot?                   _last;
     int _pushing;
 
@@ -174,7 +174,7 @@ public sealed class HealthService : IHubService, IDisposable
 
         // A second source of pushes: window activity and runtime clients.
         // Once a second, so that these changes are heard quickly.
-        _timer = new System.Threading.Timer(_ => Push(), null,
+        _timer = new Timer(_ => Push(), null,
             TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
     }
 
