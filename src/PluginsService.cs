@@ -4,7 +4,7 @@ using StreamJsonRpc;
 
 namespace Link.Backend.Services;
 
-/// <summary>The "Plugins" page (§20.3).</summary>
+/// <summary>The "Plugins" page.</summary>
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 public sealed class PluginsService
 {
@@ -51,7 +51,7 @@ public sealed class PluginsService
     {
         lock (_gate)
         {
-            // Read the package again only when its generation has changed (§20.5); every
+            // Read the package again only when its generation has changed; every
             // other setting here is asked again on each refresh.
             var generation = WebspaceUpdates.Generation;
             // A generation of -1 never matches a real one, so the first refresh always reads the
@@ -87,7 +87,7 @@ public sealed class PluginsService
 
             var shortcutExists = WebspacePlugin.HasDesktopShortcut();
             // The icon keeps up with the package on its own, the same way the files
-            // do (§21.4).
+            // do.
             if (shortcutExists && installed)
             {
                 // A failure to refresh the icon is swallowed so that it can never break the page
@@ -192,7 +192,7 @@ public sealed class PluginsService
                 isEdge ? L.T("plugins.step.load.edge") : L.T("plugins.step.load.chrome"),
                 L.F("plugins.step.notOpened", WebspacePlugin.ExtensionsUrl(browser)),
                 // Nothing to put on the desktop until the plugin is there, since the
-                // icon it makes is the folder's (§21.4).
+                // icon it makes is the folder's.
                 CanCreateShortcut: installed, HasShortcut: shortcutExists,
                 ShortcutText: L.T(shortcutExists ? "plugins.shortcut.exists" : "plugins.shortcut.create"), note,
                 WebspacePlugin.ExtensionDir, _updates.Note);
@@ -202,12 +202,12 @@ public sealed class PluginsService
     [JsonRpcMethod("plugins.setGuideExpanded")]
     public void SetGuideExpanded(bool expanded)
     {
-        // The user chooses (§20.3).
+        // The user chooses.
         lock (_gate)
             _guideExpanded = expanded;
     }
 
-    /// <summary>Sets the plugin up and opens the browser's Extensions page (§20.3).</summary>
+    /// <summary>Sets the plugin up and opens the browser's Extensions page.</summary>
     [JsonRpcMethod("plugins.install")]
     public async Task<ActionResult> Install()
     {
@@ -217,13 +217,13 @@ public sealed class PluginsService
         if (browser is null) return new ActionResult(null, false);
 
         // Which package was about to be set up is kept until one that went wrong has been reported, so a
-        // failure that slipped through here is still recorded as one (§26.6).
+        // failure that slipped through here is still recorded as one.
         PluginPackage? installing = null;
         var wasInstalled = false;
         try
         {
-            // The folder on disk is refreshed when there is something newer (§20.5), and, when the
-            // protocol points at somewhere else, registered again for that (§20.3).
+            // The folder on disk is refreshed when there is something newer, and, when the
+            // protocol points at somewhere else, registered again for that.
             var updated = false;
             // NeedsFiles and _installed are read here outside _gate, so a refresh running at the
             // same time may change them between the checks.
