@@ -163,12 +163,12 @@ public sealed class ShellService : IHubService, IDisposable
             // Whole hours read as hours: 120 gives 2 hours. 90 and 45 are not whole hours, so they
             // stay in minutes.
             return m >= 60 && m % 60 == 0
-                ? Link.Core.Localization.L.F("devices.export.range.hours", m / 60)
-                : Link.Core.Localization.L.F("devices.export.range.minutes", m);
+                ? L.F("devices.export.range.hours", m / 60)
+                : L.F("devices.export.range.minutes", m);
         }
         return r.IsAll
-            ? Link.Core.Localization.L.T("devices.export.range.all")
-            : Link.Core.Localization.L.T("devices.export.range.lastRunUnknown");
+            ? L.T("devices.export.range.all")
+            : L.T("devices.export.range.lastRunUnknown");
     }
 
     [JsonRpcMethod("tray.action")]
