@@ -157,8 +157,7 @@ public sealed class ShellService : IHubService, IDisposable
     /// repeat the parent item's label inside its own submenu.</summary>
     private static string RangeLabel(LogExportRange r)
     {
-        var minutes = r.Minutes;
-        if (minutes is int m)
+        if (r.Minutes is int m)
         {
             // Whole hours read as hours: 120 gives 2 hours. 90 and 45 are not whole hours, so they
             // stay in minutes.
