@@ -9,6 +9,7 @@ using Link.Core.Monitoring;
 using Link.Core.Privacy;
 using Link.Core.Reports;
 using StreamJsonRpc;
+using System.Text.Json.Nodes;
 
 namespace Link.Backend.Services;
 
@@ -110,9 +111,9 @@ public sealed class DiagService : IHubService, IDisposable
     /// that failed as ids only, and nothing else.
     /// </summary>
     internal static void SelfCheckEnded(IEnumerable<string> failed, bool fix) =>
-        AnalyticsService.Current?.Event("diagnostics:self_check_end", new System.Text.Json.Nodes.JsonObject
+        AnalyticsService.Current?.Event("diagnostics:self_check_end", new JsonObject
         {
-            ["failed_checks"] = new System.Text.Json.Nodes.JsonArray(failed.Select(id => (System.Text.Json.Nodes.JsonNode)id).ToArray()),
+            ["failed_checks"] = new JsonArray(failed.Select(id => (JsonNode)id).ToArray()),
             ["is_fix"] = fix,
         });
 

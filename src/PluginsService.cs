@@ -158,7 +158,7 @@ public sealed class PluginsService
             {
                 // Clamped to 1 because installed but not done can still count 0 remaining, such as
                 // an extension loaded while the link handler points elsewhere.
-                status = L.F("plugins.status.inProgress", System.Math.Max(remaining, 1));
+                status = L.F("plugins.status.inProgress", Math.Max(remaining, 1));
                 statusKind = "todo";
             }
             else
