@@ -713,7 +713,7 @@ public sealed class FirmwareService : IHubService, IDisposable {
 					// -1 (no phase reported), 4 and 5 count as MCU phases. Only those are retried,
 					// only once, never for a peripheral plan, and never after a user cancel.
 					var mcuPhase = failedPhase is -1 or GfuNative.PhaseTransfer or GfuNative.PhaseVerify;
-					if (flash.Error == -13 || !mcuPhase || plan.Peripheral || run == 2) break;
+					if (flash.Error == FirmwareFlash.Cancelled || !mcuPhase || plan.Peripheral || run == 2) break;
 					HubLog.Write("firmware", $"flash failed in the MCU phase ({flash.Error}); retrying without a replug");
 				}
 				// A "rejected" message with failedPhase -1 means nothing was written. The marker
@@ -728,7 +728,7 @@ public sealed class FirmwareService : IHubService, IDisposable {
 					return;
 				}
 				if (flash.Error != 0) {
-					var cancelled = flash.Error == -13;
+					var cancelled = flash.Error == FirmwareFlash.Cancelled;
 					Finish("failed", cancelled ? "cancelled" : "flash", flash.FailedPhase is int phase ? PhaseName(phase) : null);
 					return;
 				}

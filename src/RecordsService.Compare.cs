@@ -110,7 +110,7 @@ public sealed partial class RecordsService
         // The palette index t.i is taken before filtering, so each test keeps the same colour as
         // its column even when an earlier test has no render log.
         var series = reports.Take(palette).Select((r, i) => (r, i)).Where(t => t.r.HasRenderLog)
-            .Select(t => new SeriesDto(columns[t.i].Title, t.i, Points(t.r, t.r.Blocks, b => b.AppFps is { } f ? f : null), "fps")).ToList();
+            .Select(t => new SeriesDto(columns[t.i].Title, t.i, Points(t.r, t.r.Blocks, b => b.AppFps), "fps")).ToList();
         // When no charted test has a render log, the extent falls back to 1, which keeps the axis
         // range above zero. The pan hint appears only past 180 seconds.
         var extent = reports.Take(palette).Where(r => r.HasRenderLog).Select(r => r.EndSeconds).DefaultIfEmpty(1).Max();

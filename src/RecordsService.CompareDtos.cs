@@ -16,8 +16,8 @@ namespace Link.Backend.Services
         /// Local fleet — worst first, plain English.
         /// </summary>
         /// <param name="Code">Stable code: "elevated", "hz-off", …</param>
-        /// <param name="Glyph">Row glyph: "!" or "~".</param>
-        /// <param name="Severity">Tone: "warn" or "note".</param>
+        /// <param name="Glyph">Row glyph: "!", or "i" for an Info finding.</param>
+        /// <param name="Severity">The FindingSeverity name.</param>
         /// <param name="Name">The short plain-English name.</param>
         /// <param name="CountText">"3 of 4 devices" (or "4 devices").</param>
         /// <param name="BarFraction">0–1 of devices hit (never 0 — a shown issue has 1+).</param>
@@ -30,13 +30,13 @@ namespace Link.Backend.Services
         /// figures and issues.
         /// </summary>
         /// <param name="Name">Device / log name.</param>
-        /// <param name="Sub">Count line: "12 captures · Apr 12".</param>
+        /// <param name="Sub">Summary line: model · CPU · GPU · session count.</param>
         /// <param name="Verdict">The AnalysisVerdict name ("Healthy", "Issues", "Failed", …).</param>
         /// <param name="VerdictText">The plain-English verdict line.</param>
         /// <param name="Baseline">Baseline app FPS as a display string; an em dash when unknown.</param>
         /// <param name="LatePct">LatePct as a display string, e.g. "15.1%".</param>
         /// <param name="DropsPerMinute">DropsPerMinute as a display string, e.g. "720".</param>
-        /// <param name="IssuesText">Brackets form, e.g. "[elevated] [hz-off]".</param>
+        /// <param name="IssuesText">The issues line, e.g. "Issues: …"; empty when none.</param>
         /// <param name="NewestDirectory">The directory of the device's newest session.</param>
         /// <param name="IssueCodes">Every issue code on this log, for callers that
         /// must relate it back to a whole-fleet scope — unlike Issues, not capped.</param>

@@ -17,7 +17,7 @@ namespace Link.Backend.Firmware;
 /// </summary>
 internal static class FirmwareFlash {
 	/// What gfu reports when the user cancelled.
-	private const int Cancelled = -13;
+	internal const int Cancelled = -13;
 	/// Our own codes, apart from gfu's: bad arguments, gfu not loadable, a run that hung.
 	private const int BadArguments = -2, NotLoadable = -98, TimedOut = -20;
 	private static readonly TimeSpan InfoLimit = TimeSpan.FromSeconds(15);
